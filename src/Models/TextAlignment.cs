@@ -1,0 +1,12 @@
+namespace PelsaTor.Models
+{
+    public enum TextAlignment
+    {
+        /// <summary>
+        /// Horizontal text alignment choices.
+        /// </summary>
+        Left,
+        Center,
+        Right
+    }
+}

@@ -1,0 +1,12 @@
+namespace PelsaTor.Models
+{
+    public enum VerticalAlignment
+    {
+        /// <summary>
+        /// Vertical alignment choices.
+        /// </summary>
+        Top,
+        Center,
+        Bottom
+    }
+}
