@@ -1,5 +1,3 @@
-using PelsaTor.ChemFormula.Elements;
-using PelsaTor.Dodal;
 using PelsaTor.Forms;
 using System;
 using System.Drawing;

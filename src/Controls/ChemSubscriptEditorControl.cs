@@ -1,4 +1,3 @@
-using PelsaTor.ChemFormula.Elements;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
@@ -11,7 +10,7 @@ namespace PelsaTor.Controls
     /// </summary>
     public class ChemSubscriptEditorControl : UserControl
     {
-        private ChemSubscriptElement _subscript;
+        private readonly IChemFormulaElement _element;
         private TextBox _baseTextBox;
         private TextBox _subTextBox;
         private EventHandler _onChange;
@@ -23,8 +22,15 @@ namespace PelsaTor.Controls
         private bool _isUpdating = false;
 
         public ChemSubscriptEditorControl(ChemSubscriptElement subscript, EventHandler onChange, EventHandler<ChemEditRequestEventArgs> onEditRequested)
+            : this(subscript, "Редактор нижнего индекса", "_", onChange, onEditRequested) { }
+
+        /// <summary>
+        /// Shared with ChemSuperscriptEditorControl, which passes its own title and index symbol
+        /// and overrides BaseElement and IndexElement.
+        /// </summary>
+        protected ChemSubscriptEditorControl(IChemFormulaElement element, string titleText, string indexSymbol, EventHandler onChange, EventHandler<ChemEditRequestEventArgs> onEditRequested)
         {
-            _subscript = subscript;
+            _element = element;
             _onChange = onChange;
             _onEditRequested = onEditRequested;
 
@@ -35,7 +41,7 @@ namespace PelsaTor.Controls
 
             var title = new Label
             {
-                Text = "Редактор нижнего индекса",
+                Text = titleText,
                 Location = new Point(10, 10),
                 Size = new Size(200, 25),
                 Font = new Font("Segoe UI", 11, FontStyle.Bold)
@@ -89,7 +95,7 @@ namespace PelsaTor.Controls
 
             var btnSub = new Button
             {
-                Text = "_",
+                Text = indexSymbol,
                 Location = new Point(0, 5),
                 Size = new Size(45, 30),
                 BackColor = Color.FromArgb(100, 100, 150),
@@ -97,7 +103,7 @@ namespace PelsaTor.Controls
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font("Segoe UI", 12, FontStyle.Bold)
             };
-            btnSub.Click += (s, e) => InsertSymbolIntoSub("_");
+            btnSub.Click += (s, e) => InsertSymbolIntoSub(indexSymbol);
 
             var btnOpenBrace = new Button
             {
@@ -129,6 +135,16 @@ namespace PelsaTor.Controls
             LoadElements();
         }
 
+        protected IChemFormulaElement EditedElement => _element;
+
+        protected virtual IChemFormulaElement BaseElement
+        {
+            get => ((ChemSubscriptElement)_element).Base;
+            set => ((ChemSubscriptElement)_element).Base = value;
+        }
+
+        protected virtual IChemFormulaElement IndexElement => ((ChemSubscriptElement)_element).Sub;
+
         private void InsertSymbolIntoSub(string symbol)
         {
             // With a range selected, the symbol goes in before the range and the selected text is
@@ -151,8 +167,8 @@ namespace PelsaTor.Controls
             // Base is swapped for a new plain text element on every keystroke. Any nested
             // structure loaded into Base is flattened to text on the first edit.
             var baseElement = new ChemTextElement { Content = baseText };
-            baseElement.Parent = _subscript;
-            _subscript.Base = baseElement;
+            baseElement.Parent = _element;
+            BaseElement = baseElement;
             _onChange?.Invoke(this, EventArgs.Empty);
         }
 
@@ -162,12 +178,12 @@ namespace PelsaTor.Controls
             string subText = _subTextBox.Text;
             // Sub is rebuilt to hold at most one text element. Empty text leaves Sub with no
             // children rather than an empty text child.
-            _subscript.Sub.Children.Clear();
+            IndexElement.Children.Clear();
             if (!string.IsNullOrEmpty(subText))
             {
                 var textElement = new ChemTextElement { Content = subText };
-                textElement.Parent = _subscript.Sub;
-                _subscript.Sub.Children.Add(textElement);
+                textElement.Parent = IndexElement;
+                IndexElement.Children.Add(textElement);
             }
             _onChange?.Invoke(this, EventArgs.Empty);
         }
@@ -177,9 +193,9 @@ namespace PelsaTor.Controls
             // Both boxes are filled under the flag. Without it, the first assignment would rebuild
             // Base or Sub from a half-loaded form and raise onChange.
             _isUpdating = true;
-            string baseText = GetTextFromElement(_subscript.Base);
+            string baseText = GetTextFromElement(BaseElement);
             _baseTextBox.Text = baseText;
-            string subText = GetTextFromElement(_subscript.Sub);
+            string subText = GetTextFromElement(IndexElement);
             _subTextBox.Text = subText;
             _isUpdating = false;
         }

@@ -94,7 +94,7 @@ namespace PelsaTor.Controls
         private Control CreateTextThumbnailControl(ChemTextElement element, int index)
         {
             return new ChemTextThumbnailControl(element,
-                onEdit: (s, t) =>
+                editCallback: (s, t) =>
                 {
                     OnEditRequested?.Invoke(this, new ChemEditRequestEventArgs
                     {
@@ -105,7 +105,7 @@ namespace PelsaTor.Controls
                         Path = "основа/текст"
                     });
                 },
-                onDelete: (sender) =>
+                deleteCallback: (sender) =>
                 {
                     // Deletion happens only if the control is still hosted here, which also guards
                     // against a repeated delete; the element and its control are removed together.
@@ -116,7 +116,7 @@ namespace PelsaTor.Controls
                         ContentChanged?.Invoke(this, EventArgs.Empty);
                     }
                 },
-                onInsertBefore: (elementType) =>
+                insertBefore: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     // IndexOf returns -1 once the element has been removed; the insert is then
@@ -126,7 +126,7 @@ namespace PelsaTor.Controls
                         InsertElementAt(currentIndex, elementType);
                     }
                 },
-                onInsertAfter: (elementType) =>
+                insertAfter: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -226,7 +226,7 @@ namespace PelsaTor.Controls
         {
             return new ChemSuperscriptThumbnailControl(
                 element,
-                onEdit: (s, sup) =>
+                editCallback: (s, sup) =>
                 {
                     OnEditRequested?.Invoke(this, new ChemEditRequestEventArgs
                     {
@@ -237,7 +237,7 @@ namespace PelsaTor.Controls
                         Path = "основа/верхний индекс"
                     });
                 },
-                onDelete: (sender) =>
+                deleteCallback: (sender) =>
                 {
                     if (sender is Control ctrl && _elementsPanel.Controls.Contains(ctrl))
                     {
@@ -246,7 +246,7 @@ namespace PelsaTor.Controls
                         ContentChanged?.Invoke(this, EventArgs.Empty);
                     }
                 },
-                onInsertBefore: (elementType) =>
+                insertBefore: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -254,7 +254,7 @@ namespace PelsaTor.Controls
                         InsertElementAt(currentIndex, elementType);
                     }
                 },
-                onInsertAfter: (elementType) =>
+                insertAfter: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -318,7 +318,7 @@ namespace PelsaTor.Controls
         {
             return new ChemSubscriptThumbnailControl(
                 element,
-                onEdit: (s, sub) =>
+                editCallback: (s, sub) =>
                 {
                     OnEditRequested?.Invoke(this, new ChemEditRequestEventArgs
                     {
@@ -329,7 +329,7 @@ namespace PelsaTor.Controls
                         Path = "основа/индекс"
                     });
                 },
-                onDelete: (sender) =>
+                deleteCallback: (sender) =>
                 {
                     if (sender is Control ctrl && _elementsPanel.Controls.Contains(ctrl))
                     {
@@ -338,7 +338,7 @@ namespace PelsaTor.Controls
                         ContentChanged?.Invoke(this, EventArgs.Empty);
                     }
                 },
-                onInsertBefore: (elementType) =>
+                insertBefore: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -346,7 +346,7 @@ namespace PelsaTor.Controls
                         InsertElementAt(currentIndex, elementType);
                     }
                 },
-                onInsertAfter: (elementType) =>
+                insertAfter: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -392,7 +392,7 @@ namespace PelsaTor.Controls
         {
             var textElement = new ChemTextElement { Content = symbol };
             var editControl = new ChemTextThumbnailControl(textElement,
-                onEdit: (s, t) =>
+                editCallback: (s, t) =>
                 {
                     OnEditRequested?.Invoke(this, new ChemEditRequestEventArgs
                     {
@@ -403,7 +403,7 @@ namespace PelsaTor.Controls
                         Path = "основа/текст"
                     });
                 },
-                onDelete: (sender) =>
+                deleteCallback: (sender) =>
                 {
                     if (sender is Control ctrl && _elementsPanel.Controls.Contains(ctrl))
                     {
@@ -412,7 +412,7 @@ namespace PelsaTor.Controls
                         OnContentChanged();
                     }
                 },
-                onInsertBefore: (elementType) =>
+                insertBefore: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(textElement);
                     if (currentIndex >= 0)
@@ -420,7 +420,7 @@ namespace PelsaTor.Controls
                         InsertElementAt(currentIndex, elementType);
                     }
                 },
-                onInsertAfter: (elementType) =>
+                insertAfter: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(textElement);
                     if (currentIndex >= 0)
@@ -519,7 +519,7 @@ namespace PelsaTor.Controls
         private Control CreateImageThumbnailControl(ChemImageElement element, int index)
         {
             return new ChemImageThumbnailControl(element,
-                onEdit: (s, img) =>
+                editCallback: (s, img) =>
                 {
                     OnEditRequested?.Invoke(this, new ChemEditRequestEventArgs
                     {
@@ -530,7 +530,7 @@ namespace PelsaTor.Controls
                         Path = "основа/изображение"
                     });
                 },
-                onDelete: (sender) =>
+                deleteCallback: (sender) =>
                 {
                     if (sender is Control ctrl && _elementsPanel.Controls.Contains(ctrl))
                     {
@@ -539,7 +539,7 @@ namespace PelsaTor.Controls
                         ContentChanged?.Invoke(this, EventArgs.Empty);
                     }
                 },
-                onInsertBefore: (elementType) =>
+                insertBefore: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)
@@ -547,7 +547,7 @@ namespace PelsaTor.Controls
                         InsertElementAt(currentIndex, elementType);
                     }
                 },
-                onInsertAfter: (elementType) =>
+                insertAfter: (elementType) =>
                 {
                     var currentIndex = _elements.IndexOf(element);
                     if (currentIndex >= 0)

@@ -19,11 +19,6 @@ namespace PelsaTor.Controls
     /// </summary>
     public partial class PdfViewer : UserControl
     {
-        /// <summary>
-        /// When true, text export is set up for printing; SetTextExportMode is the only place in
-        /// this file that changes it.
-        /// </summary>
-        private bool _textExportForPrint;
         #region Печать
         /// <summary>
         /// Печатает текущий открытый PDF‑документ.

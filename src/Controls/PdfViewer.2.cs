@@ -15,17 +15,10 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;       // ← для XSolidBrush
 using System.Runtime.InteropServices; // ← для глобального хука
-using PdfiumViewer;                  // ← для PdfiumViewer
-using AngouriMath;
-using AngouriMath.Core;
-using AngouriMath.Core.Numerix;
-using AngouriMath.Core.TreeAnalysis;
-using AngouriMath.Extensions;        // ← для преобразования выражений в LaTeX и TeX
 using UglyToad.PdfPig;              // ← для buildedPDFfactory (метод LoadExtendedPdfDocument)
 using System.Drawing.Imaging;
 using PelsaTor.Forms;
 using PelsaTor.Models;
-using PelsaTor.OCR;
 using PelsaTor.Services;
 
 namespace PelsaTor.Controls

@@ -7,18 +7,11 @@ using System.Linq;
 using System.Windows.Forms;
 using PelsaTor.Models;
 using PelsaTor.Services;
-using PelsaTor.UI.Controls;
-using PelsaTor.UI.Tools;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using PdfSharp.Drawing;
 using PelsaTor.Properties;
-using PelsaTor.Tools;
-using Tesseract;
-using PelsaTor.UI.Forms;
 using Font = System.Drawing.Font;
 using SortOrder = System.Windows.Forms.SortOrder;
-using PelsaTor.UI.Helpers;
 
 namespace PelsaTor.Controls
 {

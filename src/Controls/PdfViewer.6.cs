@@ -1,11 +1,8 @@
 using PelsaTor.Forms;
-using PelsaTor.Forms.FormatForms;
 using PelsaTor.Models;
 using PelsaTor.Properties;
 using PelsaTor.Services;
-using PelsaTor.Services.Print;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -872,5 +872,35 @@ namespace PelsaTor.Controls
         }
 
         public NoteManager GetNoteManager() => _noteManager;
+        private void PlaceNote(Point clientPoint)
+        {
+            if (!_waitingForNotePlacement) return;
+            PointF pagePos = new PointF(clientPoint.X / _zoom, clientPoint.Y / _zoom);
+            string flagPath = Path.Combine(Application.StartupPath, "Resources", "flag.png");
+            _editor.AddNote(_currentPage, pagePos, _pendingNoteText, _pendingNoteAuthor, flagPath);
+            var ann = new Annotation
+            {
+                PageNumber = _currentPage,
+                Bounds = new RectangleF(pagePos.X - 7, pagePos.Y - 7, 20, 20),
+                Color = Color.Red,
+                Type = AnnotationType.Note,
+                Text = flagPath,
+                NoteText = _pendingNoteText,
+                Author = _pendingNoteAuthor,
+                CreatedAt = DateTime.Now,
+                Id = Guid.NewGuid().ToString()
+            };
+            _document.Annotations.Add(ann);
+            _document.SaveAnnotationsToJson();
+            CurrentPageHistory.AddAction(new AddNoteAction(this, _currentPage, pagePos, flagPath, _pendingNoteText, _pendingNoteAuthor, ann));
+            SaveHistoryToJson();
+            _waitingForNotePlacement = false;
+            this.Cursor = Cursors.Default;
+            RenderCurrentPage();
+            _isModified = true;
+            ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+            RebuildSelectableList();
+        }
+        public PdfRenderer GetRenderer() => _renderer;
     }
 }

@@ -72,6 +72,8 @@ namespace PelsaTor.Controls
         #region Поле хранения номера страницы
 
         private int _currentPage;
+        public int CurrentPage => _currentPage;
+        public int TotalPages => _document?.TotalPages ?? 0;
 
         #endregion
         #region Поле хранения масштаба
@@ -140,12 +142,12 @@ namespace PelsaTor.Controls
         #region Поля для работы с фигурами (1/2)
 
         private bool _shapeMode;
-        private ShapeType _currentShapeType = ShapeType.Rectangle;
+        private ShapeType _currentShapeType = ShapeType.RoundedRectangle;
         private System.Drawing.Color _shapeColor = System.Drawing.Color.Black;
         private float _shapeLineWidth = 2f;
         private bool _shapeFilled;
         private int _shapeFillOpacity = 255;
-        private TriangleOrientation _currentTriangleOrientation = TriangleOrientation.Up;
+        private TriangleOrientation _currentTriangleOrientation = TriangleOrientation.Top;
         private float _shapeCornerRadius = 10f;             // радиус закругления углов для квадрата
         private System.Collections.Generic.List<ISelectable> _selectableItems = new();
 
@@ -249,13 +251,6 @@ namespace PelsaTor.Controls
         private Size _originalSize;
         private ResizeDirection _resizeDirection;
 
-        private enum ResizeDirection
-        {
-            None,
-            Right,      // изменяем ширину бокса
-            Bottom,     // изменяем высоту бокса
-            Both        // изменяем и ширину и высоту
-        }
 
         #endregion
 
@@ -1107,7 +1102,7 @@ namespace PelsaTor.Controls
                 // The whole file is read and decrypted in memory before the zip is parsed. If the
                 // decrypted bytes are not a zip archive, ZipArchive throws, and the catch below
                 // removes the new folder.
-                using var ms = new MemoryStream(Decrypt(System.IO.File.ReadAllBytes(dikaPath), "YOUR_ARCHIVE_KEY"));
+                using var ms = new MemoryStream(Decrypt(System.IO.File.ReadAllBytes(dikaPath), "DIKA_ARCHIVE_PASSWORD"));
                 using var archive = new System.IO.Compression.ZipArchive(
                     ms, System.IO.Compression.ZipArchiveMode.Read);
 

@@ -17,7 +17,7 @@ namespace PelsaTor.Controls {
         private Panel _rightSidePanel;
         private MathSymbolsPanel _mathSymbolsPanel;
         private SplitContainer _mainSplitContainer;
-        private Stack<ChemEditPanelInfo> _panelStack = new Stack<ChemEditPanelInfo>();
+        private Stack<EditPanelInfo> _panelStack = new Stack<EditPanelInfo>();
         private Dictionary<string, Color> _panelColors = new Dictionary<string, Color>();
         private bool _isRightPanelVisible = true;
         private TextBox _lastActiveTextBox;
@@ -225,7 +225,7 @@ namespace PelsaTor.Controls {
             };
 
             // Основной контейнер с разделенными панелями
-            _mainSplitContainer = new ChemCustomSplitContainer
+            _mainSplitContainer = new CustomSplitContainer
             {
                 Dock = DockStyle.Fill,
                 Orientation = Orientation.Vertical,
@@ -665,7 +665,7 @@ namespace PelsaTor.Controls {
                     Color panelColor = currentPanel.BackColor;
                     string path = GetPanelPath(currentPanel);
 
-                    _panelStack.Push(new ChemEditPanelInfo
+                    _panelStack.Push(new EditPanelInfo
                     {
                         Panel = currentPanel,
                         DisplayName = displayName,
@@ -863,13 +863,13 @@ namespace PelsaTor.Controls {
                 };
                 btnInfo.Click += (s, e) =>
                 {
-                    NavigateToPanel(btnInfo.Tag as ChemEditPanelInfo);
+                    NavigateToPanel(btnInfo.Tag as EditPanelInfo);
                 };
                 _navigationPanel.Controls.Add(btnInfo);
                 x += 135;
             }
         }
-        private void NavigateToPanel(ChemEditPanelInfo target) {
+        private void NavigateToPanel(EditPanelInfo target) {
             // ToList on a Stack lists the top element first, so index 0 is the most recently
             // pushed panel.
             int index = _panelStack.ToList().IndexOf(target);

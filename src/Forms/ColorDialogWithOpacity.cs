@@ -1,4 +1,3 @@
-using PelsaTor.Core;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

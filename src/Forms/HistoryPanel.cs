@@ -1,5 +1,3 @@
-using Annotations.Controls;
-using AnnotationsApp.Forms;
 using PelsaTor.Controls;
 using PelsaTor.Properties;
 using PelsaTor.Services;

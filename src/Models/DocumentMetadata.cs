@@ -17,6 +17,8 @@ namespace PelsaTor.Models
         /// Путь к PDF файлу
         /// </summary>
         public string DocumentPath { get; set; }
+        public bool IsImageDerived { get; set; }
+        public string SourceImagePath { get; set; }
 
         /// <summary>
         /// Общее количество страниц

@@ -78,6 +78,7 @@ namespace PelsaTor.Models
         public bool ShowHighlightButton { get; set; } = true;
         public bool ShowImageButton { get; set; } = true;
         public bool RulerShowCentimeters { get; set; } = true;
+        public float A4FrameScale { get; set; }
         public bool ShowHistoryButton { get; set; } = true;
         public bool ShowCommentsButton { get; set; } = true;
         public bool ShowOcrButton { get; set; } = true;

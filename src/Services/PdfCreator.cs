@@ -65,7 +65,7 @@ namespace PelsaTor.Services
                 {
                     using (XGraphics gfx = XGraphics.FromPdfPage(page))
                     {
-                        XFont font = new XFont("Arial", 10, XFontStyle.Regular);
+                        XFont font = new XFont("Arial", 10, XFontStyleEx.Regular);
                         XBrush brush = XBrushes.Gray;
 
                         string pageNumber = $"- {i + 1} -";

@@ -150,7 +150,7 @@ namespace PelsaTor.Services
                 // centre.
                 gfx.DrawEllipse(pen, brush, position.X, position.Y, 14, 14);
 
-                var font = new PdfSharp.Drawing.XFont("Arial", 10, PdfSharp.Drawing.XFontStyle.Bold);
+                var font = new PdfSharp.Drawing.XFont("Arial", 10, PdfSharp.Drawing.XFontStyleEx.Bold);
                 // The offsets (+4, +10) roughly centre the glyph inside the 14-point circle.
                 gfx.DrawString("i", font, PdfSharp.Drawing.XBrushes.Red, position.X + 4, position.Y + 10);
             }
@@ -181,7 +181,7 @@ namespace PelsaTor.Services
 
             gfx.DrawEllipse(pen, brush, position.X, position.Y, 15, 15);
 
-            var font = new PdfSharp.Drawing.XFont("Arial", 10, PdfSharp.Drawing.XFontStyle.Bold);
+            var font = new PdfSharp.Drawing.XFont("Arial", 10, PdfSharp.Drawing.XFontStyleEx.Bold);
             gfx.DrawString("!", font, PdfSharp.Drawing.XBrushes.Red, position.X + 5, position.Y + 11);
         }
 
@@ -199,10 +199,10 @@ namespace PelsaTor.Services
                 _pdfDocument.Pages[pageNumber],
                 PdfSharp.Drawing.XGraphicsPdfPageOptions.Prepend))
             {
-                PdfSharp.Drawing.XFontStyle fontStyle = PdfSharp.Drawing.XFontStyle.Regular;
-                if (settings.Bold) fontStyle |= PdfSharp.Drawing.XFontStyle.Bold;
-                if (settings.Italic) fontStyle |= PdfSharp.Drawing.XFontStyle.Italic;
-                if (settings.Underline) fontStyle |= PdfSharp.Drawing.XFontStyle.Underline;
+                PdfSharp.Drawing.XFontStyleEx fontStyle = PdfSharp.Drawing.XFontStyleEx.Regular;
+                if (settings.Bold) fontStyle |= PdfSharp.Drawing.XFontStyleEx.Bold;
+                if (settings.Italic) fontStyle |= PdfSharp.Drawing.XFontStyleEx.Italic;
+                if (settings.Underline) fontStyle |= PdfSharp.Drawing.XFontStyleEx.Underline;
 
                 var font = new PdfSharp.Drawing.XFont(
                     settings.FontName ?? "Arial",
@@ -368,7 +368,7 @@ namespace PelsaTor.Services
                 var brush = new PdfSharp.Drawing.XSolidBrush(
                     PdfSharp.Drawing.XColor.FromArgb((int)(opacity * 2.55), color.R, color.G, color.B)
                 );
-                var font = new PdfSharp.Drawing.XFont("Arial", fontSize, PdfSharp.Drawing.XFontStyle.Regular);
+                var font = new PdfSharp.Drawing.XFont("Arial", fontSize, PdfSharp.Drawing.XFontStyleEx.Regular);
 
                 // Saved before any transform so that each tile, and the final Restore, start again
                 // from the untransformed page.

@@ -46,7 +46,7 @@ namespace PelsaTor.Services
                     foreach (string file in sourceFiles)
                     {
                         // Открываем исходный PDF
-                        using (PdfDocument inputDocument = PdfReader.Open(file, PdfDocumentOpenMode.ReadOnly))
+                        using (PdfDocument inputDocument = PdfReader.Open(file, PdfDocumentOpenMode.Import))
                         {
                             // Копируем страницы в выходной документ
                             for (int i = 0; i < inputDocument.PageCount; i++)
@@ -250,7 +250,7 @@ namespace PelsaTor.Services
                     // Создаём новый PDF
                     using (PdfDocument outputDocument = new PdfDocument())
                     {
-                        using (PdfDocument inputDocument = PdfReader.Open(sourceFile, PdfDocumentOpenMode.ReadOnly))
+                        using (PdfDocument inputDocument = PdfReader.Open(sourceFile, PdfDocumentOpenMode.Import))
                         {
                             // Новые данные для метаданных
                             List<Annotation> allAnnotations = new List<Annotation>();
@@ -439,15 +439,5 @@ namespace PelsaTor.Services
                 return ((float)page.Width, (float)page.Height);
             }
         }
-    }
-
-    // Задание на разбиение PDF
-    public class SplitJob
-    {
-        // Имя выходного файла
-        public string OutputFileName { get; set; }
-
-        // Номера страниц для копирования (1-based)
-        public List<int> PageNumbers { get; set; }
     }
 }

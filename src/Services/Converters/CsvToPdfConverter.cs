@@ -46,7 +46,7 @@ namespace PelsaTor.Services.Converters
 
             using (var document = new PdfDocument())
             {
-                var headerFont = new XFont("Arial", 9, XFontStyle.Bold);
+                var headerFont = new XFont("Arial", 9, XFontStyleEx.Bold);
                 var cellFont = new XFont("Arial", 9);
 
                 // Высота каждой строки

@@ -1,0 +1,8 @@
+namespace PelsaTor.Forms
+{
+    public enum ImagePageMode
+    {
+        OriginalSize,
+        FitToPage
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using PelsaTor.Forms;
+using PelsaTor.Helpers;
+
+namespace PelsaTor.Tests
+{
+    /// <summary>
+    /// Temporary folder per test and the font registration the program's start makes.
+    /// </summary>
+    public abstract class TempFolderTest : IDisposable
+    {
+        protected readonly string Dir;
+
+        protected TempFolderTest()
+        {
+            PdfFontResolver.Register();
+            Dir = Path.Combine(Path.GetTempPath(), "pelsator-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+        }
+
+        protected string PathOf(string name) => Path.Combine(Dir, name);
+
+        public virtual void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+
+        /// <summary>
+        /// Runs an action that may open modal CustomMessageBox windows, closing each one as it
+        /// appears and returning the texts they showed.
+        /// </summary>
+        protected static List<string> AnswerMessageBoxes(Action action)
+        {
+            var shown = new List<string>();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var box in Application.OpenForms.OfType<CustomMessageBox>().ToList())
+                    {
+                        shown.Add(string.Join(" ", box.Controls.Cast<Control>().SelectMany(Flatten).Select(c => c.Text)));
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return shown;
+        }
+
+        private static IEnumerable<Control> Flatten(Control c) =>
+            new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Flatten));
+    }
+}
