@@ -77,6 +77,7 @@ namespace PelsaTor.Forms
         private OcrPanel _ocrPanel;
         private ToolStripButton _btnOcrMode;
         private WatermarkSettingsPanel _watermarkSettingsPanel;
+        private ImageFormatPanel _imageFormatPanel;
         private ToolStripButton _btnWatermarkMode;
         private AnnotationPositionPanel _annotationPositionPanel;
         private OcrZonePanel _ocrZonePanel;
@@ -1594,6 +1595,17 @@ namespace PelsaTor.Forms
         /// <summary>
         /// Has no toolbar button, so all toggles are cleared.
         /// </summary>
+        private void SwitchToImageFormatMode()
+        {
+            _imageFormatPanel.SetPdfViewer(_pdfViewer);
+            _currentSidePanelMode = SidePanelMode.ImageFormat;
+            ResetAllModeButtons();
+            UpdateSidePanelContent();
+        }
+
+        /// <summary>
+        /// Has no toolbar button, so all toggles are cleared.
+        /// </summary>
         private void SwitchToAnnotationPositionMode()
         {
             _currentSidePanelMode = SidePanelMode.AnnotationPosition;
@@ -1757,6 +1769,7 @@ namespace PelsaTor.Forms
             if (_mergeFilesPanel != null) _mergeFilesPanel.Visible = _currentSidePanelMode == SidePanelMode.Merge;
             if (_tableEditorPanel != null) _tableEditorPanel.Visible = _currentSidePanelMode == SidePanelMode.Table;
             if (_chatAIPanel != null) _chatAIPanel.Visible = _currentSidePanelMode == SidePanelMode.ChatAI;
+            if (_imageFormatPanel != null) _imageFormatPanel.Visible = _currentSidePanelMode == SidePanelMode.ImageFormat;
         }
 
         /// <summary>
@@ -2027,6 +2040,10 @@ namespace PelsaTor.Forms
 
             // With docking, a control added later is laid out first. Adding navPanel last puts the
             // page navigation at the top, with the Fill panels below it.
+            _imageFormatPanel = new ImageFormatPanel(this);
+            _imageFormatPanel.Visible = false;
+
+            _sidePanel.Controls.Add(_imageFormatPanel);
             _sidePanel.Controls.Add(_chatAIPanel);
             _sidePanel.Controls.Add(_tableEditorPanel);
             _sidePanel.Controls.Add(_mergeFilesPanel);
@@ -2659,6 +2676,7 @@ namespace PelsaTor.Forms
                 SwitchToRichTextMode(s, e);
             };
             viewer.PageChanged += PdfViewer_PageChanged;
+            viewer.ShiftLmbOnImage += (s, e) => SwitchToImageFormatMode();
 
             viewer.AnnotationSelectionRequested += (s, list) =>
             {
@@ -2901,6 +2919,7 @@ namespace PelsaTor.Forms
                 _ocrPanel?.SetViewer(_pdfViewer);
                 _ocrZonePanel?.SetViewer(_pdfViewer);
                 _thumbnailsPanel?.SetViewer(_pdfViewer);
+                _tableEditorPanel?.SetViewer(_pdfViewer);
 
                 _penSettingsPanel.Viewer = _pdfViewer;
                 _shapeSettingsPanel.Viewer = _pdfViewer;

@@ -25,7 +25,8 @@ namespace PelsaTor.Forms
         AnnotationPosition, // Annotation positioning panel
         Merge,           // Merge PDF files panel
         ChatAI,
-        Table // Table editing panel
+        Table, // Table editing panel
+        ImageFormat // A4 frame for image pages (Shift+LMB on the page)
     }
     public enum CustomFolderBrowserMode
     {

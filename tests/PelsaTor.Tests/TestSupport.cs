@@ -52,7 +52,29 @@ namespace PelsaTor.Tests
             return shown;
         }
 
-        private static IEnumerable<Control> Flatten(Control c) =>
+        /// <summary>
+        /// Raises a control's input event the way Windows Forms does, through its protected
+        /// On... method (OnClick, OnMouseDown, OnKeyDown...).
+        /// </summary>
+        protected static void Raise(Control control, string onMethod, EventArgs args) =>
+            typeof(Control).GetMethod(onMethod, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                null, new[] { args.GetType() }, null).Invoke(control, new object[] { args });
+
+        /// <summary>
+        /// Pumps the UI message loop until the condition holds or the time runs out.
+        /// </summary>
+        protected static bool WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return condition();
+        }
+
+        protected static IEnumerable<Control> Flatten(Control c) =>
             new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Flatten));
     }
 }

@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using PdfSharp.Drawing;
+using PelsaTor.Controls;
+using PelsaTor.Forms;
+using Xunit;
+
+namespace PelsaTor.Tests
+{
+    public class MainFormTests : TempFolderTest
+    {
+        private string WritePdf(string name, int pages)
+        {
+            string path = PathOf(name);
+            using (var doc = new PdfSharp.Pdf.PdfDocument())
+            {
+                for (int i = 0; i < pages; i++)
+                    using (var gfx = XGraphics.FromPdfPage(doc.AddPage()))
+                        gfx.DrawString($"Страница {i + 1}", new XFont("Arial", 14), XBrushes.Black, 60, 400);
+                doc.Save(path);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void ProgramStartedWithPdf_ConvertsItToAProjectAndLoadsAllPages()
+        {
+            string pdf = WritePdf("с командной строки.pdf", 2);
+            var start = new ProcessStartInfo("mono", $"\"{typeof(MainForm).Assembly.Location}\" \"{pdf}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            // The program keeps its projects and settings under HOME.
+            start.EnvironmentVariables["HOME"] = Dir;
+            start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            start.EnvironmentVariables.Remove("XDG_DATA_HOME");
+            using (var process = Process.Start(start))
+            {
+                try
+                {
+                    string project = Path.Combine(Dir, "PelsaTor", "с командной строки.dika");
+                    string extracted = Path.Combine(Dir, ".local", "share", "PelsaTor", "TempProjects");
+                    // The project is written first, then extracted again by the load.
+                    Func<string> loadedMeta = () => File.Exists(project) && Directory.Exists(extracted)
+                        ? Directory.GetFiles(extracted, "document.meta.json", SearchOption.AllDirectories)
+                            .FirstOrDefault(m => Directory.GetLastWriteTime(Path.GetDirectoryName(m)) >= File.GetLastWriteTime(project))
+                        : null;
+                    Assert.True(WaitFor(() => loadedMeta() != null || process.HasExited, 60), "the project was not loaded");
+                    Assert.False(process.HasExited, process.HasExited ? process.StandardError.ReadToEnd() : "");
+                    Assert.Contains("\"TotalPages\": 2", File.ReadAllText(loadedMeta()));
+                }
+                finally
+                {
+                    if (!process.HasExited) process.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void TxtChosenInExplorer_OpensItsConvertedPdfInTheViewer()
+        {
+            string name = "заметки-" + Guid.NewGuid().ToString("N");
+            string txt = PathOf(name + ".txt");
+            File.WriteAllText(txt, "Первая строка\nВторая строка", Encoding.UTF8);
+            string project = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor", name + ".dika");
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
+                    Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
+
+                    var boxes = AnswerMessageBoxes(() =>
+                    {
+                        explorer.OpenFile(txt);
+                        WaitFor(() => viewer() != null);
+                    });
+
+                    Assert.Empty(boxes);
+                    Assert.NotNull(viewer());
+                    Assert.Equal(1, viewer().TotalPages);
+                    Assert.True(File.Exists(project));
+                    Assert.Equal("PelsaTor - " + name + ".dika", form.Text);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(project);
+            }
+        }
+    }
+}

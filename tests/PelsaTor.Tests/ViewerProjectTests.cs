@@ -1,0 +1,90 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using PdfSharp.Drawing;
+using PelsaTor.Controls;
+using PelsaTor.Models;
+using Xunit;
+using PigDocument = UglyToad.PdfPig.PdfDocument;
+
+namespace PelsaTor.Tests
+{
+    public class ViewerProjectTests : TempFolderTest
+    {
+        private string WritePdf()
+        {
+            string path = PathOf("source.pdf");
+            using (var doc = new PdfSharp.Pdf.PdfDocument())
+            {
+                using (var gfx = XGraphics.FromPdfPage(doc.AddPage()))
+                    gfx.DrawString("Исходный текст", new XFont("Arial", 14), XBrushes.Black, 60, 600);
+                doc.Save(path);
+            }
+            return path;
+        }
+
+        private static MouseEventArgs At(int x, int y) => new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+
+        [Fact]
+        public void AnnotationsAddedWithTheMouse_SurviveSaveAndReopen_AndExport()
+        {
+            string dika = PathOf("проект.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf(), dika);
+            Assert.True(File.Exists(dika));
+
+            using (var viewer = new PdfViewer { Size = new Size(900, 1200) })
+            {
+                Assert.Empty(AnswerMessageBoxes(() => viewer.LoadFromDika(dika)));
+                Assert.Equal(1, viewer.TotalPages);
+                PictureBox page = viewer.GetPictureBox();
+
+                // Text: click in text mode opens the inline editor, Ctrl+Enter commits it.
+                viewer.ActivateTextMode(new TextSettings { FontName = "Arial", FontSize = 14, Color = Color.Black });
+                Raise(page, "OnClick", At(100, 100));
+                var editor = Flatten(page).OfType<RichTextBox>().Single(r => r.Visible);
+                editor.Text = "Заметка редактора";
+                Raise(editor, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Enter));
+
+                // Highlight: a drag in highlight mode.
+                viewer.ActivateHighlightMode();
+                Raise(page, "OnMouseDown", At(60, 300));
+                Raise(page, "OnMouseMove", At(260, 340));
+                Raise(page, "OnMouseUp", At(260, 340));
+
+                var kinds = viewer.GetDocument().Annotations.Select(a => a.Type).ToList();
+                Assert.Contains(AnnotationType.Text, kinds);
+                Assert.Contains(AnnotationType.Highlight, kinds);
+
+                // Undo takes the highlight away, redo brings it back.
+                viewer.UndoCurrentPage();
+                Assert.DoesNotContain(viewer.GetDocument().Annotations, a => a.Type == AnnotationType.Highlight);
+                viewer.RedoCurrentPage();
+                Assert.Contains(viewer.GetDocument().Annotations, a => a.Type == AnnotationType.Highlight);
+
+                Assert.True(viewer.SaveCurrentToDika());
+                viewer.CloseProject();
+            }
+
+            string exported = PathOf("экспорт.pdf");
+            using (var reopened = new PdfViewer())
+            {
+                Assert.Empty(AnswerMessageBoxes(() => reopened.LoadFromDika(dika)));
+                var annotations = reopened.GetDocument().Annotations;
+                Assert.Single(annotations, a => a.Type == AnnotationType.Text && a.Text.Contains("Заметка редактора"));
+                Assert.Single(annotations, a => a.Type == AnnotationType.Highlight);
+
+                AnswerMessageBoxes(() => reopened.ExportToPdf(exported));
+                reopened.CloseProject();
+            }
+
+            using (var pdf = PigDocument.Open(exported))
+            {
+                var words = pdf.GetPage(1).GetWords().Select(w => w.Text).ToList();
+                Assert.Contains("Заметка", words);
+                Assert.Contains("редактора", words);
+                Assert.Contains("Исходный", words);
+            }
+        }
+    }
+}
