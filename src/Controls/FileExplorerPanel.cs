@@ -44,6 +44,8 @@ namespace PelsaTor.Controls
             string projectsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor");
             Directory.CreateDirectory(projectsFolder);
             SetCurrentFolder(projectsFolder);
+            // Projects written while the panel was hidden show up when it is shown again.
+            VisibleChanged += (s, e) => { if (Visible) SetCurrentFolder(_currentFolder); };
         }
 
         private void InitializeComponent()

@@ -26,6 +26,17 @@ namespace PelsaTor.Tests
             return path;
         }
 
+        /// <summary>
+        /// Settings that say the update server was asked a moment ago, so the program's start
+        /// does not contact it.
+        /// </summary>
+        private static void WriteRecentUpdateCheck(string configHome)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(configHome, "PelsaTor")).FullName;
+            File.WriteAllText(Path.Combine(folder, "settings.json"),
+                "{ \"LastUpdateCheck\": \"" + DateTime.Now.ToString("s") + "\" }");
+        }
+
         [Fact]
         public void ProgramStartedWithPdf_ConvertsItToAProjectAndLoadsAllPages()
         {
@@ -40,6 +51,7 @@ namespace PelsaTor.Tests
             start.EnvironmentVariables["HOME"] = Dir;
             start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             start.EnvironmentVariables.Remove("XDG_DATA_HOME");
+            WriteRecentUpdateCheck(Path.Combine(Dir, ".config"));
             using (var process = Process.Start(start))
             {
                 try
@@ -69,6 +81,9 @@ namespace PelsaTor.Tests
             string txt = PathOf(name + ".txt");
             File.WriteAllText(txt, "Первая строка\nВторая строка", Encoding.UTF8);
             string project = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor", name + ".dika");
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
+            WriteRecentUpdateCheck(PathOf("config"));
             try
             {
                 using (var form = new MainForm())
@@ -94,6 +109,7 @@ namespace PelsaTor.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
                 File.Delete(project);
             }
         }
