@@ -13,17 +13,12 @@ namespace PelsaTor.Helpers
         // Same limit as the orange toolbar frame in MainForm: 7 days or fewer left.
         private const int ExpiringSoonDays = 7;
 
-        // The file LicenseClient keeps its cache in.
-        private static string CachePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "PelsaTor", "license.dat");
-
         public static LicenseStatus GetCachedStatus()
         {
             var cached = LicenseClient.LoadCache();
             // LoadCache gives null both for no file and for a file it cannot read.
             if (cached == null)
-                return File.Exists(CachePath) ? LicenseStatus.Corrupted : LicenseStatus.Missing;
+                return File.Exists(LicenseClient.CachePath) ? LicenseStatus.Corrupted : LicenseStatus.Missing;
             if (string.IsNullOrWhiteSpace(cached.Key))
                 return LicenseStatus.Missing;
 

@@ -131,7 +131,7 @@ namespace PelsaTor.Services
         }
 
         // ─── Локальный кеш (для офлайн-запуска в течение периода) ─
-        private static string CachePath => Path.Combine(
+        internal static string CachePath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "PelsaTor", "license.dat");
 

@@ -52,7 +52,7 @@ namespace PelsaTor.Services
 
         public bool IsPageDeleted(int pageIndex)
         {
-            return Metadata.DeletedPages.Contains(pageIndex);
+            return _document.IsPageDeleted(pageIndex);
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace PelsaTor.Services
         /// </summary>
         public void MoveToTrash(int pageIndex)
         {
-            if (!Metadata.ActivePages.Contains(pageIndex)) return;
+            if (!_document.IsPageActive(pageIndex)) return;
             _document.MarkPageAsDeleted(pageIndex);
             Metadata.Save(_document.FilePath);
             NotifyPagesUpdated();
@@ -73,7 +73,7 @@ namespace PelsaTor.Services
         /// </summary>
         public void RestoreFromTrash(int pageIndex)
         {
-            if (!Metadata.DeletedPages.Contains(pageIndex)) return;
+            if (!IsPageDeleted(pageIndex)) return;
             if (_document.Annotations.Any(a => a.PageNumber == pageIndex))
             {
                 Metadata.DeletedPages.Remove(pageIndex);
@@ -95,7 +95,7 @@ namespace PelsaTor.Services
         /// </summary>
         public void PermanentlyDeletePage(int pageIndex)
         {
-            if (!Metadata.DeletedPages.Contains(pageIndex)) return;
+            if (!IsPageDeleted(pageIndex)) return;
             Metadata.DeletedPages.Remove(pageIndex);
             Metadata.PermanentlyDeletedPages.Add(pageIndex);
             Metadata.PageOrder.Remove(pageIndex);
