@@ -1069,6 +1069,9 @@ namespace PelsaTor.Controls
             {
                 // Явное сохранение перед сбросом выделения
                 _viewer.GetDocument()?.SaveAnnotationsToJson();
+                _viewer.GetHistoryForPage(_currentAnnotation.PageNumber).AddAction(new AddTextAction(_viewer,
+                    _currentAnnotation.PageNumber, _currentAnnotation.Bounds.Location, null, _currentAnnotation));
+                _viewer.SaveHistoryToJson();
                 _viewer.SetModified(true);
             }
             if (_viewer.IsDikaProject)

@@ -276,6 +276,8 @@ namespace PelsaTor.Controls
             };
             _document.Annotations.Add(newImgAnn);
             _document.SaveAnnotationsToJson();
+            CurrentPageHistory.AddAction(new AddImageAnnotationAction(this, _currentPage, newImgAnn));
+            SaveHistoryToJson();
 
             RenderCurrentPage();
             _isModified = true;

@@ -985,12 +985,6 @@ namespace PelsaTor.Controls
                     }
                 }
 
-                // === ВОДЯНОЙ ЗНАК ИЗ ФАЙЛА ===
-                if (_document.Metadata.IsWatermarkVisible)
-                {
-                    ApplyWatermarkToAllPagesInternal(_document.Metadata.WatermarkText, _document.Metadata.WatermarkColor, _document.Metadata.WatermarkFontSize, _document.Metadata.WatermarkOpacity, _document.Metadata.WatermarkRotation, _document.Metadata.WatermarkTileMode);
-                }
-
                 // === Page Layout ===
                 for (int i = 0; i < actualTotalPages; i++)
                 {
@@ -998,6 +992,12 @@ namespace PelsaTor.Controls
                 }
 
                 LoadHistoryFromJson();
+
+                // === ВОДЯНОЙ ЗНАК ИЗ ФАЙЛА ===
+                if (_document.Metadata.IsWatermarkVisible)
+                {
+                    ApplyWatermarkToAllPagesInternal(_document.Metadata.WatermarkText, _document.Metadata.WatermarkColor, _document.Metadata.WatermarkFontSize, _document.Metadata.WatermarkOpacity, _document.Metadata.WatermarkRotation, _document.Metadata.WatermarkTileMode);
+                }
 
                 // === 7. ПРОВЕРЯЕМ ТЕКУЩУЮ СТРАНИЦУ ===
                 _currentPage = GetFirstActivePage();

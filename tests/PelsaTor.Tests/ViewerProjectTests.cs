@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -85,6 +86,60 @@ namespace PelsaTor.Tests
                 Assert.Contains("редактора", words);
                 Assert.Contains("Исходный", words);
             }
+        }
+
+        [Fact]
+        public void WatermarkZoneTextAndInsertedPicture_SurviveSavesAndReopens()
+        {
+            string dika = PathOf("знак.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf(), dika);
+            using (var viewer = new PdfViewer { Size = new Size(900, 1200) })
+            {
+                Assert.Empty(AnswerMessageBoxes(() => viewer.LoadFromDika(dika)));
+
+                // The watermark as the Водяной знак panel stores and applies it.
+                var meta = viewer.GetDocument().Metadata;
+                meta.WatermarkText = "ЧЕРНОВИК";
+                meta.IsWatermarkVisible = true;
+                viewer.ApplyWatermarkToAllPagesInternal(meta.WatermarkText, meta.WatermarkColor, meta.WatermarkFontSize,
+                    meta.WatermarkOpacity, meta.WatermarkRotation, meta.WatermarkTileMode);
+
+                // Zone text: «Выделить» over the source text, «Сканировать», «Сохранить».
+                var zonePanel = new OcrZonePanel(viewer);
+                var buttons = Flatten(zonePanel).OfType<Button>().ToList();
+                Raise(buttons.Single(b => b.Text == "Выделить"), "OnClick", EventArgs.Empty);
+                float zoom = viewer.GetZoom();
+                var page = viewer.GetPictureBox();
+                Raise(page, "OnMouseDown", At((int)(40 * zoom), (int)(575 * zoom)));
+                Raise(page, "OnMouseMove", At((int)(300 * zoom), (int)(615 * zoom)));
+                Raise(page, "OnMouseUp", At((int)(300 * zoom), (int)(615 * zoom)));
+                var finish = buttons.Single(b => b.Text == "Сохранить");
+                Raise(buttons.Single(b => b.Text == "Сканировать"), "OnClick", EventArgs.Empty);
+                Assert.True(WaitFor(() => finish.Enabled));
+                Raise(finish, "OnClick", EventArgs.Empty);
+
+                // The picture the Чат AI panel inserts.
+                using (var picture = new Bitmap(40, 30))
+                    viewer.InsertImageOnCurrentPage(picture, "картинка");
+                // Both are in the page's history: undo takes the picture away, redo brings it back.
+                viewer.UndoCurrentPage();
+                Assert.DoesNotContain(viewer.GetDocument().Annotations, a => a.Type == AnnotationType.Image);
+                viewer.RedoCurrentPage();
+                Assert.True(viewer.SaveCurrentToDika());
+                viewer.CloseProject();
+            }
+
+            for (int reopen = 0; reopen < 2; reopen++)
+                using (var reopened = new PdfViewer())
+                {
+                    Assert.Empty(AnswerMessageBoxes(() => reopened.LoadFromDika(dika)));
+                    var annotations = reopened.GetDocument().Annotations;
+                    Assert.Single(annotations, a => a.Type == AnnotationType.Watermark && a.Text == "ЧЕРНОВИК");
+                    Assert.Single(annotations, a => a.Type == AnnotationType.Text && a.Text.Contains("Исходный"));
+                    Assert.Single(annotations, a => a.Type == AnnotationType.Image && a.Text == "картинка");
+                    Assert.True(reopened.SaveCurrentToDika());
+                    reopened.CloseProject();
+                }
         }
     }
 }
