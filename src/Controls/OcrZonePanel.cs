@@ -55,7 +55,7 @@ namespace PelsaTor.Controls
         private static extern int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
         private Annotation _currentHighlight;
 
-        public event EventHandler RequestTextEditor;
+        public event EventHandler<EditTextEventArgs> RequestTextEditor;
 
         private Color _selectedHighlightColor = Color.White;
         private readonly Color[] _presetHighlightColors = {
@@ -989,10 +989,12 @@ namespace PelsaTor.Controls
                     MessageBoxIcon.Question);
                 if (answer == DialogResult.Yes)
                 {
-                    // "Yes" discards the zone and hands over to the text editor tab instead of
-                    // scanning.
+                    // "Yes" discards the zone and hands the text it overlaps to the text editor
+                    // tab instead of scanning.
+                    var existing = _viewer.GetDocument().Annotations.First(a => a.PageNumber == _viewer.CurrentPage
+                        && a.Type == AnnotationType.Text && a.Bounds.IntersectsWith(_currentZone));
                     ClearZonesAndSelection();
-                    RequestTextEditor?.Invoke(this, EventArgs.Empty); // просим переключиться на вкладку редактирования
+                    RequestTextEditor?.Invoke(this, new EditTextEventArgs(existing)); // просим переключиться на вкладку редактирования
                     return;
                 }
             }

@@ -427,6 +427,9 @@ namespace PelsaTor.Controls
         public void LoadFragmentsIntoRichTextBox(RichTextBox rtb, Annotation ann)
         {
             if (rtb == null || ann == null) return;
+            // Under Mono a RichTextBox drops its formatting when its handle is first made, so the
+            // handle is made before the fragments are written.
+            _ = rtb.Handle;
 
             rtb.SuspendLayout();
             try
@@ -496,8 +499,7 @@ namespace PelsaTor.Controls
                     rtb.AppendText(hiddenTarget);
                     rtb.Select(start, hiddenTarget.Length);
                     rtb.SelectionColor = Color.White;
-                    using (Font tinyFont = new Font(rtb.Font.FontFamily, 1))
-                        rtb.SelectionFont = tinyFont;
+                    rtb.SelectionFont = new Font(rtb.Font.FontFamily, 1);
                 }
 
                 int fragStart = rtb.TextLength;
@@ -515,8 +517,7 @@ namespace PelsaTor.Controls
                 // The stored point size is scaled by zoom and DisplayScale for display. Every
                 // fragment uses the annotation's font family; a fragment keeps only its own style,
                 // size and colour.
-                using (Font f = new Font(fallbackFont, sz * _zoom * DisplayScale, style))
-                    rtb.SelectionFont = f;
+                rtb.SelectionFont = new Font(fallbackFont, sz * _zoom * DisplayScale, style);
 
                 rtb.SelectionColor = frag.Color;
             }

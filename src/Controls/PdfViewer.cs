@@ -555,18 +555,23 @@ namespace PelsaTor.Controls
             // CHARFORMAT layout it is filling.
             var format = new CHARFORMAT2W { cbSize = Marshal.SizeOf(typeof(CHARFORMAT2W)) };
             SendMessage(rtb.Handle, EM_GETCHARFORMAT, (IntPtr)SCF_SELECTION, ref format);
+            // A control that reports no attribute at all (under Mono the RichTextBox is no
+            // RichEdit control) gives them from the selected character instead.
+            Font selected = format.dwMask == 0 ? rtb.SelectionFont : null;
 
             string fontName = (format.dwMask & CFM_FACE) == 0
-                ? "Arial"
+                ? selected?.Name ?? "Arial"
                 : format.szFaceName ?? "Arial";
-            // yHeight is in twips, so 240 / 20 = 12 pt. Every attribute whose dwMask bit is clear
-            // falls back to Arial, 12 pt or black.
-            float fontSize = (format.dwMask & CFM_SIZE) != 0 ? format.yHeight / 20f : 12f;
+            // yHeight is in twips, so 240 / 20 = 12 pt. Otherwise every attribute whose dwMask bit
+            // is clear falls back to Arial, 12 pt or black.
+            float fontSize = (format.dwMask & CFM_SIZE) != 0 ? format.yHeight / 20f : selected?.SizeInPoints ?? 12f;
             Color color = (format.dwMask & CFM_COLOR) != 0
                 ? Color.FromArgb(format.crTextColor & 0xFF, (format.crTextColor >> 8) & 0xFF, (format.crTextColor >> 16) & 0xFF)
-                : Color.Black;
+                : selected != null ? rtb.SelectionColor : Color.Black;
+            // FontStyle's Bold, Italic and Underline bits are the CFE_* bits.
+            uint effects = selected != null ? (uint)selected.Style & (CFE_BOLD | CFE_ITALIC | CFE_UNDERLINE) : format.dwEffects;
 
-            return (fontName, fontSize, format.dwEffects, color);
+            return (fontName, fontSize, effects, color);
         }
         #endregion
         #endregion

@@ -1622,14 +1622,6 @@ namespace PelsaTor.Forms
                 return;
             }
 
-            // This handler is added each time the OCR zone mode is entered.
-            _ocrZonePanel.RequestTextEditor += (s, e) =>
-            {
-                if (_pdfViewer.TotalPages == 0) return;
-                _richTextEditorPanel.EnterEditMode(null, null, null);
-                SwitchToRichTextMode(s, e);
-            };
-
             _currentSidePanelMode = SidePanelMode.OcrZone;
             ResetAllModeButtons();
             if (_btnOcrZoneMode != null)
@@ -2006,6 +1998,12 @@ namespace PelsaTor.Forms
             _ocrZonePanel = new OcrZonePanel(_pdfViewer);
             _ocrZonePanel.Dock = DockStyle.Fill;
             _ocrZonePanel.Visible = false;
+            _ocrZonePanel.RequestTextEditor += (s, e) =>
+            {
+                if (_pdfViewer.TotalPages == 0) return;
+                _richTextEditorPanel.EnterEditMode(e.Annotation, e.Settings, e.FullText);
+                SwitchToRichTextMode(s, e);
+            };
 
             _mergeFilesPanel = new MergeFilesPanel(this);
             _mergeFilesPanel.Dock = DockStyle.Fill;

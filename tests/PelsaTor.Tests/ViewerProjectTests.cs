@@ -141,5 +141,41 @@ namespace PelsaTor.Tests
                     reopened.CloseProject();
                 }
         }
+
+        [Fact]
+        public void TextPlacedWithSizeBoldAndColour_KeepsThem_AndOpensAgainForEditing()
+        {
+            using (var viewer = new PdfViewer { Size = new Size(900, 1200) })
+            {
+                Assert.Empty(AnswerMessageBoxes(() => viewer.LoadDocument(WritePdf())));
+                viewer.ActivateTextMode(new TextSettings { FontName = "Arial", FontSize = 20, Bold = true, Color = Color.Red });
+                Raise(viewer.GetPictureBox(), "OnClick", At(100, 100));
+                var editor = Flatten(viewer.GetPictureBox()).OfType<RichTextBox>().Single(r => r.Visible);
+                editor.Text = "Крупно";
+                Raise(editor, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Enter));
+
+                var placed = viewer.GetDocument().Annotations.Single(a => a.Type == AnnotationType.Text);
+                var fragment = Assert.Single(placed.Fragments);
+                Assert.InRange(fragment.FontSize.Value, 19.5f, 20.5f);
+                Assert.True(fragment.Bold);
+                Assert.Equal(Color.Red.ToArgb(), fragment.Color.ToArgb());
+
+                // «Редактировать текст»: MainForm hands the viewer's EditTextEventArgs to the panel.
+                using (var form = new Form())
+                {
+                    var panel = new RichTextEditorPanel(viewer) { Dock = DockStyle.Fill };
+                    form.Controls.Add(panel);
+                    form.Show();
+                    var edit = new EditTextEventArgs(placed);
+                    panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
+                    Application.DoEvents();
+                    var panelEditor = Flatten(panel).OfType<RichTextBox>().Single(r => r.Text == "Крупно");
+                    var reread = Assert.Single(viewer.ExtractFragmentsFromRichTextBox(panelEditor));
+                    Assert.InRange(reread.FontSize.Value, 19.5f, 20.5f);
+                    Assert.True(reread.Bold);
+                    Assert.Equal(Color.Red.ToArgb(), reread.Color.ToArgb());
+                }
+            }
+        }
     }
 }
