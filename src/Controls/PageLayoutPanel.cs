@@ -295,7 +295,7 @@ namespace PelsaTor.Controls
             {
                 Text = "Сверху",
                 ForeColor = Color.White,
-                Location = new Point(10, 100),
+                Location = new Point(10, 2),
                 Size = new Size(70, 18),
                 AutoSize = true
             };
@@ -304,7 +304,7 @@ namespace PelsaTor.Controls
             {
                 Text = "Снизу",
                 ForeColor = Color.White,
-                Location = new Point(90, 100),
+                Location = new Point(90, 2),
                 Size = new Size(70, 18),
                 Checked = true,
                 AutoSize = true
@@ -350,13 +350,18 @@ namespace PelsaTor.Controls
                 Enabled = false
             };
             _btnNumberingApply.FlatAppearance.BorderSize = 1;
+
+            // Сверху/Снизу is chosen apart from Слева/Центр/Справа, so the pair has its own
+            // container.
+            var pnlVertical = new Panel { Location = new Point(0, 98), Size = new Size(270, 22) };
+            pnlVertical.Controls.AddRange(new Control[] { _rbTop, _rbBottom });
             
             _grpNumbering.Controls.AddRange(new Control[] {
                 _chkEnableNumbering,
                 lblFormat,
                 _cmbFormat,
                 lblPosition,
-                _rbTop, _rbBottom,
+                pnlVertical,
                 _rbLeft, _rbCenter, _rbRight,
                 _btnNumberingApply
             });

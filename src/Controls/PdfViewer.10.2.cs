@@ -47,7 +47,7 @@ namespace PelsaTor.Controls
             try
             {
                 // Используем тот же метод, что и экспорт (все страницы с аннотациями)
-                ExportToPdf(tempPdf);
+                WriteAnnotatedPdf(tempPdf, null);
 
                 // Открываем PDF на печать через системную ассоциацию
                 var psi = new ProcessStartInfo

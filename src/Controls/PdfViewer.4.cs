@@ -291,52 +291,61 @@ namespace PelsaTor.Controls
             }
             try
             {
-                // Pages are written in display order, so reordering and removal in the viewer
-                // carry over to the output.
-                List<int> pagesInOrder = GetPagesInOrder();
-                PdfSharp.Pdf.PdfDocument originalPdf = null;
-                bool hasPhysicalFile = File.Exists(_document.FilePath);
-                if (hasPhysicalFile)
-                {
-                    // Import mode is needed so pages can be copied into another PdfSharp document.
-                    originalPdf = PdfReader.Open(_document.FilePath, PdfDocumentOpenMode.Import);
-                }
-                using (var newPdf = new PdfSharp.Pdf.PdfDocument())
-                {
-                    foreach (int realPageIndex in pagesInOrder)
-                    {
-                        PdfSharp.Pdf.PdfPage page;
-                        // Indexes past the source page count are pages added in the editor; they
-                        // get a blank page of the stored size.
-                        if (hasPhysicalFile && realPageIndex < originalPdf.PageCount)
-                        {
-                            page = newPdf.AddPage(originalPdf.Pages[realPageIndex]);
-                        }
-                        else
-                        {
-                            page = newPdf.AddPage();
-                            var pageSizeInfo = _document.Metadata.GetPageSize(realPageIndex);
-                            page.Width = pageSizeInfo?.Width ?? 595;
-                            page.Height = pageSizeInfo?.Height ?? 842;
-                        }
-                        var annotationsForPage = _document.Annotations
-                            .Where(a => a.PageNumber == realPageIndex && a.Type != AnnotationType.Formula && a.Type != AnnotationType.ChemFormula).ToList();
-                        if (_formulaStorage != null) foreach (var f in _formulaStorage.GetForPage(realPageIndex))
-                            {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.Formula, FormulaDataJson = f.FormulaDataJson });}
-                        if (_chemFormulaStorage != null) foreach (var f in _chemFormulaStorage.GetForPage(realPageIndex))
-                            {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.ChemFormula, ChemFormulaDataJson = f.FormulaDataJson });}
-                        // Annotations are drawn over the copied page content, never under it.
-                        foreach (var annotation in annotationsForPage) DrawAnnotationOnPdfPage(page, annotation);
-                    }
-                    newPdf.Save(pdfPath);
-                }
-                originalPdf?.Close();
+                WriteAnnotatedPdf(pdfPath, null);
                 CustomMessageBox.Show("PDF успешно экспортирован.", "Успех", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 CustomMessageBox.Show($"Ошибка экспорта: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+        /// <summary>
+        /// Writes the pages with the given annotations drawn over them, or, with null, the
+        /// document's annotations and stored formulas. Shows nothing: a failure reaches the caller.
+        /// </summary>
+        public void WriteAnnotatedPdf(string pdfPath, List<Annotation> annotations)
+        {
+            // Pages are written in display order, so reordering and removal in the viewer
+            // carry over to the output.
+            List<int> pagesInOrder = GetPagesInOrder();
+            PdfSharp.Pdf.PdfDocument originalPdf = null;
+            bool hasPhysicalFile = File.Exists(_document.FilePath);
+            if (hasPhysicalFile)
+            {
+                // Import mode is needed so pages can be copied into another PdfSharp document.
+                originalPdf = PdfReader.Open(_document.FilePath, PdfDocumentOpenMode.Import);
+            }
+            using (var newPdf = new PdfSharp.Pdf.PdfDocument())
+            {
+                foreach (int realPageIndex in pagesInOrder)
+                {
+                    PdfSharp.Pdf.PdfPage page;
+                    // Indexes past the source page count are pages added in the editor; they
+                    // get a blank page of the stored size.
+                    if (hasPhysicalFile && realPageIndex < originalPdf.PageCount)
+                    {
+                        page = newPdf.AddPage(originalPdf.Pages[realPageIndex]);
+                    }
+                    else
+                    {
+                        page = newPdf.AddPage();
+                        var pageSizeInfo = _document.Metadata.GetPageSize(realPageIndex);
+                        page.Width = pageSizeInfo?.Width ?? 595;
+                        page.Height = pageSizeInfo?.Height ?? 842;
+                    }
+                    var annotationsForPage = _document.Annotations
+                        .Where(a => a.PageNumber == realPageIndex && a.Type != AnnotationType.Formula && a.Type != AnnotationType.ChemFormula).ToList();
+                    if (_formulaStorage != null) foreach (var f in _formulaStorage.GetForPage(realPageIndex))
+                        {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.Formula, FormulaDataJson = f.FormulaDataJson });}
+                    if (_chemFormulaStorage != null) foreach (var f in _chemFormulaStorage.GetForPage(realPageIndex))
+                        {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.ChemFormula, ChemFormulaDataJson = f.FormulaDataJson });}
+                    if (annotations != null) annotationsForPage = annotations.Where(a => a.PageNumber == realPageIndex).ToList();
+                    // Annotations are drawn over the copied page content, never under it.
+                    foreach (var annotation in annotationsForPage) DrawAnnotationOnPdfPage(page, annotation);
+                }
+                newPdf.Save(pdfPath);
+            }
+            originalPdf?.Close();
         }
         public void SaveDocument(string filePath = null)
         {

@@ -552,7 +552,7 @@ namespace PelsaTor.Controls
 
             // The history is rebuilt from the remaining actions in their old order, with their
             // viewer and page number set again.
-            _pageHistory[pageNumber] = new HistoryManager();
+            _pageHistory.Remove(pageNumber);
             var newHistory = GetHistoryForPage(pageNumber);
             foreach (var act in actions)
             {

@@ -305,6 +305,14 @@ namespace PelsaTor.Controls
                 if (minorTickStep < 0.1f) minorTickStep = 0.1f;
             }
 
+            // The step position adds up rounding, which may land just under a multiple as well as
+            // just over it.
+            bool OnMultiple(float value, float multiple)
+            {
+                float rest = value % multiple;
+                return rest < 0.01f || multiple - rest < 0.01f;
+            }
+
             float screenStep = minorTickStep * _zoom;
             // Ticks are never closer than 15 screen pixels, whatever the zoom.
             if (screenStep < 15f) screenStep = 15f;
@@ -324,13 +332,13 @@ namespace PelsaTor.Controls
 
                     if (showCM)
                     {
-                        // A tick gets a label only when its page position lands on a multiple of 5
-                        // cm, or of labelDividerPixels in pixel mode, within 0.01.
-                        isLabelTick = Math.Abs((absolutePixel / POINTS_PER_CM) % 5) < 0.01f;
+                        // A tick gets a label only when its page position lies within 0.01 of a
+                        // multiple of 5 cm, or of labelDividerPixels in pixel mode.
+                        isLabelTick = OnMultiple(absolutePixel / POINTS_PER_CM, 5);
                     }
                     else
                     {
-                        isLabelTick = Math.Abs((absolutePixel / 72f * screenDPI) % labelDividerPixels) < 0.01f;
+                        isLabelTick = OnMultiple(absolutePixel / 72f * screenDPI, labelDividerPixels);
                     }
 
                     int tickLength = isLabelTick ? RULER_TICK_LONG : 5;
@@ -342,12 +350,12 @@ namespace PelsaTor.Controls
                         string labelText;
                         if (!showCM)
                         {
-                            int displaPixels = (int)(absolutePixel / 72f * screenDPI);
+                            int displaPixels = (int)Math.Round(absolutePixel / 72f * screenDPI);
                             labelText = displaPixels + " px";
                         }
                         else
                         {
-                            int displaCM = (int)(absolutePixel / POINTS_PER_CM);
+                            int displaCM = (int)Math.Round(absolutePixel / POINTS_PER_CM);
                             labelText = displaCM + " см";
                         }
 
@@ -376,11 +384,11 @@ namespace PelsaTor.Controls
 
                     if (showCM)
                     {
-                        isLabelTick = Math.Abs((absolutePixel / POINTS_PER_CM) % 5) < 0.01f;
+                        isLabelTick = OnMultiple(absolutePixel / POINTS_PER_CM, 5);
                     }
                     else
                     {
-                        isLabelTick = Math.Abs((absolutePixel / 72f * screenDPI) % labelDividerPixels) < 0.01f;
+                        isLabelTick = OnMultiple(absolutePixel / 72f * screenDPI, labelDividerPixels);
                     }
 
                     int tickLength = isLabelTick ? RULER_TICK_LONG : 5;
@@ -392,12 +400,12 @@ namespace PelsaTor.Controls
                         string labelText;
                         if (!showCM)
                         {
-                            int displayPixels = (int)(absolutePixel / 72f * screenDPI);
+                            int displayPixels = (int)Math.Round(absolutePixel / 72f * screenDPI);
                             labelText = displayPixels + " px";
                         }
                         else
                         {
-                            int displayCM = (int)(absolutePixel / POINTS_PER_CM);
+                            int displayCM = (int)Math.Round(absolutePixel / POINTS_PER_CM);
                             labelText = displayCM + " см";
                         }
 

@@ -617,7 +617,10 @@ namespace PelsaTor.Controls
             get
             {
                 if (!_pageHistory.ContainsKey(_currentPage))
+                {
                     _pageHistory[_currentPage] = new HistoryManager();
+                    _pageHistory[_currentPage].HistoryChanged += (s, e) => OnCurrentPageHistoryChanged();
+                }
                 return _pageHistory[_currentPage];
             }
         }
@@ -635,6 +638,7 @@ namespace PelsaTor.Controls
             {
                 var hm = new HistoryManager();
                 hm.NeedSave += (s, e) => SaveHistoryToJson();
+                hm.HistoryChanged += (s, e) => OnCurrentPageHistoryChanged();
                 _pageHistory[pageNumber] = hm;
             }
             return _pageHistory[pageNumber];

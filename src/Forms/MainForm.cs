@@ -1845,7 +1845,14 @@ namespace PelsaTor.Forms
             _sidePanel.Controls.Add(_fileExplorerPanel);
             // A renamed project keeps the viewer pointing at the new path, so the next save does
             // not recreate the old file.
-            _fileExplorerPanel.ProjectRenamed += (s, newPath) => _pdfViewer?.UpdateDikaPath(newPath);
+            // Only a rename of the open project does that: its file is then no longer where the
+            // viewer has it.
+            _fileExplorerPanel.ProjectRenamed += (s, newPath) =>
+            {
+                string openPath = _pdfViewer?.GetProjectFilePath();
+                if (openPath != null && !File.Exists(openPath))
+                    _pdfViewer.UpdateDikaPath(newPath);
+            };
             // If the open project's file is deleted, the document is closed without a save prompt,
             // since saving would recreate the deleted file.
             _fileExplorerPanel.FileDeleted += (s, path) =>
@@ -2647,6 +2654,17 @@ namespace PelsaTor.Forms
         public void UpdateAnnotationPositionPanel() { _annotationPositionPanel?.UpdateValues(); }
 
         /// <summary>
+        /// The A4 fragment's project path, or null when no project was written.
+        /// </summary>
+        private void OnFragmentSaved(object sender, string fragmentPath)
+        {
+            if (fragmentPath != null)
+                CustomMessageBox.Show($"Фрагмент сохранён:\n{fragmentPath}", "Информация", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                CustomMessageBox.Show("Фрагмент не сохранён.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
         /// Wires the viewer created at start-up. LoadProjectAsync repeats the same wiring for each
         /// replacement viewer.
         /// </summary>
@@ -2675,6 +2693,7 @@ namespace PelsaTor.Forms
             };
             viewer.PageChanged += PdfViewer_PageChanged;
             viewer.ShiftLmbOnImage += (s, e) => SwitchToImageFormatMode();
+            viewer.FragmentSaved += OnFragmentSaved;
 
             viewer.AnnotationSelectionRequested += (s, list) =>
             {
@@ -2906,6 +2925,8 @@ namespace PelsaTor.Forms
                 _pdfViewer.EditImageRequested += OnEditImageRequested;
                 _pdfViewer.EditTableRequested += OnEditTableRequested;
                 _pdfViewer.ImageInserted += (s, annotation) => _imageSettingsPanel.ClearAfterInsert();
+                _pdfViewer.ShiftLmbOnImage += (s, e) => SwitchToImageFormatMode();
+                _pdfViewer.FragmentSaved += OnFragmentSaved;
 
                 // Every side panel receives the new viewer reference. A panel left out here would
                 // keep driving the disposed viewer.

@@ -14,15 +14,15 @@ namespace PelsaTor.Services
     public static class OdtExporter
     {
         /// <summary>
-        /// The pages come from the viewer's own export: display order, deleted pages left out,
-        /// document annotations plus the formulas from the viewer's storages, which is the same
-        /// list the callers build. renderer, zoom, annotations and totalPages therefore add nothing
+        /// Writes the viewer's pages in display order, deleted pages left out, with the callers'
+        /// annotations drawn in, through the viewer's own export. Nothing is shown: a failure
+        /// reaches the caller before any encryption. renderer, zoom and totalPages add nothing
         /// and are not read. progress, when given, gets 100 once the file is written.
         /// </summary>
         public static void ExportToPdf(PdfRenderer renderer, float zoom, List<Annotation> annotations, int totalPages,
             string outputPath, PdfViewer viewer, string password, Action<int> progress)
         {
-            viewer.ExportToPdf(outputPath);
+            viewer.WriteAnnotatedPdf(outputPath, annotations);
 
             if (!string.IsNullOrEmpty(password))
             {

@@ -200,5 +200,21 @@ namespace PelsaTor.Tests
             using (var pdf = PigDocument.Open(output, new ParsingOptions { Password = password }))
                 Assert.Contains("marker", TextOf(pdf));
         }
+
+        [Fact]
+        public void Export_ThatCannotWrite_ReachesTheCallerAsAnException()
+        {
+            string dika = Path.Combine(_dir, "исходный.dika");
+            using (CloseMessageBoxes())
+            using (var viewer = new PdfViewer())
+            {
+                PdfViewer.ConvertPdfToDika(WritePdf("исходный.pdf", "marker"), dika, null);
+                viewer.LoadFromDika(dika);
+                var document = viewer.GetDocument();
+
+                Assert.ThrowsAny<IOException>(() => OdtExporter.ExportToPdf(viewer.GetRenderer(), viewer.GetZoom(),
+                    document.Annotations.ToList(), document.TotalPages, Path.Combine(_dir, "нет такой папки", "экспорт.pdf"), viewer, null, null));
+            }
+        }
     }
 }

@@ -113,5 +113,42 @@ namespace PelsaTor.Tests
                 File.Delete(project);
             }
         }
+
+        [Fact]
+        public void ExplorerRename_MovesTheViewerPathOnlyForTheOpenProject()
+        {
+            string open = PathOf("открытый.dika"), other = PathOf("другой.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf("a.pdf", 1), open);
+            PdfViewer.ConvertPdfToDika(WritePdf("b.pdf", 1), other);
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
+            WriteRecentUpdateCheck(PathOf("config"));
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
+                    Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
+                    Assert.Empty(AnswerMessageBoxes(() =>
+                    {
+                        explorer.OpenFile(open);
+                        WaitFor(() => viewer() != null);
+                    }));
+
+                    explorer.RenameProject(other, "переименованный");
+                    Assert.Equal(open, viewer().GetProjectFilePath());
+
+                    string moved = explorer.RenameProject(open, "новое имя");
+                    Assert.Equal(moved, viewer().GetProjectFilePath());
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            }
+        }
     }
 }
