@@ -358,43 +358,9 @@ namespace PelsaTor.Controls
                     CustomMessageBox.Show("Не указан путь для сохранения", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
-                List<int> pagesInOrder = GetPagesInOrder();
-                PdfSharp.Pdf.PdfDocument originalPdf = null;
                 // Pages always come from the document's current file, even when saving to a
                 // different path.
-                bool hasPhysicalFile = File.Exists(_document.FilePath);
-                if (hasPhysicalFile)
-                {
-                    originalPdf = PdfReader.Open(_document.FilePath, PdfDocumentOpenMode.Import);
-                }
-                using (var newPdf = new PdfSharp.Pdf.PdfDocument())
-                {
-                    foreach (int realPageIndex in pagesInOrder)
-                    {
-                        PdfSharp.Pdf.PdfPage page;
-                        if (hasPhysicalFile && realPageIndex < originalPdf.PageCount)
-                        {
-                            page = newPdf.AddPage(originalPdf.Pages[realPageIndex]);
-                        }
-                        else
-                        {
-                            page = newPdf.AddPage();
-                            var pageSizeInfo = _document.Metadata.GetPageSize(realPageIndex);
-                            page.Width = pageSizeInfo?.Width ?? 595;
-                            page.Height = pageSizeInfo?.Height ?? 842;
-                        }
-                        // Формирование общего списка эл-в со страницы
-                        var annotationsForPage = _document.Annotations
-                            .Where(a => a.PageNumber == realPageIndex && a.Type != AnnotationType.Formula && a.Type != AnnotationType.ChemFormula).ToList();
-                        if (_formulaStorage != null) foreach (var f in _formulaStorage.GetForPage(realPageIndex))
-                            {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.Formula, FormulaDataJson = f.FormulaDataJson });}
-                        if (_chemFormulaStorage != null) foreach (var f in _chemFormulaStorage.GetForPage(realPageIndex))
-                            {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.ChemFormula, ChemFormulaDataJson = f.FormulaDataJson });}
-                        foreach (var annotation in annotationsForPage) DrawAnnotationOnPdfPage(page, annotation);
-                    }
-                    newPdf.Save(actualPath);
-                }
-                originalPdf?.Close();
+                WriteAnnotatedPdf(actualPath, null);
                 // Metadata and annotations are written only after the PDF saved without error; on
                 // an exception the document stays marked as modified.
                 _document.Metadata.Save(actualPath);

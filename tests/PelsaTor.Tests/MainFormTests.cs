@@ -74,13 +74,12 @@ namespace PelsaTor.Tests
             }
         }
 
-        [Fact]
-        public void TxtChosenInExplorer_OpensItsConvertedPdfInTheViewer()
+        /// <summary>
+        /// Starts the main form with the update server kept out, opens a file from its explorer
+        /// without any message and hands on the form, the explorer and the loaded viewer.
+        /// </summary>
+        private void OpenFromExplorer(string path, Action<MainForm, FileExplorerPanel, PdfViewer> check)
         {
-            string name = "заметки-" + Guid.NewGuid().ToString("N");
-            string txt = PathOf(name + ".txt");
-            File.WriteAllText(txt, "Первая строка\nВторая строка", Encoding.UTF8);
-            string project = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor", name + ".dika");
             string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
             WriteRecentUpdateCheck(PathOf("config"));
@@ -93,23 +92,40 @@ namespace PelsaTor.Tests
                     var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
                     Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
 
-                    var boxes = AnswerMessageBoxes(() =>
+                    Assert.Empty(AnswerMessageBoxes(() =>
                     {
-                        explorer.OpenFile(txt);
+                        explorer.OpenFile(path);
                         WaitFor(() => viewer() != null);
-                    });
-
-                    Assert.Empty(boxes);
+                    }));
                     Assert.NotNull(viewer());
-                    Assert.Equal(1, viewer().TotalPages);
-                    Assert.True(File.Exists(project));
-                    Assert.Equal("PelsaTor - " + name + ".dika", form.Text);
+                    check(form, explorer, viewer());
                     form.Close();
                 }
             }
             finally
             {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            }
+        }
+
+        [Fact]
+        public void TxtChosenInExplorer_OpensItsConvertedPdfInTheViewer()
+        {
+            string name = "заметки-" + Guid.NewGuid().ToString("N");
+            string txt = PathOf(name + ".txt");
+            File.WriteAllText(txt, "Первая строка\nВторая строка", Encoding.UTF8);
+            string project = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor", name + ".dika");
+            try
+            {
+                OpenFromExplorer(txt, (form, explorer, viewer) =>
+                {
+                    Assert.Equal(1, viewer.TotalPages);
+                    Assert.True(File.Exists(project));
+                    Assert.Equal("PelsaTor - " + name + ".dika", form.Text);
+                });
+            }
+            finally
+            {
                 File.Delete(project);
             }
         }
@@ -120,35 +136,14 @@ namespace PelsaTor.Tests
             string open = PathOf("открытый.dika"), other = PathOf("другой.dika");
             PdfViewer.ConvertPdfToDika(WritePdf("a.pdf", 1), open);
             PdfViewer.ConvertPdfToDika(WritePdf("b.pdf", 1), other);
-            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
-            WriteRecentUpdateCheck(PathOf("config"));
-            try
+            OpenFromExplorer(open, (form, explorer, viewer) =>
             {
-                using (var form = new MainForm())
-                {
-                    form.Show();
-                    Application.DoEvents();
-                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
-                    Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
-                    Assert.Empty(AnswerMessageBoxes(() =>
-                    {
-                        explorer.OpenFile(open);
-                        WaitFor(() => viewer() != null);
-                    }));
+                explorer.RenameProject(other, "переименованный");
+                Assert.Equal(open, viewer.GetProjectFilePath());
 
-                    explorer.RenameProject(other, "переименованный");
-                    Assert.Equal(open, viewer().GetProjectFilePath());
-
-                    string moved = explorer.RenameProject(open, "новое имя");
-                    Assert.Equal(moved, viewer().GetProjectFilePath());
-                    form.Close();
-                }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
-            }
+                string moved = explorer.RenameProject(open, "новое имя");
+                Assert.Equal(moved, viewer.GetProjectFilePath());
+            });
         }
     }
 }
