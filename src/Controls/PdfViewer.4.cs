@@ -333,13 +333,12 @@ namespace PelsaTor.Controls
                         page.Width = pageSizeInfo?.Width ?? 595;
                         page.Height = pageSizeInfo?.Height ?? 842;
                     }
-                    var annotationsForPage = _document.Annotations
+                    var annotationsForPage = annotations?.Where(a => a.PageNumber == realPageIndex).ToList() ?? _document.Annotations
                         .Where(a => a.PageNumber == realPageIndex && a.Type != AnnotationType.Formula && a.Type != AnnotationType.ChemFormula).ToList();
-                    if (_formulaStorage != null) foreach (var f in _formulaStorage.GetForPage(realPageIndex))
+                    if (annotations == null && _formulaStorage != null) foreach (var f in _formulaStorage.GetForPage(realPageIndex))
                         {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.Formula, FormulaDataJson = f.FormulaDataJson });}
-                    if (_chemFormulaStorage != null) foreach (var f in _chemFormulaStorage.GetForPage(realPageIndex))
+                    if (annotations == null && _chemFormulaStorage != null) foreach (var f in _chemFormulaStorage.GetForPage(realPageIndex))
                         {annotationsForPage.Add(new Annotation { PageNumber = realPageIndex, Bounds = f.Bounds, Type = AnnotationType.ChemFormula, ChemFormulaDataJson = f.FormulaDataJson });}
-                    if (annotations != null) annotationsForPage = annotations.Where(a => a.PageNumber == realPageIndex).ToList();
                     // Annotations are drawn over the copied page content, never under it.
                     foreach (var annotation in annotationsForPage) DrawAnnotationOnPdfPage(page, annotation);
                 }
