@@ -645,6 +645,7 @@ namespace PelsaTor.Controls
             // separate clone.
             _originalSettings = newSettings.Clone();
             
+            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             _btnMarginsApply.Enabled = false;
         }
@@ -679,6 +680,7 @@ namespace PelsaTor.Controls
             _currentSettings = newSettings;
             _originalSettings = newSettings.Clone();
             
+            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             _btnDivisionApply.Enabled = false;
         }
@@ -702,6 +704,7 @@ namespace PelsaTor.Controls
             _pdfViewer.GetCurrentPageHistory().AddAction(action);
             _originalSettings = _currentSettings.Clone();
             
+            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
         }
         
@@ -818,6 +821,7 @@ namespace PelsaTor.Controls
             
             // One save after the loop writes every page's layout at once.
             document.Metadata.SaveAllPageLayouts();
+            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             
             Forms.CustomMessageBox.Show($"Настройки применены ко всем {document.TotalPages} страницам",
@@ -926,6 +930,7 @@ namespace PelsaTor.Controls
             _originalNumberingSettings = settings.Clone();
             _btnNumberingApply.Enabled = false;
             
+            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             // Thumbnails are refreshed as well, because the numbers appear on every page.
             _pdfViewer.NotifyThumbnailsChanged();

@@ -314,8 +314,9 @@ namespace PelsaTor.Controls
             }
 
             float screenStep = minorTickStep * _zoom;
-            // Ticks are never closer than 15 screen pixels, whatever the zoom.
-            if (screenStep < 15f) screenStep = 15f;
+            // Ticks are never closer than 15 screen pixels, whatever the zoom. The step stays a
+            // whole multiple of the minor step, so ticks still land on the label multiples.
+            if (screenStep < 15f) screenStep *= (float)Math.Ceiling(15f / screenStep);
 
             using (var rulerPen = new Pen(Color.Black, 1))
             using (var rulerFont = new Font("Segoe UI", 9))

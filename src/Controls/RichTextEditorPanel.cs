@@ -1484,7 +1484,7 @@ namespace PelsaTor.Controls
 
             _editingAnnotation = null;
             _originalSnapshot = null;
-            _txtEditText.Visible = false;
+            SetEditMode(false);
 
             // The reset runs after _editingAnnotation is cleared, so the handlers it triggers have
             // nothing to write to.
@@ -2173,10 +2173,7 @@ namespace PelsaTor.Controls
             string fontName = _cmbFont.SelectedItem?.ToString() ?? "Arial";
             float displaySize = GetDisplayFontSize((float)_numSize.Value);
             _txtEditText.SelectAll();
-            using (var f = new Font(fontName, displaySize, style))
-            {
-                _txtEditText.SelectionFont = f;
-            }
+            _txtEditText.SelectionFont = new Font(fontName, displaySize, style);
             _txtEditText.SelectionColor = _selectedColor;
             _txtEditText.SelectionAlignment = ToHorizontalAlignment(_currentAlignment);
             _txtEditText.Select(0, 0);
@@ -2193,10 +2190,7 @@ namespace PelsaTor.Controls
             var f = _txtEditText.SelectionFont ?? _txtEditText.Font;
             if (f == null) return;
             var style = set ? (f.Style | FontStyle.Bold) : (f.Style & ~FontStyle.Bold);
-            using (var nf = new Font(f.FontFamily, f.Size, style))
-            {
-                _txtEditText.SelectionFont = nf;
-            }
+            _txtEditText.SelectionFont = new Font(f.FontFamily, f.Size, style);
         }
 
         private void ApplyItalicToSelection(bool set)
@@ -2205,10 +2199,7 @@ namespace PelsaTor.Controls
             var f = _txtEditText.SelectionFont ?? _txtEditText.Font;
             if (f == null) return;
             var style = set ? (f.Style | FontStyle.Italic) : (f.Style & ~FontStyle.Italic);
-            using (var nf = new Font(f.FontFamily, f.Size, style))
-            {
-                _txtEditText.SelectionFont = nf;
-            }
+            _txtEditText.SelectionFont = new Font(f.FontFamily, f.Size, style);
         }
 
         private void ApplyUnderlineToSelection(bool set)
@@ -2217,10 +2208,7 @@ namespace PelsaTor.Controls
             var f = _txtEditText.SelectionFont ?? _txtEditText.Font;
             if (f == null) return;
             var style = set ? (f.Style | FontStyle.Underline) : (f.Style & ~FontStyle.Underline);
-            using (var nf = new Font(f.FontFamily, f.Size, style))
-            {
-                _txtEditText.SelectionFont = nf;
-            }
+            _txtEditText.SelectionFont = new Font(f.FontFamily, f.Size, style);
         }
 
         /// <summary>
@@ -2242,10 +2230,7 @@ namespace PelsaTor.Controls
             var f = _txtEditText.SelectionFont ?? _txtEditText.Font;
             if (f == null) return;
             float displaySize = GetDisplayFontSize(pdfSize);
-            using (var nf = new Font(fontName, displaySize, f.Style))
-            {
-                _txtEditText.SelectionFont = nf;
-            }
+            _txtEditText.SelectionFont = new Font(fontName, displaySize, f.Style);
         }
 
         /// <summary>

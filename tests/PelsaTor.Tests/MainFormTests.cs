@@ -145,5 +145,36 @@ namespace PelsaTor.Tests
                 Assert.Equal(moved, viewer.GetProjectFilePath());
             });
         }
+
+        [Fact]
+        public void NumberingAppliedInThePageLayoutPanel_IsInTheProjectAfterSaveProject()
+        {
+            string project = PathOf("нумерация.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf("n.pdf", 2), project);
+            OpenFromExplorer(project, (form, explorer, viewer) =>
+            {
+                var toolbar = Flatten(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripItem>()).ToList();
+                toolbar.Single(b => b.ToolTipText == "Разметка страницы, Колонтитулы").PerformClick();
+                var panel = Flatten(form).OfType<PageLayoutPanel>().Single();
+                Flatten(panel).OfType<CheckBox>().Single(c => c.Text == "Включить нумерацию").Checked = true;
+                Flatten(panel).OfType<RadioButton>().Single(r => r.Text == "Сверху").Checked = true;
+                Flatten(panel).OfType<RadioButton>().Single(r => r.Text == "Справа").Checked = true;
+                AnswerMessageBoxes(() =>
+                {
+                    Flatten(panel).OfType<Button>().Single(b => b.Text == "Применить нумерацию").PerformClick();
+                    toolbar.Single(b => b.ToolTipText == "Сохранить проект").PerformClick();
+                });
+            });
+
+            using (var reopened = new PdfViewer())
+            {
+                Assert.Empty(AnswerMessageBoxes(() => reopened.LoadFromDika(project)));
+                var numbering = reopened.GetDocument().Metadata.PageNumbering;
+                Assert.True(numbering.Enabled);
+                Assert.Equal(PelsaTor.Models.VerticalPosition.Top, numbering.VerticalPosition);
+                Assert.Equal(PelsaTor.Models.TextAlignment.Right, numbering.Alignment);
+                reopened.CloseProject();
+            }
+        }
     }
 }

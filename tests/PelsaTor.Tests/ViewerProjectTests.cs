@@ -177,5 +177,41 @@ namespace PelsaTor.Tests
                 }
             }
         }
+
+        [Fact]
+        public void TextWithoutFragments_OpensInThePanelEditor_AndBoldOnASelectionSurvivesReopening()
+        {
+            using (var viewer = new PdfViewer { Size = new Size(900, 1200) })
+            using (var form = new Form())
+            {
+                Assert.Empty(AnswerMessageBoxes(() => viewer.LoadDocument(WritePdf())));
+                // A zone text as the OCR zone panel saves it: plain text, no fragments.
+                var zoneText = new Annotation
+                {
+                    Type = AnnotationType.Text, PageNumber = 0, Text = "Текст зоны", FontName = "Arial", FontSize = 14,
+                    Color = Color.Black, Bounds = new RectangleF(60, 60, 200, 30)
+                };
+                viewer.GetDocument().Annotations.Add(zoneText);
+                var panel = new RichTextEditorPanel(viewer) { Dock = DockStyle.Fill };
+                form.Controls.Add(panel);
+                form.Show();
+
+                var edit = new EditTextEventArgs(zoneText);
+                panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
+                Application.DoEvents();
+                var editor = Flatten(panel).OfType<RichTextBox>().Single(r => r.Visible);
+                Assert.Equal("Текст зоны", editor.Text);
+
+                // Bold on the first word, «Применить изменения», then the editor opens again.
+                editor.Select(0, 5);
+                Flatten(panel).OfType<CheckBox>().Single(c => c.Text == "Жирный").Checked = true;
+                Raise(Flatten(panel).OfType<Button>().Single(b => b.Text == "Применить изменения"), "OnClick", EventArgs.Empty);
+                edit = new EditTextEventArgs(zoneText);
+                panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
+                Application.DoEvents();
+                editor.Select(0, 1);
+                Assert.True(editor.SelectionFont.Bold);
+            }
+        }
     }
 }
