@@ -496,6 +496,7 @@ namespace PelsaTor.Controls
                     // the two methods must change together.
                     string hiddenTarget = "\u200B" + frag.LinkDestination + "\u200B";
                     int start = rtb.TextLength;
+                    rtb.Select(start, 0);
                     rtb.AppendText(hiddenTarget);
                     rtb.Select(start, hiddenTarget.Length);
                     rtb.SelectionColor = Color.White;
@@ -503,6 +504,9 @@ namespace PelsaTor.Controls
                 }
 
                 int fragStart = rtb.TextLength;
+                // Under Mono, text appended while the previous fragment is still selected shifts
+                // the next Select, so the selection is collapsed to the end first.
+                rtb.Select(fragStart, 0);
                 rtb.AppendText(frag.Text);
                 rtb.Select(fragStart, frag.Text.Length);
 

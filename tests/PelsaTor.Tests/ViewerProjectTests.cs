@@ -188,7 +188,7 @@ namespace PelsaTor.Tests
                 // A zone text as the OCR zone panel saves it: plain text, no fragments.
                 var zoneText = new Annotation
                 {
-                    Type = AnnotationType.Text, PageNumber = 0, Text = "Текст зоны", FontName = "Arial", FontSize = 14,
+                    Type = AnnotationType.Text, PageNumber = 0, Text = "Текст новой зоны", FontName = "Arial", FontSize = 14,
                     Color = Color.Black, Bounds = new RectangleF(60, 60, 200, 30)
                 };
                 viewer.GetDocument().Annotations.Add(zoneText);
@@ -200,17 +200,17 @@ namespace PelsaTor.Tests
                 panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
                 Application.DoEvents();
                 var editor = Flatten(panel).OfType<RichTextBox>().Single(r => r.Visible);
-                Assert.Equal("Текст зоны", editor.Text);
+                Assert.Equal("Текст новой зоны", editor.Text);
 
-                // Bold on the first word, «Применить изменения», then the editor opens again.
-                editor.Select(0, 5);
+                // Bold on the middle word, «Применить изменения», then the editor opens again.
+                editor.Select(6, 5);
                 Flatten(panel).OfType<CheckBox>().Single(c => c.Text == "Жирный").Checked = true;
                 Raise(Flatten(panel).OfType<Button>().Single(b => b.Text == "Применить изменения"), "OnClick", EventArgs.Empty);
                 edit = new EditTextEventArgs(zoneText);
                 panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
                 Application.DoEvents();
-                editor.Select(0, 1);
-                Assert.True(editor.SelectionFont.Bold);
+                var bold = viewer.ExtractFragmentsFromRichTextBox(editor).Where(f => f.Bold).Select(f => f.Text);
+                Assert.Equal(new[] { "новой" }, bold);
             }
         }
     }
