@@ -821,7 +821,6 @@ namespace PelsaTor.Controls
             
             // One save after the loop writes every page's layout at once.
             document.Metadata.SaveAllPageLayouts();
-            _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             
             Forms.CustomMessageBox.Show($"Настройки применены ко всем {document.TotalPages} страницам",
