@@ -704,7 +704,9 @@ namespace PelsaTor.Controls
             _pdfViewer.GetCurrentPageHistory().AddAction(action);
             _originalSettings = _currentSettings.Clone();
             
-            _pdfViewer.SetModified(true);
+            // A page change sets the box to the stored state, which is no change to the document.
+            if (oldSettings.IsEnabled != _chkEnableLayout.Checked)
+                _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
         }
         

@@ -1732,6 +1732,15 @@ namespace PelsaTor.Controls
             if (_btnDelete != null) _btnDelete.Visible = (isEditing && _editingAnnotation != null);
             if (_btnReset != null) _btnReset.Visible = isEditing;
             if (_btnApply != null) _btnApply.Text = isEditing ? "Применить изменения" : "Применить и вставить текст";
+
+            // Leaving edit mode empties the hidden editor, as ApplyAsNewText does, so the edited
+            // text and its format do not carry into the next new text.
+            if (!isEditing && _txtEditText != null)
+            {
+                _isTextChangingProgrammatically = true;
+                try { _txtEditText.Text = ""; }
+                finally { _isTextChangingProgrammatically = false; }
+            }
         }
 
         /// <summary>

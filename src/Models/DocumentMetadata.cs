@@ -165,8 +165,12 @@ namespace PelsaTor.Models
                 var options = new JsonSerializerOptions();
                 options.Converters.Add(new Helpers.ColorJsonConverter());
                 // Collections missing from the file keep their initializers. A file containing
-                // just null makes this return null.
-                return JsonSerializer.Deserialize<DocumentMetadata>(json, options);
+                // just null makes this return null. The stored DocumentPath names the folder the
+                // file was saved from, so it is pointed at this one, as Save does.
+                var metadata = JsonSerializer.Deserialize<DocumentMetadata>(json, options);
+                if (metadata != null)
+                    metadata.DocumentPath = pdfPath;
+                return metadata;
             }
             else
             {

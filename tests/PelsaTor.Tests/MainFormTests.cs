@@ -176,5 +176,42 @@ namespace PelsaTor.Tests
                 reopened.CloseProject();
             }
         }
+
+        [Fact]
+        public void MarginsChangedInAReopenedProject_AreThereOnTheNextOpen_AndAPageChangeLeavesItUnmodified()
+        {
+            string project = PathOf("поля.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf("m.pdf", 2), project);
+            Action<int, bool> setLeftMargin = (left, enable) => OpenFromExplorer(project, (form, explorer, viewer) =>
+            {
+                var toolbar = Flatten(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripItem>()).ToList();
+                toolbar.Single(b => b.ToolTipText == "Разметка страницы, Колонтитулы").PerformClick();
+                var panel = Flatten(form).OfType<PageLayoutPanel>().Single();
+                if (!enable)
+                {
+                    viewer.GoToPage(1);
+                    viewer.GoToPage(0);
+                    Assert.False(viewer.IsModified);
+                }
+                var margins = Flatten(panel).OfType<GroupBox>().Single(g => g.Text == "Ограничения страницы (отступы в px)");
+                AnswerMessageBoxes(() =>
+                {
+                    if (enable) Flatten(panel).OfType<CheckBox>().Single(c => c.Text == "Включить разметку для этой страницы").Checked = true;
+                    margins.Controls.OfType<NumericUpDown>().First().Value = left;
+                    margins.Controls.OfType<Button>().Single(b => b.Text == "Применить").PerformClick();
+                    toolbar.Single(b => b.ToolTipText == "Сохранить проект").PerformClick();
+                });
+            });
+
+            setLeftMargin(50, true);
+            setLeftMargin(80, false);
+
+            using (var reopened = new PdfViewer())
+            {
+                Assert.Empty(AnswerMessageBoxes(() => reopened.LoadFromDika(project)));
+                Assert.Equal(80, reopened.GetDocument().Metadata.GetPageLayout(0).LeftMargin);
+                reopened.CloseProject();
+            }
+        }
     }
 }
