@@ -267,8 +267,8 @@ namespace PelsaTor.Controls
 
         /// <summary>
         /// A missing, unreadable or corrupt file, or one that reads as null, leaves an empty data
-        /// set, so the store always starts with data. A corrupt file is not reported and is
-        /// overwritten by the next save.
+        /// set, so the store always starts with data. A corrupt file is reported and copied aside
+        /// before the next save overwrites it.
         /// </summary>
         private void Load()
         {
@@ -285,9 +285,21 @@ namespace PelsaTor.Controls
 
                     _currentData = JsonConvert.DeserializeObject<ChemFormulaEditData>(json, settings);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     _currentData = null;
+                    try
+                    {
+                        File.Copy(_storageFilePath, $"{_storageFilePath}.{DateTime.Now:yyyyMMddHHmmss}.bak", true);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    CustomMessageBox.Show(
+                        $"Ошибка загрузки химических формул: {ex.Message}",
+                        "Ошибка",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Error);
                 }
             }
 
