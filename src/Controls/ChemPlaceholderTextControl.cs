@@ -57,8 +57,13 @@ namespace PelsaTor.Controls
             };
             _textBox.TextChanged += (s, e) =>
             {
-                // The hint text and an empty string are never written to the element. Because of
-                // this, showing or clearing the hint does not overwrite Content.
+                // The hint text is never written to the element, and an empty box stores the
+                // placeholder. Because of this, showing or clearing the hint does not overwrite Content.
+                if (_textBox.Text == "" && !string.IsNullOrEmpty(_element.Content) && _element.Content != PLACEHOLDER)
+                {
+                    _element.Content = PLACEHOLDER;
+                    onChange?.Invoke();
+                }
                 if (_textBox.Text != "введите основу..." && _textBox.Text != "")
                 {
                     _element.Content = _textBox.Text;
