@@ -48,6 +48,7 @@ namespace PelsaTor.Controls
         private int _bottomMarkerY = 300;
         private Button _btnToggleMarkers;
         private Bitmap _lastLoadedImage = null;
+        private Bitmap _loadBitmap = null;
         private RadioButton[] _loadSizeRadioButtons;
         private ComboBox _cmbLoadSymbolType;
         private int _loadWidth = 320;
@@ -384,11 +385,13 @@ namespace PelsaTor.Controls
                 };
                 _imagePreview.Controls.Add(resetPreviewLabel);
 
-                // Сбрасываем битмап для рисования
-                _bitmap?.Dispose();
-                _bitmap = new Bitmap(_loadWidth, _loadHeight * 8);
-                _graphics = Graphics.FromImage(_bitmap);
-                _graphics.Clear(Color.White);
+                // Сбрасываем битмап загруженного изображения
+                _loadBitmap?.Dispose();
+                _loadBitmap = new Bitmap(_loadWidth, _loadHeight * 8);
+                using (Graphics lg = Graphics.FromImage(_loadBitmap))
+                {
+                    lg.Clear(Color.White);
+                }
                 _drawingArea.Invalidate();
 
                 CustomMessageBox.Show("Выберите новый размер и загрузите изображение заново", "Информация", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -851,7 +854,7 @@ namespace PelsaTor.Controls
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 // The whole canvas, grid included, is shrunk into the real-size bitmap. The
                 // markers are not part of it.
-                g.DrawImage(_bitmap, 0, 0, realWidth, realHeight);
+                g.DrawImage(_lastLoadedImage != null ? _loadBitmap : _bitmap, 0, 0, realWidth, realHeight);
             }
 
             CreatedSymbol = new CustomSymbol
@@ -875,6 +878,7 @@ namespace PelsaTor.Controls
         {
             _graphics?.Dispose();
             _bitmap?.Dispose();
+            _loadBitmap?.Dispose();
             base.OnFormClosed(e);
         }
 
@@ -914,13 +918,15 @@ namespace PelsaTor.Controls
             };
             _imagePreview.Controls.Add(pictureBox);
 
-            _bitmap?.Dispose();
-            // _bitmap is rebuilt at SCALE_FACTOR size, 320 × 40*8 = 320×320 in the same example.
+            _loadBitmap?.Dispose();
+            // _loadBitmap is rebuilt at SCALE_FACTOR size, 320 × 40*8 = 320×320 in the same example.
             // BtnSave_Click then scales it back down to the same real size as the preview.
-            _bitmap = new Bitmap(sizeInSubPixels, heightInSubPixels * SCALE_FACTOR);
-            _graphics = Graphics.FromImage(_bitmap);
-            _graphics.Clear(Color.White);
-            _graphics.DrawImage(scaledImage, 0, 0, sizeInSubPixels, heightInSubPixels * SCALE_FACTOR);
+            _loadBitmap = new Bitmap(sizeInSubPixels, heightInSubPixels * SCALE_FACTOR);
+            using (Graphics lg = Graphics.FromImage(_loadBitmap))
+            {
+                lg.Clear(Color.White);
+                lg.DrawImage(scaledImage, 0, 0, sizeInSubPixels, heightInSubPixels * SCALE_FACTOR);
+            }
             _drawingArea.Invalidate();
         }
 
