@@ -10,6 +10,7 @@ namespace PelsaTor.Controls
     {
         private List<CustomSymbol> _symbols = new List<CustomSymbol>();
         private string _storagePath;
+        private bool _saveBlocked;
         private const string STORAGE_FILENAME = "custom_symbols.json";
 
         public CustomSymbolStorage()
@@ -63,6 +64,7 @@ namespace PelsaTor.Controls
 
         public void Save()
         {
+            if (_saveBlocked) return;
             try
             {
                 string json = JsonConvert.SerializeObject(_symbols, Formatting.Indented);
@@ -78,6 +80,7 @@ namespace PelsaTor.Controls
         {
             try
             {
+                _saveBlocked = false;
                 if (File.Exists(_storagePath))
                 {
                     string json = File.ReadAllText(_storagePath);
@@ -88,9 +91,17 @@ namespace PelsaTor.Controls
             }
             catch (Exception)
             {
-                // Any read or parse failure drops to an empty list; the next Save then overwrites
-                // the file with that list.
+                // Any read or parse failure drops to an empty list; the existing file is first
+                // copied aside, and if that copy fails, Save leaves the file untouched.
                 _symbols = new List<CustomSymbol>();
+                try
+                {
+                    File.Copy(_storagePath, _storagePath + ".bak", true);
+                }
+                catch (Exception)
+                {
+                    _saveBlocked = true;
+                }
             }
         }
     }
