@@ -335,8 +335,9 @@ namespace PelsaTor.Controls
             try
             {
                 using (var ms = new MemoryStream(Convert.FromBase64String(ImageBase64)))
+                using (var decoded = Image.FromStream(ms))
                 {
-                    _cachedImage = Image.FromStream(ms);
+                    _cachedImage = new Bitmap(decoded);
                     return _cachedImage;
                 }
             }
