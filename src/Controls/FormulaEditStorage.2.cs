@@ -16,6 +16,7 @@ namespace PelsaTor.Controls
     {
         private readonly string _storageFilePath;
         private FormulaEditData _currentData;
+        private bool _loadFailed;
 
         public event EventHandler<FormulaEditData> DataChanged;
 
@@ -53,8 +54,9 @@ namespace PelsaTor.Controls
                 catch (Exception)
                 {
                     // Any read or parse failure silently starts with empty data, and the next save
-                    // overwrites the unreadable file.
+                    // first keeps a copy of the unreadable file.
                     _currentData = null;
+                    _loadFailed = true;
                 }
             }
 
@@ -78,6 +80,12 @@ namespace PelsaTor.Controls
                     TypeNameHandling = TypeNameHandling.None
                 };
                 string json = JsonConvert.SerializeObject(_currentData, settings);
+                if (_loadFailed && File.Exists(_storageFilePath))
+                {
+                    File.Copy(_storageFilePath,
+                        _storageFilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".bak");
+                    _loadFailed = false;
+                }
                 System.IO.File.WriteAllText(_storageFilePath, json);
                 // DataChanged fires only after a successful write.
                 DataChanged?.Invoke(this, _currentData);
