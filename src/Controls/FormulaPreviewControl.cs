@@ -203,7 +203,7 @@ namespace PelsaTor.Controls
                 {
                     Width = totalWidth,
                     Height = totalHeight,
-                    Ascent = Math.Max(baseMetrics.Ascent, baseMetrics.Ascent + superOffset + superMetrics?.Ascent ?? 0),
+                    Ascent = Math.Max(baseMetrics.Ascent, baseMetrics.Ascent - superOffset),
                     Descent = baseMetrics.Descent,
                     SuperOffset = superOffset
                 };
