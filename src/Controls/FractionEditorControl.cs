@@ -351,6 +351,7 @@ namespace PelsaTor.Controls
                 if (!isLoading)
                 {
                     parentElement.Children.Add(element);
+                    _onChange?.Invoke(this, EventArgs.Empty);
                 }
             }
         }
