@@ -212,13 +212,14 @@ namespace PelsaTor.Controls
                 _previewControl.MouseLeave += (s, e) => CheckAndHideButtons();
             }
 
-            // This loop runs after the explicit handlers, so the labels' Click now fires
-            // editCallback twice, and the preview's too. Buttons are excluded so a click on them
+            // This loop runs after the explicit handlers, so the labels and the preview, which
+            // already have a Click handler, are skipped. Buttons are excluded so a click on them
             // does not also open editing.
             foreach (Control control in this.Controls)
             {
                 if (control != _btnDelete && control != _btnInsertBefore &&
-                    control != _btnInsertAfter)
+                    control != _btnInsertAfter && control != _previewControl &&
+                    !(control is Label))
                 {
                     control.Cursor = Cursors.Hand;
                     control.Click += (s, e) => editCallback(this, _fraction);
