@@ -305,7 +305,11 @@ namespace PelsaTor.Controls
                     bool allChecked = _chkBorderLeft.Checked && _chkBorderRight.Checked &&
                                       _chkBorderTop.Checked && _chkBorderBottom.Checked;
                     if (_chkBorderAll.Checked != allChecked)
+                    {
+                        _updating = true;
                         _chkBorderAll.Checked = allChecked;
+                        _updating = false;
+                    }
                     UpdatePreview();
                 };
             }
