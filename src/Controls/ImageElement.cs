@@ -56,10 +56,9 @@ namespace PelsaTor.Controls
             try
             {
                 byte[] imageBytes = Convert.FromBase64String(ImageBase64);
-                using (MemoryStream ms = new MemoryStream(imageBytes))
-                {
-                    return Image.FromStream(ms);
-                }
+                // The stream must stay open for the lifetime of the image, so it is not disposed here.
+                MemoryStream ms = new MemoryStream(imageBytes);
+                return Image.FromStream(ms);
             }
             catch (Exception)
             {
