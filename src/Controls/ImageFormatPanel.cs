@@ -406,8 +406,9 @@ namespace PelsaTor.Controls
             // zoom is raised to that minimum and the method ends.
             if (_zoomTrack.Minimum != minPercent)
             {
+                bool belowMin = _zoomTrack.Value < minPercent;
                 _zoomTrack.Minimum = minPercent;
-                if (_zoomTrack.Value < minPercent)
+                if (belowMin)
                 {
                     _updatingZoom = true;
                     _zoomTrack.Value = minPercent;
