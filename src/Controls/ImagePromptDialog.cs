@@ -90,8 +90,8 @@ namespace PelsaTor.Controls
                     SendMessage(this.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
                 }
             };
-            // Docked controls are laid out in reverse order of adding, so the top header and
-            // bottom panel claim their edges before the Fill content panel takes what is left.
+            // Docked controls are laid out in reverse order of adding, so the Fill content panel
+            // is brought to the front below, letting header and bottom panel claim their edges first.
             this.Controls.Add(header);
 
             var bottomPanel = new Panel
@@ -145,6 +145,7 @@ namespace PelsaTor.Controls
                 Padding = new Padding(15)
             };
             this.Controls.Add(contentPanel);
+            contentPanel.BringToFront();
 
             var lblPrompt = new Label
             {
@@ -185,6 +186,7 @@ namespace PelsaTor.Controls
                 btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
                 txtInput.Width = contentPanel.Width - 20;
             };
+            btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
 
             // Focus is set on Shown because controls cannot take focus before the form is visible.
             this.Shown += (s, e) => txtInput.Focus();
