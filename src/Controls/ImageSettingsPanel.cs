@@ -323,7 +323,7 @@ namespace PelsaTor.Controls
             {
                 using (CustomConverterDialog dlg = new CustomConverterDialog(() =>
                 {
-                    return _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+                    return _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
                 }))
                 {
                     dlg.ShowDialog(this);
@@ -573,7 +573,7 @@ namespace PelsaTor.Controls
         private void SetSizeFromImage()
         {
             if (_currentImage == null) return;
-            float dpi = _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+            float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
 
             if (_rbPixels.Checked)
             {
@@ -595,7 +595,7 @@ namespace PelsaTor.Controls
         private void RefreshSizeFromImage()
         {
             if (_currentImage == null) return;
-            float dpi = _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+            float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
 
             if (_rbPixels.Checked)
             {
@@ -628,18 +628,18 @@ namespace PelsaTor.Controls
                     // one pixel for the same width; whichever event fires last decides the shown
                     // value.
                     int newHeight = (int)((float)_numWidth.Value / aspect);
-                    _numHeight.Value = newHeight;
+                    _numHeight.Value = Math.Max(_numHeight.Minimum, Math.Min(newHeight, _numHeight.Maximum));
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
                     float pxWidth = (float)_numWidth.Value / 25.4f * dpi;
                     // The height is truncated to whole pixels before converting back, so the
                     // millimetre result steps in pixel-sized increments rather than following the
                     // width exactly.
                     int pxHeight = (int)(pxWidth / aspect);
                     float newHeightMm = pxHeight / dpi * 25.4f;
-                    _numHeight.Value = (decimal)newHeightMm;
+                    _numHeight.Value = Math.Max(_numHeight.Minimum, Math.Min((decimal)newHeightMm, _numHeight.Maximum));
                 }
             }
 
@@ -657,15 +657,15 @@ namespace PelsaTor.Controls
                 if (_rbPixels.Checked)
                 {
                     int newWidth = (int)((float)_numHeight.Value * aspect);
-                    _numWidth.Value = newWidth;
+                    _numWidth.Value = Math.Max(_numWidth.Minimum, Math.Min(newWidth, _numWidth.Maximum));
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
                     float pxHeight = (float)_numHeight.Value / 25.4f * dpi;
                     int pxWidth = (int)(pxHeight * aspect);
                     float newWidthMm = pxWidth / dpi * 25.4f;
-                    _numWidth.Value = (decimal)newWidthMm;
+                    _numWidth.Value = Math.Max(_numWidth.Minimum, Math.Min((decimal)newWidthMm, _numWidth.Maximum));
                 }
             }
 
@@ -679,6 +679,7 @@ namespace PelsaTor.Controls
                 // Image.FromFile keeps the file locked until the image is disposed. The bytes are
                 // read separately so the annotation can carry its own copy.
                 Image img = Image.FromFile(path);
+                _previewBox.Image = img;
                 // The old image is disposed only after the new one has loaded, so a failed load
                 // leaves the previous picture intact.
                 _currentImage?.Dispose();
@@ -865,13 +866,13 @@ namespace PelsaTor.Controls
             _editingAnnotation = annotation;
             if (annotation.ImageData != null && annotation.ImageData.Length > 0)
             {
-                // Image.FromStream needs its stream to stay open for the image's lifetime. Here
-                // the stream is disposed right away, yet the image stays in use for preview and
-                // size reading.
+                // Image.FromStream needs its stream to stay open for the image's lifetime, so a
+                // copy that does not depend on the stream is kept for preview and size reading.
                 using (MemoryStream ms = new MemoryStream(annotation.ImageData))
+                using (Image loaded = Image.FromStream(ms))
                 {
                     _currentImage?.Dispose();
-                    _currentImage = Image.FromStream(ms);
+                    _currentImage = new Bitmap(loaded);
                     _currentImageData = annotation.ImageData;
                     _previewBox.Image = _currentImage;
                 }
@@ -884,13 +885,9 @@ namespace PelsaTor.Controls
             float currentWidthPx = annotation.Bounds.Width / 72f * dpi;
             float currentHeightPx = annotation.Bounds.Height / 72f * dpi;
 
-            // Bounds are in points and are shown here in pixels. Math.Max keeps zero or tiny
-            // bounds from going below the Minimum of 1, which would throw.
-            _numWidth.Value = Math.Max(1, (decimal)currentWidthPx);
-            _numHeight.Value = Math.Max(1, (decimal)currentHeightPx);
             // Switching to pixels raises OnUnitChanged. With an image loaded, it overwrites the
-            // boxes with the image's own pixel size, replacing the values just computed from
-            // Bounds.
+            // boxes with the image's own pixel size, so the values computed from Bounds are set
+            // afterwards.
             _rbPixels.Checked = true;
 
         
@@ -914,6 +911,10 @@ namespace PelsaTor.Controls
             // Edit mode always opens in "original size", so the custom width and height stay
             // disabled until the user picks scaling.
             _rbOriginalSize.Checked = true;
+            // Bounds are in points and are shown here in pixels. Math.Max keeps zero or tiny
+            // bounds from going below the Minimum of 1, which would throw.
+            _numWidth.Value = Math.Max(1, (decimal)currentWidthPx);
+            _numHeight.Value = Math.Max(1, (decimal)currentHeightPx);
             EnableCustomSize(false);
             EnableBorderControls(_chkBorder.Checked);
             _btnInsert.Text = "Применить изменения";
@@ -1029,7 +1030,7 @@ namespace PelsaTor.Controls
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer.GetSettings().GetScreenDPI();
+                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
                     if (fromWidth)
                     {
                         // Millimetres go through pixels and back with the same dpi, so the dpi
@@ -1038,16 +1039,16 @@ namespace PelsaTor.Controls
                         float newWidthPx = (float)newVal / 25.4f * dpi;  
                         float newHeightPx = newWidthPx / aspect;      
                         float newHeightMm = newHeightPx / dpi * 25.4f;
-                        // Only the upper bound is clamped here; a tiny millimetre result below
-                        // Minimum (1) would throw when assigned.
-                        dst.Value = Math.Min((decimal)newHeightMm, dst.Maximum);
+                        // Both bounds are clamped, since a millimetre result outside
+                        // Minimum..Maximum would throw when assigned.
+                        dst.Value = Math.Max(dst.Minimum, Math.Min((decimal)newHeightMm, dst.Maximum));
                     }
                     else
                     {
                         float newHeightPx = (float)newVal / 25.4f * dpi;
                         float newWidthPx = newHeightPx * aspect;
                         float newWidthMm = newWidthPx / dpi * 25.4f;
-                        dst.Value = Math.Min((decimal)newWidthMm, dst.Maximum);
+                        dst.Value = Math.Max(dst.Minimum, Math.Min((decimal)newWidthMm, dst.Maximum));
                     }
                 }
             }
