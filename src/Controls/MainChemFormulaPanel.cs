@@ -143,7 +143,10 @@ namespace PelsaTor.Controls
         /// </summary>
         private void ReorderControls()
         {
+            var oldControls = _elementsPanel.Controls.Cast<Control>().ToArray();
             _elementsPanel.Controls.Clear();
+            foreach (var oldControl in oldControls)
+                oldControl.Dispose();
             for (int i = 0; i < _elements.Count; i++)
             {
                 Control control = null;
@@ -440,7 +443,7 @@ namespace PelsaTor.Controls
         }
 
         /// <summary>
-        /// Does nothing on an empty list. Only text, superscript and subscript get a control here;
+        /// Does nothing on an empty list. Only text, superscript, subscript and image get a control here;
         /// other element types are added to _elements without one.
         /// </summary>
         public void ReplaceLastElement(IChemFormulaElement newElement)
@@ -465,6 +468,10 @@ namespace PelsaTor.Controls
             else if (newElement is ChemSubscriptElement sub)
             {
                 newControl = CreateSubscriptControl(sub, _elements.Count - 1);
+            }
+            else if (newElement is ChemImageElement img)
+            {
+                newControl = CreateImageThumbnailControl(img, _elements.Count - 1);
             }
 
             if (newControl != null)
