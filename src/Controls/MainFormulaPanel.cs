@@ -465,7 +465,10 @@ namespace PelsaTor.Controls
         /// </summary>
         private void ReorderControls()
         {
+            var oldControls = _elementsPanel.Controls.Cast<Control>().ToArray();
             _elementsPanel.Controls.Clear();
+            foreach (var oldControl in oldControls)
+                oldControl.Dispose();
 
             for (int i = 0; i < _elements.Count; i++)
             {
@@ -853,8 +856,6 @@ namespace PelsaTor.Controls
 
             Control newControl = null;
 
-            // An ImageElement passed here is added to _elements but gets no control, so afterwards
-            // the panel shows one thumbnail fewer than there are elements.
             if (newElement is TextElement text)
             {
                 newControl = CreateTextThumbnailControl(text, _elements.Count - 1);
@@ -870,6 +871,10 @@ namespace PelsaTor.Controls
             else if (newElement is SubscriptElement subscript)
             {
                 newControl = CreateSubscriptControl(subscript, _elements.Count - 1);
+            }
+            else if (newElement is ImageElement img)
+            {
+                newControl = CreateImageThumbnailControl(img, _elements.Count - 1);
             }
 
             if (newControl != null)
@@ -1012,9 +1017,10 @@ namespace PelsaTor.Controls
             // The button shows on hover over either the control or the text box, since the text
             // box covers most of the control and takes its mouse events.
             this.MouseEnter += (s, e) => _btnDelete.Visible = true;
-            this.MouseLeave += (s, e) => _btnDelete.Visible = false;
+            this.MouseLeave += (s, e) => _btnDelete.Visible = ClientRectangle.Contains(PointToClient(Cursor.Position));
             _textBox.MouseEnter += (s, e) => _btnDelete.Visible = true;
-            _textBox.MouseLeave += (s, e) => _btnDelete.Visible = false;
+            _textBox.MouseLeave += (s, e) => _btnDelete.Visible = ClientRectangle.Contains(PointToClient(Cursor.Position));
+            _btnDelete.MouseLeave += (s, e) => _btnDelete.Visible = ClientRectangle.Contains(PointToClient(Cursor.Position));
 
             AdjustWidth();
         }
