@@ -186,12 +186,14 @@ namespace PelsaTor.Controls
                 // Width and height are never allowed below 10 units, even if the user drags past
                 // the opposite edge.
                 width = 10;
-                left = _originalAnnotationBounds.Right - 10 / _zoom;
+                if (_currentResizeHandle == AnnotationResizeHandle.TopLeft || _currentResizeHandle == AnnotationResizeHandle.Left || _currentResizeHandle == AnnotationResizeHandle.BottomLeft)
+                    left = _originalAnnotationBounds.Right - 10;
             }
             if (height < 10)
             {
                 height = 10;
-                top = _originalAnnotationBounds.Bottom - 10 / _zoom;
+                if (_currentResizeHandle == AnnotationResizeHandle.TopLeft || _currentResizeHandle == AnnotationResizeHandle.Top || _currentResizeHandle == AnnotationResizeHandle.TopRight)
+                    top = _originalAnnotationBounds.Bottom - 10;
             }
 
             _selectedItem.Bounds = new RectangleF(left, top, width, height);
@@ -688,6 +690,7 @@ namespace PelsaTor.Controls
                         }
                     }
                 }
+                font.Dispose();
             }
         }
         /// <summary>
