@@ -628,6 +628,37 @@ namespace PelsaTor.Controls
             if (stream == null || stream.Value == null) return null;
 
             byte[] pdfData = stream.Value;
+
+            var filterItem = imgDict.Elements["/Filter"];
+            string filterName = null;
+            if (filterItem is PdfName fn)
+            {
+                filterName = fn.Value;
+            }
+            else if (filterItem is PdfArray fa && fa.Elements.Count > 0)
+            {
+                if (fa.Elements[0] is PdfName fan) filterName = fan.Value;
+            }
+
+            // JPEG data is a complete image in itself, so it is only re-encoded as PNG.
+            if (filterName == "/DCTDecode")
+            {
+                try
+                {
+                    using (var jpgStream = new MemoryStream(pdfData))
+                    using (var jpgBmp = new Bitmap(jpgStream))
+                    using (var pngStream = new MemoryStream())
+                    {
+                        jpgBmp.Save(pngStream, ImageFormat.Png);
+                        return pngStream.ToArray();
+                    }
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            }
+
             byte[] compressedData;
             // PDF Flate data usually starts with a two-byte zlib header, and DeflateStream reads
             // only the raw deflate body, so the header is cut off first. Only the 0x78 0x9C and
@@ -642,20 +673,23 @@ namespace PelsaTor.Controls
                 compressedData = pdfData;
             }
 
-            byte[] rawData;
-            try
+            byte[] rawData = pdfData;
+            if (filterName != null)
             {
-                using (var inStream = new MemoryStream(compressedData))
-                using (var outStream = new MemoryStream())
-                using (var dfStream = new DeflateStream(inStream, CompressionMode.Decompress))
+                try
                 {
-                    dfStream.CopyTo(outStream);
-                    rawData = outStream.ToArray();
+                    using (var inStream = new MemoryStream(compressedData))
+                    using (var outStream = new MemoryStream())
+                    using (var dfStream = new DeflateStream(inStream, CompressionMode.Decompress))
+                    {
+                        dfStream.CopyTo(outStream);
+                        rawData = outStream.ToArray();
+                    }
                 }
-            }
-            catch (Exception)
-            {
-                return null;
+                catch (Exception)
+                {
+                    return null;
+                }
             }
 
             var decodeParms = imgDict.Elements.GetDictionary("/DecodeParms");
@@ -704,8 +738,15 @@ namespace PelsaTor.Controls
                     {
                         int offset = i * channels;
                         byte v0 = rawData[offset];
-                        byte v1 = rawData[offset + 1];
-                        byte v2 = rawData[offset + 2];
+                        byte v1 = channels > 1 ? rawData[offset + 1] : v0;
+                        byte v2 = channels > 1 ? rawData[offset + 2] : v0;
+                        if (channels == 4)
+                        {
+                            int k = rawData[offset + 3];
+                            v0 = (byte)((255 - v0) * (255 - k) / 255);
+                            v1 = (byte)((255 - v1) * (255 - k) / 255);
+                            v2 = (byte)((255 - v2) * (255 - k) / 255);
+                        }
                         byte alpha = alphaData[i];
 
                         int outOffset = i * 4;
@@ -755,10 +796,10 @@ namespace PelsaTor.Controls
                         byte y = rawData[i + 2];
                         byte k = rawData[i + 3];
 
-                        rawData[i] = y;
-                        rawData[i + 1] = m;
-                        rawData[i + 2] = c;
-                        rawData[i + 3] = k;
+                        rawData[i] = (byte)((255 - y) * (255 - k) / 255);
+                        rawData[i + 1] = (byte)((255 - m) * (255 - k) / 255);
+                        rawData[i + 2] = (byte)((255 - c) * (255 - k) / 255);
+                        rawData[i + 3] = 255;
                     }
                     pixelData = rawData;
                     gdiFormat = PixelFormat.Format32bppArgb;
@@ -887,30 +928,48 @@ namespace PelsaTor.Controls
 
         private byte[] ApplyPngPredictor(byte[] data, int width, int height, int bytesPerPixel, int columns)
         {
-            // If there is less data than width * bytesPerPixel * height, the data is returned
-            // untouched rather than read past its end.
+            // If there is less data than (columns * bytesPerPixel + 1) * height, the data is
+            // returned untouched rather than read past its end.
             if (width <= 0 || height <= 0 || bytesPerPixel <= 0 ||
-                (long)width * bytesPerPixel * height > data.Length)
+                ((long)columns * bytesPerPixel + 1) * height > data.Length)
             {
                 return data;
             }
 
-            int bytesPerRow = width * bytesPerPixel;
-            byte[] result = new byte[data.Length];
+            int bytesPerRow = columns * bytesPerPixel;
+            byte[] result = new byte[bytesPerRow * height];
 
-            Array.Copy(data, 0, result, 0, bytesPerRow);
-
-            for (int row = 1; row < height; row++)
+            for (int row = 0; row < height; row++)
             {
-                int prevRowOffset = (row - 1) * bytesPerRow;
+                // Each stored row starts with one filter-type byte, which is not copied to the
+                // result.
+                int inRowOffset = row * (bytesPerRow + 1);
                 int curRowOffset = row * bytesPerRow;
+                int prevRowOffset = curRowOffset - bytesPerRow;
+                byte filterType = data[inRowOffset];
 
                 for (int i = 0; i < bytesPerRow; i++)
                 {
-                    // The first row is copied as is, and each later byte adds the byte directly
-                    // above it, modulo 256. For example, 200 above plus 100 stored gives 44. The
-                    // result keeps the input length.
-                    result[curRowOffset + i] = (byte)(data[curRowOffset + i] + result[prevRowOffset + i]);
+                    int raw = data[inRowOffset + 1 + i];
+                    int left = i >= bytesPerPixel ? result[curRowOffset + i - bytesPerPixel] : 0;
+                    int up = row > 0 ? result[prevRowOffset + i] : 0;
+                    int upLeft = (row > 0 && i >= bytesPerPixel) ? result[prevRowOffset + i - bytesPerPixel] : 0;
+                    int value;
+                    switch (filterType)
+                    {
+                        case 1: value = raw + left; break;
+                        case 2: value = raw + up; break;
+                        case 3: value = raw + (left + up) / 2; break;
+                        case 4:
+                            int p = left + up - upLeft;
+                            int pa = Math.Abs(p - left);
+                            int pb = Math.Abs(p - up);
+                            int pc = Math.Abs(p - upLeft);
+                            value = raw + ((pa <= pb && pa <= pc) ? left : (pb <= pc ? up : upLeft));
+                            break;
+                        default: value = raw; break;
+                    }
+                    result[curRowOffset + i] = (byte)value;
                 }
             }
 
