@@ -471,7 +471,7 @@ namespace PelsaTor.Controls
                     Italic = ann.FontItalic,
                     Underline = ann.FontUnderline,
                     Color = ann.Color,
-                    FontSize = ann.FontSize,
+                    FontSize = ann.FontSize > 0 ? ann.FontSize : (float?)null,
                     LinkDestination = ann.LinkDestination
                 }
             };
@@ -617,10 +617,10 @@ namespace PelsaTor.Controls
         private void ToggleBold()
         {
             if (_textEditor == null || _textEditor.SelectionLength == 0) return;
-            // XOR toggles only this one style bit. The font is rebuilt from the editor's base
-            // family and size, so a size or family set on the selection is replaced.
+            // XOR toggles only this one style bit. The selection's own family and size are kept;
+            // the editor's base font is used only when the selection has no single font.
             FontStyle newStyle = (_textEditor.SelectionFont?.Style ?? _textEditor.Font.Style) ^ FontStyle.Bold;
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>Переключает курсив для выделенного текста.</summary>
@@ -628,7 +628,7 @@ namespace PelsaTor.Controls
         {
             if (_textEditor == null || _textEditor.SelectionLength == 0) return;
             FontStyle newStyle = (_textEditor.SelectionFont?.Style ?? _textEditor.Font.Style) ^ FontStyle.Italic;
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>Переключает подчёркивание для выделенного текста.</summary>
@@ -636,7 +636,7 @@ namespace PelsaTor.Controls
         {
             if (_textEditor == null || _textEditor.SelectionLength == 0) return;
             FontStyle newStyle = (_textEditor.SelectionFont?.Style ?? _textEditor.Font.Style) ^ FontStyle.Underline;
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>Открывает диалог выбора цвета и применяет его к выделенному тексту.</summary>
