@@ -159,12 +159,12 @@ namespace PelsaTor.Controls
             if (newW < 10f)
             {
                 newW = 10f;
-                newX = _originalAnnotationBounds.Right - 10f / _zoom;
+                if (newX != _originalAnnotationBounds.X) newX = _originalAnnotationBounds.Right - 10f;
             }
             if (newH < 10f)
             {
                 newH = 10f;
-                newY = _originalAnnotationBounds.Bottom - 10f / _zoom;
+                if (newY != _originalAnnotationBounds.Y) newY = _originalAnnotationBounds.Bottom - 10f;
             }
             _selectedItem.Bounds = new RectangleF(newX, newY, newW, newH);
         }
@@ -663,6 +663,7 @@ namespace PelsaTor.Controls
                         }
                     }
                 }
+                font.Dispose();
             }
         }
 
