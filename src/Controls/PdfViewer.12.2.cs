@@ -229,7 +229,7 @@ namespace PelsaTor.Controls
 
             for (int i = 0; i < totalLines; i++)
             {
-                int lineStart = _textEditor.GetFirstCharIndexFromLine(i);
+                int lineStart = _textEditor.Lines.Take(i).Sum(l => l.Length + 1);
                 // Lines is read again on each pass because replacing a prefix can change the text
                 // and its character offsets.
                 if (lineStart < 0 || _textEditor.Lines[i].Length == 0) continue;
