@@ -592,7 +592,7 @@ namespace PelsaTor.Controls
                     {
                         // A run ends at a marker, so the link that follows attaches to its own
                         // fragment.
-                        if (fullText[i] == '\u200B')
+                        if (fullText[i] == '\u200B' && i > startIndex)
                             break;
 
                         var attr = ReadFormatAt(rtb, i);
@@ -862,8 +862,8 @@ namespace PelsaTor.Controls
             FontStyle style = _textEditor.SelectionFont?.Style ?? _textEditor.Font.Style;
             bool bold = (style & FontStyle.Bold) != 0;
             FontStyle newStyle = bold ? (style & ~FontStyle.Bold) : (style | FontStyle.Bold);
-            // The selection takes the editor's base family and size, with only the style toggled.
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            // The selection keeps its own family and size, with only the style toggled.
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>
@@ -877,7 +877,7 @@ namespace PelsaTor.Controls
             FontStyle style = _textEditor.SelectionFont?.Style ?? _textEditor.Font.Style;
             bool italic = (style & FontStyle.Italic) != 0;
             FontStyle newStyle = italic ? (style & ~FontStyle.Italic) : (style | FontStyle.Italic);
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>
@@ -891,7 +891,7 @@ namespace PelsaTor.Controls
             FontStyle style = _textEditor.SelectionFont?.Style ?? _textEditor.Font.Style;
             bool underline = (style & FontStyle.Underline) != 0;
             FontStyle newStyle = underline ? (style & ~FontStyle.Underline) : (style | FontStyle.Underline);
-            _textEditor.SelectionFont = new Font(_textEditor.Font.FontFamily, _textEditor.Font.Size, newStyle);
+            _textEditor.SelectionFont = new Font(_textEditor.SelectionFont ?? _textEditor.Font, newStyle);
         }
 
         /// <summary>
