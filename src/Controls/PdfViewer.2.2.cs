@@ -64,9 +64,9 @@ namespace PelsaTor.Controls
         public string SaveToTempFile()
         {
             string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".pdf");
-            // SaveDocument also saves metadata and annotations and clears the modified flag, so a
-            // temp copy marks the document as saved.
-            SaveDocument(tempPath);
+            // ExportToPdf writes only the PDF copy and leaves metadata, annotations and the
+            // modified flag untouched.
+            ExportToPdf(tempPath);
             return tempPath;
         }
 
