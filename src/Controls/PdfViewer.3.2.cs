@@ -147,11 +147,12 @@ namespace PelsaTor.Controls
                                     if (textAnn.IsProtectedFromEditing != dialog.IsProtected)
                                     {
                                         textAnn.IsProtectedFromEditing = dialog.IsProtected;
-                                        // Unlike the Alt path, the menu handlers do not rebuild
-                                        // the selectable list after a protection change.
+                                        // As in the Alt path, the menu handlers rebuild the
+                                        // selectable list after a protection change.
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -186,6 +187,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -219,6 +221,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -251,6 +254,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -284,6 +288,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -317,6 +322,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -349,6 +355,7 @@ namespace PelsaTor.Controls
                                         _document.SaveAnnotationsToJson();
                                         _isModified = true;
                                         ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                        RebuildSelectableList();
                                     }
                                 }
                             }
@@ -398,6 +405,7 @@ namespace PelsaTor.Controls
                                     _document.SaveAnnotationsToJson();
                                     _isModified = true;
                                     ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
+                                    RebuildSelectableList();
                                 }
                             }
                         }
