@@ -249,8 +249,8 @@ namespace PelsaTor.Controls
             try
             {
                 if (_document == null) return;
-                // The new page is always appended with the next index. afterPageIndex only decides
-                // whether the current page index moves up; the page is not placed after it.
+                // The new page is always appended with the next index; the page is not placed
+                // after afterPageIndex, so the current page index stays where it is.
                 _document.TotalPages++;
                 int newIndex = _document.TotalPages - 1;
                 // Обновляем метаданные
@@ -269,7 +269,7 @@ namespace PelsaTor.Controls
                 _document.Metadata.Save(_document.FilePath);
                 // Уведомляем менеджер страниц
                 _pageManager?.NotifyPagesUpdated();
-                if (_currentPage > afterPageIndex)
+                if (_currentPage > newIndex)
                     _currentPage++;
                 ThumbnailsChanged?.Invoke(this, EventArgs.Empty);
                 RenderCurrentPage();
