@@ -164,6 +164,8 @@ namespace PelsaTor.Controls
                     TextAlignment = TextAlignment.Left
                 };
                 _document.Annotations.Add(annotation);
+                _isModified = true;
+                ModifiedStateChanged?.Invoke(this, EventArgs.Empty);
                 // Clearing the selection makes the next replacement require a new selection.
                 _currentSelection = Rectangle.Empty;
                 RenderCurrentPage();
@@ -279,7 +281,14 @@ namespace PelsaTor.Controls
         {
             // A GUID name keeps each temp file unique, so earlier temp files are not overwritten.
             string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".pdf");
-            SaveDocument(tempPath);
+            try
+            {
+                WriteAnnotatedPdf(tempPath, null);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show($"Ошибка экспорта: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
             return tempPath;
         }
         public void ExportToPdf(string pdfPath)
