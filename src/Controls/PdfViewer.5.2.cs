@@ -292,8 +292,7 @@ namespace PelsaTor.Controls
                 File.WriteAllText(annotationsPath, "[]");
                 _document.Metadata.Save(_document.FilePath);
                 _pageManager?.NotifyPagesUpdated();
-                // Shifts the current page index when the insert lands before it.
-                if (_currentPage > afterPageIndex) _currentPage++;
+                // Existing pages keep their indices, so the current page index stays the same.
                 ThumbnailsChanged?.Invoke(this, EventArgs.Empty);
                 RenderCurrentPage();
                 PageChanged?.Invoke(this, _currentPage);
@@ -613,6 +612,10 @@ namespace PelsaTor.Controls
                     imgAct.Apply();
                 else if (action is AddNoteAction noteAct && noteAct.PageNumber == pageNumber)
                     noteAct.Apply();
+                else if (action is AddPenStrokeAction penAct)
+                    penAct.Apply();
+                else if (action is AddTableAction tableAct)
+                    tableAct.Apply();
             }
             SaveAnnotations();
             RenderCurrentPage();
