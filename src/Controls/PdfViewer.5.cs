@@ -30,7 +30,7 @@ namespace PelsaTor.Controls
                         try
                         {
                             if (TryGetLinkUri(link.Url, out var linkUri))
-                                Process.Start(linkUri!.AbsoluteUri);
+                                Process.Start(new ProcessStartInfo(linkUri!.AbsoluteUri) { UseShellExecute = true });
                             // The click is consumed even when the link URI is rejected, so a link
                             // with another scheme never falls through to note placement or the
                             // modes below.
