@@ -788,7 +788,9 @@ namespace PelsaTor.Controls
                 CreatedAt = DateTime.Now,
                 Id = formulaId
             };
-            // A new annotation is appended on every insert, including edits.
+            // An edit replaces the annotation that has the same ID; a new formula is appended.
+            var oldAnnot = _document.Annotations.FirstOrDefault(a => a.Id == formulaId);
+            if (oldAnnot != null) _document.Annotations.Remove(oldAnnot);
             _document.Annotations.Add(annot);
             _document.SaveAnnotationsToJson();
 
