@@ -294,16 +294,19 @@ namespace PelsaTor.Controls
             {
                 if (_document == null) return;
 
-                // The new page is always appended as the last index. afterPageIndex only decides
-                // whether the current page index shifts.
+                // The new page is always appended as the last index. afterPageIndex does not
+                // change where it goes.
                 _document.TotalPages++;
                 int newPageIndex = _document.TotalPages - 1;
 
                 var newActive = new HashSet<int>(_document.Metadata.ActivePages);
                 newActive.Add(newPageIndex);
                 _document.Metadata.ActivePages = newActive;
-                // PageOrder is rebuilt in ascending index order from the active set.
-                _document.Metadata.PageOrder = newActive.OrderBy(p => p).ToList();
+                // The existing PageOrder is kept and the new page goes at its end.
+                var newOrder = _document.Metadata.PageOrder?.Where(p => newActive.Contains(p)).ToList()
+                    ?? newActive.OrderBy(p => p).ToList();
+                if (!newOrder.Contains(newPageIndex)) newOrder.Add(newPageIndex);
+                _document.Metadata.PageOrder = newOrder;
                 _document.Metadata.TotalPages = _document.TotalPages;
 
                 string newAnnPath = DocumentMetadata.GetPageAnnotationsPath(_document.FilePath, newPageIndex);
@@ -315,10 +318,7 @@ namespace PelsaTor.Controls
 
                 _pageManager?.NotifyPagesUpdated();
 
-                // Example: with afterPageIndex 2, current page 4 becomes 5, while current page 2
-                // stays 2.
-                if (_currentPage > afterPageIndex)
-                    _currentPage++;
+                // Existing pages keep their indices, so the current page index stays the same.
 
                 ThumbnailsChanged?.Invoke(this, EventArgs.Empty);
                 RenderCurrentPage();
