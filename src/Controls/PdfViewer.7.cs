@@ -325,9 +325,7 @@ namespace PelsaTor.Controls
                 _document.Metadata.Save(_document.FilePath);
                 _pageManager?.NotifyPagesUpdated();
 
-                // Pages after the insertion point move up by one, so the index moves with them and
-                // the same page stays on screen.
-                if (_currentPage > afterPageIndex) _currentPage++;
+                // Existing pages keep their indices, so the current page index stays the same.
                 ThumbnailsChanged?.Invoke(this, EventArgs.Empty);
                 RenderCurrentPage();
 
@@ -592,7 +590,7 @@ namespace PelsaTor.Controls
         {
             var history = CurrentPageHistory;
             int pageIndex = CurrentPage;
-            // Only actions whose PageNumber matches the current page are replayed after the clear.
+            // Actions of the current page's history are replayed after the clear; most are also checked by PageNumber.
             ClearPageAnnotations(pageIndex);
             foreach (var action in history.Actions)
             {
@@ -608,6 +606,8 @@ namespace PelsaTor.Controls
                         case AddImageAction act when act.PageNumber == pageIndex: act.Apply(); break;
                         case AddNoteAction act when act.PageNumber == pageIndex: act.Apply(); break;
                         case AddImageAnnotationAction act when act.PageNumber == pageIndex: act.Apply(); break;
+                        case AddPenStrokeAction act: act.Apply(); break;
+                        case AddTableAction act: act.Apply(); break;
                     }
                 }
             }
