@@ -116,6 +116,7 @@ namespace PelsaTor.Controls
                             _refToIdMap[annotRef] = ann.Id;
                         }
 
+                        if (_document.Annotations.Any(a => a.Id == ann.Id)) continue;
                         _document.Annotations.Add(ann);
                         imported++;
                     }
@@ -218,6 +219,7 @@ namespace PelsaTor.Controls
                             _refToIdMap[annotRef] = ann.Id;
                         }
 
+                        if (_document.Annotations.Any(a => a.Id == ann.Id)) continue;
                         _document.Annotations.Add(ann);
 
                         // Wrapped lines are rebuilt from the text using the box width and font,
@@ -300,6 +302,7 @@ namespace PelsaTor.Controls
                             if (ann != null)
                             {
                                 if (_document.Metadata.DeletedImportedAnnotations.Contains(ann.Id)) continue;
+                                if (_document.Annotations.Any(a => a.Id == ann.Id)) continue;
                                 _document.Annotations.Add(ann);
                                 continue;
                             }
@@ -312,6 +315,7 @@ namespace PelsaTor.Controls
                             if (ann != null)
                             {
                                 if (_document.Metadata.DeletedImportedAnnotations.Contains(ann.Id)) continue;
+                                if (_document.Annotations.Any(a => a.Id == ann.Id)) continue;
                                 _document.Annotations.Add(ann);
                                 continue;
                             }
