@@ -628,6 +628,9 @@ namespace PelsaTor.Controls
             };
             // The annotation is added and written to JSON before the storage and history are
             // touched.
+            var existingAnnotation = _document.Annotations.FirstOrDefault(a => a.Id == formulaId);
+            if (existingAnnotation != null)
+                _document.Annotations.Remove(existingAnnotation);
             _document.Annotations.Add(annotation);
             _document.SaveAnnotationsToJson();
             ISelectable selected = null;
