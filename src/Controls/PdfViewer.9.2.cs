@@ -628,9 +628,10 @@ namespace PelsaTor.Controls
             {
                 // Inflation stops at expectedSize bytes, so a small stream that expands hugely
                 // cannot use up memory. With predictor 12 the stream holds an extra filter byte
-                // per row, so output capped at expectedSize can be shorter than the full predicted
-                // data.
-                imageRaw = InflateLimited(compressedPayload, expectedSize);
+                // per row, so the cap is raised by one byte per row.
+                PdfDictionary inflateParms = imgDict.Elements.GetDictionary("/DecodeParms");
+                int filterBytes = inflateParms != null && inflateParms.Elements.GetInteger("/Predictor") == 12 && inflateParms.Elements.GetInteger("/Columns") > 0 ? height : 0;
+                imageRaw = InflateLimited(compressedPayload, (int)Math.Min(int.MaxValue, (long)expectedSize + filterBytes));
             }
             catch (Exception ex)
             {
@@ -685,12 +686,12 @@ namespace PelsaTor.Controls
                         for (int i = 0; i < width * height; i++)
                         {
                             // This reads three colour bytes per pixel at a stride of
-                            // componentsPerPixel, so it assumes at least three components per
-                            // pixel.
+                            // componentsPerPixel; a one-component pixel uses its single byte
+                            // for all three.
                             int srcOff = i * componentsPerPixel;
                             byte r = imageRaw[srcOff + 0];
-                            byte g = imageRaw[srcOff + 1];
-                            byte b = imageRaw[srcOff + 2];
+                            byte g = imageRaw[srcOff + (componentsPerPixel >= 3 ? 1 : 0)];
+                            byte b = imageRaw[srcOff + (componentsPerPixel >= 3 ? 2 : 0)];
                             byte a = maskARaw[i];
 
                             int dstOff = i * 4;
@@ -741,19 +742,18 @@ namespace PelsaTor.Controls
                 }
                 else if (componentsPerPixel == 4)
                 {
-                    // Reorders the four bytes of each pixel as Y,M,C,K, and the bitmap is then
-                    // read as 32bpp BGRA. No CMYK-to-RGB conversion is done, so K ends up in the
-                    // alpha byte.
+                    // Converts each CMYK pixel to RGB and writes it as B,G,R with an opaque
+                    // alpha byte, and the bitmap is then read as 32bpp BGRA.
                     for (int i = 0; i < imageRaw.Length; i += 4)
                     {
                         byte c = imageRaw[i];
                         byte m = imageRaw[i + 1];
                         byte y = imageRaw[i + 2];
                         byte k = imageRaw[i + 3];
-                        imageRaw[i] = y;
-                        imageRaw[i + 1] = m;
-                        imageRaw[i + 2] = c;
-                        imageRaw[i + 3] = k;
+                        imageRaw[i] = (byte)((255 - y) * (255 - k) / 255);
+                        imageRaw[i + 1] = (byte)((255 - m) * (255 - k) / 255);
+                        imageRaw[i + 2] = (byte)((255 - c) * (255 - k) / 255);
+                        imageRaw[i + 3] = 255;
                     }
                     argbRaw = imageRaw;
                     outputPixelFormat = System.Drawing.Imaging.PixelFormat.Format32bppArgb;
@@ -838,8 +838,11 @@ namespace PelsaTor.Controls
             byte[] maskRaw;
             try
             {
-                // The mask has one byte per pixel, so inflation is capped at width*height bytes.
-                maskRaw = InflateLimited(compressedPayload, width * height);
+                // The mask has one byte per pixel, so inflation is capped at width*height bytes,
+                // plus one filter byte per row with predictor 12.
+                PdfDictionary inflateParms = maskDict.Elements.GetDictionary("/DecodeParms");
+                int filterBytes = inflateParms != null && inflateParms.Elements.GetInteger("/Predictor") == 12 && inflateParms.Elements.GetInteger("/Columns") > 0 ? height : 0;
+                maskRaw = InflateLimited(compressedPayload, (int)Math.Min(int.MaxValue, (long)width * height + filterBytes));
             }
             catch (Exception ex)
             {
@@ -863,29 +866,43 @@ namespace PelsaTor.Controls
         }
 
         /// <summary>
-        /// Reverses only the PNG "Up" filter. Each byte is added to the byte directly above it, and
-        /// the first row is copied as it is. Rows are taken as width*bytesPerPixel bytes with no
-        /// per-row filter-type byte, and the columns argument is not used. If the data is too short
-        /// for all the rows, it is returned unchanged.
+        /// Reverses the PNG filters (None, Sub, Up, Average, Paeth). Each row is a filter-type
+        /// byte followed by width*bytesPerPixel bytes, and the result holds the rows without the
+        /// filter bytes. The columns argument is not used. If the data is too short for all the
+        /// rows, an empty array is returned.
         /// </summary>
         private byte[] ApplyPngPredictor(byte[] data, int width, int height, int bytesPerPixel, int columns)
         {
-            // PNG Predictor, тип Up: текущий + предыдущий
+            // PNG Predictor: тип фильтра задаётся первым байтом каждой строки
             int bytesPerRow = width * bytesPerPixel;
-            // The long cast stops bytesPerRow*height from overflowing before it is compared with
-            // the buffer length.
-            if (width <= 0 || height <= 0 || (long)bytesPerRow * height > data.Length) return data;
-            byte[] result = new byte[data.Length];
-            Array.Copy(data, 0, result, 0, bytesPerRow);
-            for (int row = 1; row < height; row++)
+            // The long cast stops the row count product from overflowing before it is compared
+            // with the buffer length.
+            if (width <= 0 || height <= 0) return data;
+            if (((long)bytesPerRow + 1) * height > data.Length) return new byte[0];
+            byte[] result = new byte[bytesPerRow * height];
+            for (int row = 0; row < height; row++)
             {
-                int prevOffset = (row - 1) * bytesPerRow;
+                int srcOffset = row * (bytesPerRow + 1);
+                int filter = data[srcOffset];
                 int curOffset = row * bytesPerRow;
                 for (int i = 0; i < bytesPerRow; i++)
                 {
+                    int left = i >= bytesPerPixel ? result[curOffset + i - bytesPerPixel] : 0;
+                    int up = row > 0 ? result[curOffset - bytesPerRow + i] : 0;
+                    int upLeft = (row > 0 && i >= bytesPerPixel) ? result[curOffset - bytesPerRow + i - bytesPerPixel] : 0;
+                    int pred = 0;
+                    if (filter == 1) pred = left;
+                    else if (filter == 2) pred = up;
+                    else if (filter == 3) pred = (left + up) / 2;
+                    else if (filter == 4)
+                    {
+                        int p = left + up - upLeft;
+                        int pa = Math.Abs(p - left), pb = Math.Abs(p - up), pc = Math.Abs(p - upLeft);
+                        pred = (pa <= pb && pa <= pc) ? left : (pb <= pc ? up : upLeft);
+                    }
                     // The addition wraps modulo 256 through the byte cast. For example, data 200
-                    // plus the byte above 100 gives 44.
-                    result[curOffset + i] = (byte)(data[curOffset + i] + result[prevOffset + i]);
+                    // plus a predicted 100 gives 44.
+                    result[curOffset + i] = (byte)(data[srcOffset + 1 + i] + pred);
                 }
             }
             return result;
