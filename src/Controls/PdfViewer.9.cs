@@ -82,6 +82,9 @@ namespace PelsaTor.Controls
                 CreatedAt = DateTime.Now,
                 Id = formulaId
             };
+            var existingAnnotation = _document.Annotations.FirstOrDefault(a => a.Id == formulaId);
+            if (existingAnnotation != null)
+                _document.Annotations.Remove(existingAnnotation);
             _document.Annotations.Add(annotation);
             _document.SaveAnnotationsToJson();
 
@@ -451,8 +454,10 @@ namespace PelsaTor.Controls
             GoToPage(pageNumber);
             await Task.Delay(50);
 
-            Bitmap pageImage = _pictureBox.Image as Bitmap;
-            if (pageImage == null) return;
+            Bitmap shownImage = _pictureBox.Image as Bitmap;
+            if (shownImage == null) return;
+            // The worker thread gets its own copy, so the displayed image can repaint or change.
+            Bitmap pageImage = new Bitmap(shownImage);
 
             // The zoom is captured before OCR runs on a worker thread, because the image was
             // rendered at this zoom and the zoom may change while awaiting.
@@ -468,6 +473,10 @@ namespace PelsaTor.Controls
                 // An OCR failure ends here without throwing, so the caller counts such a page as
                 // processed.
                 return;
+            }
+            finally
+            {
+                pageImage.Dispose();
             }
 
             float pageWidth = 595, pageHeight = 842;
