@@ -707,6 +707,8 @@ namespace PelsaTor.Controls
             SizeF textSize = g.MeasureString(ann.Text, font);
             float scaledWidth = textSize.Width * 1.5f;  
             float scaledHeight = textSize.Height * 2.0f;  
+            if (scaledWidth <= 0 || scaledHeight <= 0)
+                return;
 
             // Tiles cover the whole picture box rather than the annotation bounds. They step by
             // 1.5 times the text width and 2 times its height, so 100×20 text repeats every 150 by
