@@ -453,6 +453,7 @@ namespace PelsaTor.Controls
             SizeF textSize = g.MeasureString(ann.Text, font);
             float step = textSize.Width * 1.5f;
             float vStep = textSize.Height * 2;
+            if (step <= 0 || vStep <= 0) return;
 
             // Tiles cover the whole picture box, starting at its origin. Each tile resets the
             // transform and rotates about its own top-left corner. Horizontal steps are 1.5 text
