@@ -62,10 +62,17 @@ namespace PelsaTor.Controls
             
             _textBox.TextChanged += (s, e) =>
             {
-                // Empty text and the hint are never written back, so clearing the box leaves the
-                // last non-empty content on the element. This also skips the clear done in
-                // GotFocus.
-                if (_textBox.Text != "введите основу..." && _textBox.Text != "")
+                // The hint is never written back. Empty text stores the placeholder, unless the
+                // element is already empty, so the clear done in GotFocus changes nothing.
+                if (_textBox.Text == "")
+                {
+                    if (!string.IsNullOrEmpty(_element.Content) && _element.Content != PLACEHOLDER)
+                    {
+                        _element.Content = PLACEHOLDER;
+                        onChange?.Invoke();
+                    }
+                }
+                else if (_textBox.Text != "введите основу...")
                 {
                     _element.Content = _textBox.Text;
                     onChange?.Invoke();
