@@ -32,6 +32,7 @@ namespace PelsaTor.Controls {
         private string _currentDocumentPath;
         private string _currentEditingFormulaId;
         private bool _isLoadingFromStorage = false;
+        private bool _lastSaveFailed = false;
         private Button _btnEditFormulas;
         private Panel _formulasListPanel;
         private DataGridView _formulasGridView;
@@ -509,6 +510,11 @@ namespace PelsaTor.Controls {
             {
                 // Сохраняем формулу в хранилище
                 SaveToStorage();
+                if (_lastSaveFailed) {
+                    Forms.CustomMessageBox.Show("Не удалось сохранить формулу", "Ошибка",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
 
                 // Получаем оригинальный цвет кнопки
                 Color originalColor = btnSaveFormula.BackColor;
@@ -874,7 +880,7 @@ namespace PelsaTor.Controls {
             // pushed panel.
             int index = _panelStack.ToList().IndexOf(target);
             if (index >= 0) {
-                while (_panelStack.Count > index + 1) {
+                for (int i = 0; i <= index; i++) {
                     _panelStack.Pop();
                 }
 
@@ -890,7 +896,9 @@ namespace PelsaTor.Controls {
         /// </summary>
         private void UpdatePreview() {
             while (_previewPanel.Controls.Count > 1) {
+                Control removed = _previewPanel.Controls[1];
                 _previewPanel.Controls.RemoveAt(1);
+                removed.Dispose();
             }
 
             Panel previewContainer = new Panel
@@ -1045,6 +1053,7 @@ namespace PelsaTor.Controls {
 
             _currentDocumentPath = documentPath;
             _chemFormulaEditStorage = new ChemFormulaEditStorage(documentPath);
+            _currentEditingFormulaId = null;
 
             // The list is closed so it does not keep showing formulas from the previous document.
             if (_isFormulasPanelVisible) {
@@ -1128,6 +1137,7 @@ namespace PelsaTor.Controls {
             if (currentText == "введите основу..." || currentText == "введите текст..." ||
                 currentText == "введите основу" || currentText == "введите текст") {
                 currentText = "";
+                cursorPos = 0;
                 textBox.Text = "";
                 textBox.ForeColor = SystemColors.WindowText;
             }
@@ -1651,13 +1661,14 @@ namespace PelsaTor.Controls {
         /// The page is given as -1, which the list shows as "Не размещена".
         /// </summary>
         public void SaveToStorage() {
+            _lastSaveFailed = false;
             if (_isLoadingFromStorage) {
                 return;
             }
 
             if (_chemFormulaEditStorage != null && !string.IsNullOrEmpty(_currentDocumentPath)) {
                 if (!string.IsNullOrEmpty(_currentEditingFormulaId)) {
-                    _chemFormulaEditStorage.UpdateFormula(_currentEditingFormulaId, _formulaLines, null, -1);
+                    _lastSaveFailed = !_chemFormulaEditStorage.UpdateFormula(_currentEditingFormulaId, _formulaLines, null, -1);
                 }
                 else {
                     // The new id is remembered, so later saves update this record instead of
@@ -1811,6 +1822,7 @@ namespace PelsaTor.Controls {
         }
 
         private void DeleteFormula(string formulaId, DataGridViewRow row) {
+            if (_chemFormulaEditStorage == null) return;
             if (Forms.CustomMessageBox.Show($"Удалить формулу '{row.Cells["Name"].Value}'?\nЭто действие нельзя отменить.",
                 "Подтверждение удаления", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) {
 
