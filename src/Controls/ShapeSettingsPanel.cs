@@ -36,6 +36,7 @@ namespace PelsaTor.Controls
         private float _cornerRadius = 10f;
         private TriangleOrientation _triangleOrientation;
         private int _fillOpacity = 255;
+        private NumericUpDown _numFillOpacity;
 
         private readonly Color[] _presetColors = new Color[]
         {
@@ -250,6 +251,7 @@ namespace PelsaTor.Controls
             };
             gbFill.Controls.Add(lblFillOpacity);
             gbFill.Controls.Add(numFillOpacity);
+            _numFillOpacity = numFillOpacity;
             numFillOpacity.ValueChanged += (s, e) => { _fillOpacity = (int)(numFillOpacity.Value / 100 * 255); };
             this.Controls.Add(gbFill);
             yPos += 100;
@@ -613,6 +615,7 @@ namespace PelsaTor.Controls
             _selectedColor = annotation.Color;
             _lineWidth = annotation.LineWidth;
             _filled = annotation.IsFilled;
+            _numFillOpacity.Value = Math.Max(0m, Math.Min(100m, (decimal)Math.Round(annotation.FillOpacity * 100.0 / 255)));
             _fillOpacity = annotation.FillOpacity;
             _cornerRadius = annotation.CornerRadius;
             _triangleOrientation = annotation.TriangleOrientation;
