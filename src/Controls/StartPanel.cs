@@ -811,9 +811,8 @@ namespace PelsaTor.Controls
             _monitorGroup.Controls.Add(lblResolution);
             Label lblX = new Label { Text = "X", ForeColor = Color.White, Location = new Point(175, monY), Size = new Size(15, 25), TextAlign = ContentAlignment.MiddleCenter };
             _monitorGroup.Controls.Add(lblX);
-            // NumericUpDown throws when Value is outside Minimum–Maximum, so a primary screen
-            // narrower than 800 or wider than 7680 makes the detect button and LoadMonitorSettings
-            // throw here; the height limits 600–4320 apply the same way.
+            // NumericUpDown throws when Value is outside Minimum–Maximum, so the primary screen's
+            // size is clamped to 800–7680 by 600–4320 wherever it is shown.
             numWidth = new NumericUpDown
             {
                 Location = new Point(200, monY),
@@ -859,8 +858,8 @@ namespace PelsaTor.Controls
                 var primary = Screen.PrimaryScreen;
                 // Reads only the primary screen; with several monitors the others are ignored, as
                 // the note label states.
-                numWidth.Value = primary.Bounds.Width;
-                numHeight.Value = primary.Bounds.Height;
+                numWidth.Value = Math.Max(numWidth.Minimum, Math.Min(numWidth.Maximum, primary.Bounds.Width));
+                numHeight.Value = Math.Max(numHeight.Minimum, Math.Min(numHeight.Maximum, primary.Bounds.Height));
 
                 CustomMessageBox.Show(
                     $"Разрешение определено: {numWidth.Value} x {numHeight.Value}\n\n" +
@@ -1238,8 +1237,8 @@ namespace PelsaTor.Controls
             else
             {
                 var primary = Screen.PrimaryScreen;
-                numWidth.Value = primary.Bounds.Width;
-                numHeight.Value = primary.Bounds.Height;
+                numWidth.Value = Math.Max(numWidth.Minimum, Math.Min(numWidth.Maximum, primary.Bounds.Width));
+                numHeight.Value = Math.Max(numHeight.Minimum, Math.Min(numHeight.Maximum, primary.Bounds.Height));
             }
         }
         private void AdjustButtonGroupLayout()
