@@ -598,6 +598,11 @@ namespace PelsaTor.Controls
                     _manualColumnWidthChanged = true;
             };
             dgvTable.CellDoubleClick += DgvTable_CellDoubleClick;
+            dgvTable.CellEndEdit += (s, e) =>
+            {
+                if (e.RowIndex < _currentTableData.Cells.Count && e.ColumnIndex < _currentTableData.Cells[e.RowIndex].Count)
+                    _currentTableData.Cells[e.RowIndex][e.ColumnIndex] = dgvTable.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString() ?? "";
+            };
 
             dgvTable.CellClick += DgvTable_CellClick;
             dgvTable.CellFormatting += DgvTable_CellFormatting;
@@ -1353,7 +1358,7 @@ namespace PelsaTor.Controls
             }
 
             if (dgvTable.Rows.Count > 0)
-                _currentTableData.RowHeight = dgvTable.Rows[0].Height;
+                _currentTableData.RowHeight = (int)Math.Round(dgvTable.Rows[0].Height * 72f / (GetDpi() * _previewZoom));
 
             // When the user has dragged a column, the pixel widths are turned back into points and
             // the trackbar follows their sum. Otherwise the trackbar total is spread over the
@@ -1473,8 +1478,8 @@ namespace PelsaTor.Controls
 
             // Setting these controls fires their change handlers, which write to the old
             // _currentTableData before it is replaced below.
-            numRows.Value = data.RowCount;
-            numCols.Value = data.ColumnCount;
+            numRows.Value = Math.Min(data.RowCount, numRows.Maximum);
+            numCols.Value = Math.Min(data.ColumnCount, numCols.Maximum);
             chkShowHeader.Checked = data.ShowHeader;
             numFontSize.Value = (decimal)data.FontSize;
             btnBorderColor.BackColor = data.BorderColor;
@@ -1506,9 +1511,9 @@ namespace PelsaTor.Controls
 
             _currentTotalWidthPoints = _currentTableData.ColumnWidths != null ? _currentTableData.ColumnWidths.Sum() : _currentTableData.ColumnCount * 80;
             _widthTrackBar.Maximum = (int)_maxWidthPoints;
-            // Unlike other paths, this value is not clamped to the maximum, so a stored total
-            // wider than the page makes the TrackBar throw.
-            _widthTrackBar.Value = (int)_currentTotalWidthPoints;
+            // Clamped like other paths, because a stored total wider than the page would make
+            // the TrackBar throw.
+            _widthTrackBar.Value = (int)Math.Min(_currentTotalWidthPoints, _maxWidthPoints);
 
             // The insert and delete spinners are limited to the current counts; they stay at their
             // initial maximums until an edit, insert or delete sets them.
@@ -1715,8 +1720,15 @@ namespace PelsaTor.Controls
             if (_rowButtonPanel == null || _colButtonPanel == null)
                 return;
 
+            var oldNavButtons = _rowButtonPanel.Controls.Cast<Control>().Concat(_colButtonPanel.Controls.Cast<Control>()).ToList();
             _rowButtonPanel.Controls.Clear();
             _colButtonPanel.Controls.Clear();
+            foreach (Control oldButton in oldNavButtons)
+            {
+                Font oldFont = oldButton.Font;
+                oldButton.Dispose();
+                oldFont.Dispose();
+            }
 
             for (int i = 0; i < _currentTableData.RowCount; i++)
             {
@@ -1914,8 +1926,8 @@ namespace PelsaTor.Controls
 
             _currentTableData = data;
 
-            numRows.Value = data.RowCount;
-            numCols.Value = data.ColumnCount;
+            numRows.Value = Math.Min(data.RowCount, numRows.Maximum);
+            numCols.Value = Math.Min(data.ColumnCount, numCols.Maximum);
             chkShowHeader.Checked = data.ShowHeader;
             numFontSize.Value = (decimal)data.FontSize;
             btnBorderColor.BackColor = data.BorderColor;
@@ -1923,9 +1935,9 @@ namespace PelsaTor.Controls
             btnTextColor.BackColor = data.TextColor;
 
             _currentTotalWidthPoints = data.ColumnWidths != null ? data.ColumnWidths.Sum() : data.ColumnCount * 80;
-            // Not clamped to the trackbar range, so a template wider than the page maximum makes
-            // this throw.
-            _widthTrackBar.Value = (int)_currentTotalWidthPoints;
+            // Clamped to the trackbar range, because a template wider than the page maximum
+            // would make this throw.
+            _widthTrackBar.Value = (int)Math.Min(_currentTotalWidthPoints, _maxWidthPoints);
 
             UpdateScaleLabels();
             UpdateDataGridView();
@@ -1996,18 +2008,26 @@ namespace PelsaTor.Controls
                 return;
             }
 
-            Directory.CreateDirectory(TemplatesFolder);
-            string filePath = Path.Combine(TemplatesFolder, name + ".json");
-
-            if (File.Exists(filePath))
+            try
             {
-                if (CustomMessageBox.Show("Шаблон с таким именем уже существует. Перезаписать?", "Подтверждение", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                    return;
-            }
+                Directory.CreateDirectory(TemplatesFolder);
+                string filePath = Path.Combine(TemplatesFolder, name + ".json");
 
-            var tableData = GetCurrentTableData();
-            string json = JsonConvert.SerializeObject(tableData, Formatting.Indented);
-            File.WriteAllText(filePath, json);
+                if (File.Exists(filePath))
+                {
+                    if (CustomMessageBox.Show("Шаблон с таким именем уже существует. Перезаписать?", "Подтверждение", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                        return;
+                }
+
+                var tableData = GetCurrentTableData();
+                string json = JsonConvert.SerializeObject(tableData, Formatting.Indented);
+                File.WriteAllText(filePath, json);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show("Ошибка сохранения шаблона: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             CustomMessageBox.Show("Шаблон сохранён.", "Успех", MessageBoxButtons.OK, MessageBoxIcon.Information);
             LoadTemplateList();
@@ -2402,8 +2422,8 @@ namespace PelsaTor.Controls
         }
         /// <summary>
         /// Fills data rows with dates from startDate, stepping stepDays and moving each date
-        /// forward to the next allowed weekday. An empty allowedDays list never ends the inner
-        /// loop, and a negative step moves backwards.
+        /// forward to the next allowed weekday. An empty allowedDays list allows every weekday,
+        /// and a negative step moves backwards.
         /// </summary>
         public void FillColumnWithDates(int colIndex, DateTime startDate, int stepDays, List<DayOfWeek> allowedDays, string dateFormat)
         {
@@ -2417,7 +2437,7 @@ namespace PelsaTor.Controls
             int dayCount = 0;
             for (int row = startRow; row < _currentTableData.RowCount; row++)
             {
-                while (!allowedDays.Contains(currentDate.DayOfWeek))
+                while (allowedDays.Count > 0 && !allowedDays.Contains(currentDate.DayOfWeek))
                 {
                     currentDate = currentDate.AddDays(1);
                 }
@@ -2548,7 +2568,7 @@ namespace PelsaTor.Controls
 
         /// <summary>
         /// Writes "percent% - result unit", where result = current * percent / 100; e.g. 200 and 15
-        /// gives "15% - 30.00". The value is parsed invariant first, then by current culture;
+        /// gives "15% - 30.00". The value is parsed by current culture first, then invariant;
         /// unparsable text counts as 0.
         /// </summary>
         public void ApplyPercentage(int rowIndex, int colIndex, double percent, bool addUnit, string unit)
@@ -2558,8 +2578,8 @@ namespace PelsaTor.Controls
             string currentText = _currentTableData.Cells[rowIndex][colIndex];
             double current = 0;
 
-            if (!double.TryParse(currentText, NumberStyles.Any, CultureInfo.InvariantCulture, out current))
-                double.TryParse(currentText, out current);
+            if (!double.TryParse(currentText, out current))
+                double.TryParse(currentText, NumberStyles.Any, CultureInfo.InvariantCulture, out current);
 
             double result = current * (percent / 100.0);
             string text;
@@ -2716,7 +2736,7 @@ namespace PelsaTor.Controls
             for (int row = startRow; row < _currentTableData.RowCount; row++)
             {
                 string val = (row < _currentTableData.Cells.Count && colIndex < _currentTableData.Cells[row].Count)
-                    ? _currentTableData.Cells[row][colIndex]
+                    ? _currentTableData.Cells[row][colIndex] ?? ""
                     : "";
                 if (!valueToRows.ContainsKey(val))
                     valueToRows[val] = new List<int>();
@@ -2937,10 +2957,10 @@ namespace PelsaTor.Controls
                 for (int i = 0; i < _currentTableData.RowCount; i++)
                     _currentTableData.RowHeights[i] = _currentTableData.RowHeight;
 
-                // numRows and numCols have maximums of 50 and 20; a larger CSV throws here after
-                // the data has already been replaced.
-                numRows.Value = _currentTableData.RowCount;
-                numCols.Value = _currentTableData.ColumnCount;
+                // numRows and numCols have maximums of 50 and 20; a larger CSV shows the maximum
+                // in the spinners while keeping all imported rows and columns.
+                numRows.Value = Math.Min(_currentTableData.RowCount, numRows.Maximum);
+                numCols.Value = Math.Min(_currentTableData.ColumnCount, numCols.Maximum);
                 UpdateDataGridView();
                 UpdateNavigationButtons();
                 _isModified = true;
