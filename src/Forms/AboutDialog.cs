@@ -135,7 +135,7 @@ namespace PelsaTor.Forms
             };
 
             // contentPanel still has its default width here because docking has not run, so this X
-            // is only provisional; the form's Resize handler re-centres the logo.
+            // is only provisional; the logo is re-centred after docking and on every form resize.
             PictureBox logo = new PictureBox
             {
                 Size = new Size(64, 64),
@@ -267,6 +267,7 @@ namespace PelsaTor.Forms
                 logo.Location = new Point((contentPanel.ClientSize.Width - logo.Width) / 2, 25);
             };
             btnClose.Location = new Point(titleBar.ClientSize.Width - 35, 5);
+            logo.Location = new Point((contentPanel.ClientSize.Width - logo.Width) / 2, 25);
 
             AcceptButton = btnOk;
             // Escape triggers the close button; Enter triggers OK.
