@@ -152,6 +152,7 @@ namespace PelsaTor.Forms
             CancelButton = btnCancel;
 
             this.Resize += delegate { btnClose.Location = new Point(ClientSize.Width - 35, 5); };
+            btnClose.Location = new Point(ClientSize.Width - 35, 5);
         }
     }
 }
