@@ -658,8 +658,8 @@ namespace PelsaTor.Forms
             {
                 string cellValue = _editor?.GetCellValue(_rowIndex, _colIndex) ?? "";
                 double originalValue = 0;
-                if (!double.TryParse(cellValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out originalValue))
-                    double.TryParse(cellValue, out originalValue);
+                if (!double.TryParse(cellValue, out originalValue))
+                    double.TryParse(cellValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out originalValue);
                 using (PercentInputDialog dlg = new PercentInputDialog(originalValue))
                 {
                     if (dlg.ShowDialog() == DialogResult.OK)
@@ -724,6 +724,7 @@ namespace PelsaTor.Forms
             {
                 _btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
             };
+            _btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
         }
 
         #endregion
