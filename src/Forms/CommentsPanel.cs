@@ -457,7 +457,7 @@ namespace PelsaTor.Forms
             // Every load starts at the top, including the reload after a reply is sent.
             _repliesScrollBar.Value = 0;
 
-            int textWidth = (_repliesPanel.Width - 24);
+            int textWidth = (_repliesPanel.Width - 24 - 10);
             _replyHeights.Clear();
 
             foreach (var reply in _replyAnnotations)
@@ -549,8 +549,8 @@ namespace PelsaTor.Forms
                     break;
 
                 Annotation reply = _replyAnnotations[i];
-                // Height minus 2 leaves a 2 px gap between stacked items. The width, panel width
-                // less 24, is the same value LoadReplies measures against.
+                // Height minus 2 leaves a 2 px gap between stacked items. The width is panel width
+                // less 24; the text rectangle inside it, 10 px narrower, is what LoadReplies measures against.
                 Rectangle itemRect = new Rectangle(5, currentY, _repliesPanel.Width - 24, itemHeight - 2);
 
                 using (SolidBrush bg = new SolidBrush(Color.FromArgb(240, 240, 245)))
