@@ -173,14 +173,14 @@ namespace PelsaTor.Forms
             if (_numConvMM.Value != 0)
             {
                 float px = (float)_numConvMM.Value / 25.4f * dpi;
-                // A result above 100000 throws, because it exceeds the field's Maximum.
-                _numConvPx.Value = (decimal)Math.Round(px, 0);
+                // A result above 100000 is capped at the field's Maximum.
+                _numConvPx.Value = Math.Min(_numConvPx.Maximum, (decimal)Math.Round(px, 0));
             }
             else if (_numConvPx.Value != 0)
             {
                 // A dpi of 0 gives infinity, and the decimal cast then throws.
                 float mm = (float)_numConvPx.Value / dpi * 25.4f;
-                _numConvMM.Value = (decimal)Math.Round(mm, 1);
+                _numConvMM.Value = Math.Min(_numConvMM.Maximum, (decimal)Math.Round(mm, 1));
             }
             else
             {
