@@ -983,11 +983,10 @@ namespace PelsaTor.Forms
 
             try
             {
-                // The image is decoded while the stream is open and the stream is closed right
-                // after. _previewImage is disposed before it is replaced and again when the form
-                // closes.
-                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
-                    _previewImage = System.Drawing.Image.FromStream(fs);
+                // The file is read into memory and the image keeps its memory stream for as long
+                // as it lives. _previewImage is disposed before it is replaced and again when the
+                // form closes.
+                _previewImage = System.Drawing.Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
                 _previewBox.Image = _previewImage;
 
                 // Пропорции: если помещается — CenterImage (реальный размер),
