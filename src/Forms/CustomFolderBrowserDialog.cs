@@ -267,6 +267,7 @@ namespace PelsaTor.Forms
                 btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
                 UpdateScrollBar();
             };
+            btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
         }
 
         private void InitializeIconList()
@@ -911,9 +912,9 @@ namespace PelsaTor.Forms
         {
             if (treeFolders == null || _contentPanel == null) return;
 
-            // Every node counts, including those under collapsed branches and "..." placeholders.
+            // Only visible nodes count; those under collapsed branches are skipped.
             // The tree height is this count times ItemHeight.
-            int totalNodes = treeFolders.GetNodeCount(true);
+            int totalNodes = CountVisibleNodes(treeFolders.Nodes);
             if (totalNodes == 0)
             {
                 treeFolders.Height = 0;
@@ -933,6 +934,18 @@ namespace PelsaTor.Forms
             treeFolders.Width = _contentPanel.Width;
 
             UpdateScrollBar();
+        }
+
+        private static int CountVisibleNodes(TreeNodeCollection nodes)
+        {
+            int count = 0;
+            foreach (TreeNode n in nodes)
+            {
+                count++;
+                if (n.IsExpanded)
+                    count += CountVisibleNodes(n.Nodes);
+            }
+            return count;
         }
 
         private void UpdateScrollBar()
@@ -1086,6 +1099,7 @@ namespace PelsaTor.Forms
 
             _imageFiles.Clear();
             _currentImageIndex = -1;
+            _cropRectPercent = new RectangleF(0, 0, 1, 1);
 
             if (node?.Tag == null)
             {
@@ -1178,7 +1192,8 @@ namespace PelsaTor.Forms
             try
             {
                 using (var stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
-                    _previewImage = Image.FromStream(stream);
+                using (var loaded = Image.FromStream(stream))
+                    _previewImage = new Bitmap(loaded);
 
                 _previewBox.Image = _previewImage;
 
@@ -1221,8 +1236,7 @@ namespace PelsaTor.Forms
             {
                 // A node is found only if its branch has already been expanded. The preview also
                 // pages through .bmp, .gif, .tif and .webp files, which the tree never lists. For
-                // those, the fallback sets the paths directly and the tree selection stays on the
-                // previous node.
+                // those, the fallback sets the paths directly and clears the tree selection.
                 var node = FindNodeByTag(treeFolders.Nodes, path);
                 if (node != null)
                 {
@@ -1234,6 +1248,7 @@ namespace PelsaTor.Forms
                 else
                 {
                     // fallback: сами выставляем selectedPath и папку
+                    treeFolders.SelectedNode = null;
                     selectedPath = path;
                     _selectedFolder = Path.GetDirectoryName(path);
                 }
@@ -1242,8 +1257,7 @@ namespace PelsaTor.Forms
             {
                 _navigating = false;
             }
-            // This uses treeFolders.SelectedNode. After the fallback, that node may not be the
-            // image now shown.
+            // This uses treeFolders.SelectedNode. After the fallback, no node is selected.
             UpdateActionButton(); // финальный пересчёт по факту selectedPath/selectedNode
         }
 
