@@ -145,6 +145,7 @@ namespace PelsaTor.Forms
             _contentPanel.Controls.Add(cmbFormat);
 
             this.Resize += (s, e) => { _btnClose.Location = new Point(this.ClientSize.Width - 35, 5); };
+            _btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
             this.AcceptButton = btnOk;
             this.CancelButton = btnCancel;
         }
