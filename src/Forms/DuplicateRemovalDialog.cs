@@ -152,6 +152,7 @@ namespace PelsaTor.Forms
                 Padding = new Padding(10)
             };
             this.Controls.Add(contentPanel);
+            contentPanel.BringToFront();
 
             Label lbl = new Label
             {
@@ -201,6 +202,7 @@ namespace PelsaTor.Forms
             {
                 btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
             };
+            btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
         }
 
         /// <summary>
