@@ -232,7 +232,7 @@ namespace PelsaTor.Forms
             float previewPx = pt * dpiY / 72f;
             if (previewPx < 4) previewPx = 4;
             if (previewPx > 120) previewPx = 120;
-            _lblPreview.Font = new Font("Segoe UI", previewPx, FontStyle.Regular);
+            _lblPreview.Font = new Font("Segoe UI", previewPx, FontStyle.Regular, GraphicsUnit.Pixel);
         }
     }
 }
