@@ -46,9 +46,8 @@ namespace PelsaTor.Forms
 
             LoadHistory();
 
-            // The lambda is attached to the history object of the page that is current at
-            // construction time.
-            _pdfViewer.CurrentPageHistory.HistoryChanged += (s, e) => LoadHistory();
+            // The viewer raises this for every page's history, also ones created or replaced later.
+            _pdfViewer.CurrentPageHistoryChanged += (s, e) => LoadHistory();
             _pdfViewer.PageChanged += (s, page) =>
             {
                 _lblPageInfo.Text = $"Страница {page + 1}";
