@@ -78,9 +78,9 @@ namespace PelsaTor.Forms
 
             lblStatus = new Label { Text = "Файлов не выбрано", Location = new Point(10, 450), Size = new Size(200, 25), Font = new Font("Segoe UI", 9, FontStyle.Italic), ForeColor = Color.DimGray };
 
-            btnMerge = new Button { Text = "Объединить", Location = new Point(350, 390), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(0, 150, 100), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 }, Font = new Font("Segoe UI", 9, FontStyle.Bold), Enabled = false };
+            btnMerge = new Button { Text = "Объединить", Location = new Point(350, 440), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(0, 150, 100), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 }, Font = new Font("Segoe UI", 9, FontStyle.Bold), Enabled = false };
             btnMerge.Click += BtnMerge_Click;
-            btnCancel = new Button { Text = "Отмена", Location = new Point(490, 390), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(100, 100, 100), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 }, Font = new Font("Segoe UI", 9, FontStyle.Bold), DialogResult = DialogResult.Cancel };
+            btnCancel = new Button { Text = "Отмена", Location = new Point(490, 440), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(100, 100, 100), ForeColor = Color.White, FlatAppearance = { BorderSize = 0 }, Font = new Font("Segoe UI", 9, FontStyle.Bold), DialogResult = DialogResult.Cancel };
             btnCancel.Click += (s, e) => this.Close();
 
             contentPanel.Controls.Add(lblInfo); contentPanel.Controls.Add(lstFiles); contentPanel.Controls.Add(btnPanel); contentPanel.Controls.Add(lblStatus);
