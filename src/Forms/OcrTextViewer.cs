@@ -41,6 +41,7 @@ namespace PelsaTor.Forms
         private Panel _overflowIndicator;
         private bool _splitMode = false;
         private List<string> _blocks = new List<string>();
+        private string _textBeforeSplit = string.Empty;
 
         public OcrTextViewer(PdfViewer viewer, int pageNumber, string recognizedText)
         {
@@ -164,6 +165,7 @@ namespace PelsaTor.Forms
                 _splitMode = !_splitMode;
                 if (_splitMode)
                 {
+                    _textBeforeSplit = _richTextBox.Text;
                     _blocks.Clear();
                     btnSplitBlocks.Text = "Отменить";
                     btnAddBlock.Visible = true;
@@ -172,7 +174,7 @@ namespace PelsaTor.Forms
                 }
                 else
                 {
-                    _richTextBox.Text = string.Join(Environment.NewLine, _originalLines);
+                    _richTextBox.Text = _textBeforeSplit;
                     _blocks.Clear();
                     btnSplitBlocks.Text = "Разделить";
                     btnAddBlock.Visible = false;
@@ -236,6 +238,7 @@ namespace PelsaTor.Forms
                 btnClose.Location = new Point(ClientSize.Width - 35, 5);
                 UpdateScrollBar();
             };
+            btnClose.Location = new Point(ClientSize.Width - 35, 5);
         }
 
         private void CalculatePageSize()
