@@ -341,6 +341,7 @@ namespace PelsaTor.Forms
 
             Shown += (s, e) =>
             {
+                btnClose.Location = new Point(ClientSize.Width - CONTENT_BOTTOM_MARGIN, 5);
                 _contentPanel.Width = _scrollablePanel.ClientSize.Width - LEFT_INDENT;
                 _clbPages.Width = _contentPanel.Width - LEFT_INDENT - 10;
                 UpdateContentSize();
