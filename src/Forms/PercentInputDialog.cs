@@ -141,6 +141,7 @@ namespace PelsaTor.Forms
                 Padding = new Padding(15)
             };
             this.Controls.Add(contentPanel);
+            contentPanel.BringToFront();
 
             int y = 15;
             Label lblCurrent = new Label
@@ -212,6 +213,7 @@ namespace PelsaTor.Forms
             {
                 btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
             };
+            btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
         }
     }
 }
