@@ -69,6 +69,7 @@ namespace PelsaTor.Forms
                 BackColor = Color.FromArgb(212, 12, 12),
                 ForeColor = Color.White,
                 Size = new Size(30, 25),
+                Location = new Point(this.ClientSize.Width - 30 - 5, 5),
                 FlatAppearance = { BorderSize = 0 }
             };
             closeBtn.Click += (s, e) => { this.DialogResult = DialogResult.Cancel; this.Close(); };
