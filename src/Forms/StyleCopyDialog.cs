@@ -139,6 +139,7 @@ namespace PelsaTor.Forms
                 Padding = new Padding(15)
             };
             Controls.Add(fieldPanel);
+            fieldPanel.BringToFront();
 
             // Instructions
             int yPos = 15;
@@ -211,6 +212,7 @@ namespace PelsaTor.Forms
             CancelButton = btnCancel;
 
             Resize += (s, e) => { btnClose.Location = new Point(ClientSize.Width - 35, 5); };
+            btnClose.Location = new Point(ClientSize.Width - 35, 5);
         }
     }
 }
