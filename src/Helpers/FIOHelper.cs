@@ -39,6 +39,8 @@ namespace PelsaTor.Helpers
                 if (patronymicEndings.Any(ending => lower.EndsWith(ending)))
                 {
                     // With several matches the last matching word is taken as the patronymic.
+                    if (foundPatronymic != null)
+                        nameCandidates.Add(foundPatronymic);
                     foundPatronymic = part;
                     // Пропускаем это слово, не добавляем в nameCandidates
                     continue;
