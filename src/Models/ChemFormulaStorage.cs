@@ -15,6 +15,7 @@ namespace PelsaTor.Models
     {
         private readonly string _filePath;
         private List<ChemFormulaData> _formulas;
+        private bool _loadFailed;
 
         public ChemFormulaStorage(string pdfPath)
         {
@@ -43,8 +44,9 @@ namespace PelsaTor.Models
                 }
                 catch (Exception ex)
                 {
-                    // On a read or parse error the list stays empty and the next Save overwrites
-                    // the file with that empty list.
+                    // On a read or parse error the list stays empty, and the next Save first keeps
+                    // a copy of the unreadable file.
+                    _loadFailed = true;
                     PelsaTor.Forms.CustomMessageBox.Show($"Ошибка загрузки химических формул: {ex.Message}", "Информация", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
             }
@@ -74,6 +76,12 @@ namespace PelsaTor.Models
                     TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto
                 };
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(_formulas, settings);
+                if (_loadFailed)
+                {
+                    if (File.Exists(_filePath))
+                        File.Copy(_filePath, _filePath + ".bak", true);
+                    _loadFailed = false;
+                }
                 File.WriteAllText(_filePath, json);
             }
             catch (Exception ex)
@@ -163,6 +171,7 @@ namespace PelsaTor.Models
                 catch (Exception) { }
             }
             _formulas = new List<ChemFormulaData>(); // очищаем память
+            _loadFailed = false;
         }
     }
 
