@@ -18,6 +18,7 @@ namespace PelsaTor.Models
     {
         private readonly string _filePath;
         private List<FormulaData> _formulas;
+        private bool _loadFailed;
         public List<FormulaData> GetAllFormulas()
         {
             return _formulas.ToList();
@@ -49,8 +50,9 @@ namespace PelsaTor.Models
                 }
                 catch (Exception ex)
                 {
-                    // After a failed load the list is empty, and the next Save overwrites the
-                    // unreadable file.
+                    // After a failed load the list is empty, and the next Save first keeps a copy
+                    // of the unreadable file.
+                    _loadFailed = true;
                     PelsaTor.Forms.CustomMessageBox.Show($"Ошибка загрузки формул: {ex.Message}", "Информация", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
             }
@@ -80,6 +82,12 @@ namespace PelsaTor.Models
                     TypeNameHandling = TypeNameHandling.Auto
                 };
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(_formulas, settings);
+                if (_loadFailed)
+                {
+                    if (File.Exists(_filePath))
+                        File.Copy(_filePath, _filePath + ".bak", true);
+                    _loadFailed = false;
+                }
                 // The whole list is rewritten each time; a failed write is only reported to the
                 // user.
                 File.WriteAllText(_filePath, json);
