@@ -154,6 +154,7 @@ namespace PelsaTor.Models
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -213,7 +214,7 @@ namespace PelsaTor.Models
                 if (File.Exists(annotationsPath))
                 {
                     var json = File.ReadAllText(annotationsPath);
-                    var annotations = JsonSerializer.Deserialize<List<Annotation>>(json);
+                    var annotations = JsonSerializer.Deserialize<List<Annotation>>(json, GetAnnotationJsonOptions());
                     Annotations.AddRange(annotations);
                 }
             }
