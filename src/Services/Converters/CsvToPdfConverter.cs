@@ -252,6 +252,18 @@ namespace PelsaTor.Services.Converters
         private static List<List<string>> ParseCsv(string[] lines)
         {
             var rows = new List<List<string>>();
+            // The header line decides the separator: an unquoted semicolon there means
+            // semicolon-separated.
+            char delim = ',';
+            foreach (string l in lines)
+            {
+                if (l.Length == 0) continue;
+                bool quoted = false;
+                foreach (char c in l)
+                    if (c == '"') quoted = !quoted;
+                    else if (c == ';' && !quoted) { delim = ';'; break; }
+                break;
+            }
             foreach (string line in lines)
             {
                 var row = new List<string>();
@@ -277,7 +289,7 @@ namespace PelsaTor.Services.Converters
                         // A quote opens a quoted section even in the middle of a field, and is not
                         // kept.
                         if (ch == '"') inQuotes = true;
-                        else if (ch == ';' || ch == ',')
+                        else if (ch == delim)
                         { row.Add(cur.ToString()); cur.Clear(); }
                         else cur.Append(ch);
                     }
