@@ -58,7 +58,7 @@ namespace PelsaTor.Services.Converters
                 {
                     // Splitting on '\n' leaves the '\r' of CRLF endings.
                     string cleanLine = rawLine.TrimEnd('\r');
-                    foreach (string wrappedLine in WrapLine(cleanLine, gfx, font, maxWidth))
+                    foreach (string wrappedLine in new List<string>(WrapLine(cleanLine, gfx, font, maxWidth)))
                     {
                         // A new page starts when the next line's bottom would pass the bottom
                         // margin, which leaves 842 − 80 = 762 points per page.
