@@ -139,7 +139,7 @@ namespace PelsaTor.Services
             string lhs = normalizedExpression.Substring(0, eqIndex).Trim();
             // Only a bare name on the left makes an assignment. "x + 1 = 3" and "? = x" count as
             // equations, "x = 3" does not.
-            return !Regex.IsMatch(lhs, @"^[A-Za-zА-Яа-я_][A-Za-zА-Яа-я0-9_]*$");
+            return !Regex.IsMatch(lhs, @"^[A-Za-zА-Яа-яЁё_][A-Za-zА-Яа-яЁё0-9_]*$");
         }
 
         /// <summary>
@@ -784,7 +784,7 @@ namespace PelsaTor.Services
         private static void ScanNames(string text, HashSet<string> reserved, HashSet<string> target)
         {
             // Digits may follow a name's first character but never start it, so "2x" yields "x".
-            foreach (Match m in Regex.Matches(text, @"[A-Za-zА-Яа-я_][A-Za-zА-Яа-я0-9_]*"))
+            foreach (Match m in Regex.Matches(text, @"[A-Za-zА-Яа-яЁё_][A-Za-zА-Яа-яЁё0-9_]*"))
             {
                 if (!reserved.Contains(m.Value))
                     target.Add(m.Value);
@@ -795,7 +795,7 @@ namespace PelsaTor.Services
         {
             var reserved = ReservedNames();
             var result = new List<string>();
-            foreach (Match m in Regex.Matches(expr, @"[A-Za-zА-Яа-я_][A-Za-zА-Яа-я0-9_]*"))
+            foreach (Match m in Regex.Matches(expr, @"[A-Za-zА-Яа-яЁё_][A-Za-zА-Яа-яЁё0-9_]*"))
             {
                 string name = m.Value;
                 if (reserved.Contains(name)) continue;
@@ -813,7 +813,7 @@ namespace PelsaTor.Services
         public static bool IsSimpleIdentifier(string? s)
         {
             if (string.IsNullOrEmpty(s)) return false;
-            return Regex.IsMatch(s, @"^[A-Za-zА-Яа-я_][A-Za-zА-Яа-я0-9_]*$");
+            return Regex.IsMatch(s, @"^[A-Za-zА-Яа-яЁё_][A-Za-zА-Яа-яЁё0-9_]*$");
         }
 
         private static HashSet<string> ReservedNames()

@@ -164,9 +164,9 @@ namespace AngouriMath
             return new Entity.Number(v);
         }
 
-        // The same name characters FormulaSolverService scans: [A-Za-zА-Яа-я_][A-Za-zА-Яа-я0-9_]*
+        // The same name characters FormulaSolverService scans: [A-Za-zА-Яа-яЁё_][A-Za-zА-Яа-яЁё0-9_]*
         private static bool IsNameStart(char c) =>
-            (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= 'А' && c <= 'я') || c == '_';
+            (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= 'А' && c <= 'я') || c == 'Ё' || c == 'ё' || c == '_';
 
         private static bool IsNamePart(char c) => IsNameStart(c) || (c >= '0' && c <= '9');
 
