@@ -63,8 +63,11 @@ namespace PelsaTor.Services
             var action = _actions[_currentIndex];
             // The flag is set before Revert so the reverted entry already counts as inactive for
             // anything that reads IsCanceled during the call.
-            action.IsCanceled = true;
-            action.Revert();
+            if (!action.IsCanceled)
+            {
+                action.IsCanceled = true;
+                action.Revert();
+            }
             _currentIndex--;
 
             OnHistoryChanged();
@@ -78,8 +81,11 @@ namespace PelsaTor.Services
 
             _currentIndex++;
             var action = _actions[_currentIndex];
-            action.IsCanceled = false;
-            action.Apply();
+            if (action.IsCanceled)
+            {
+                action.IsCanceled = false;
+                action.Apply();
+            }
 
             OnHistoryChanged();
             NeedSave?.Invoke(this, EventArgs.Empty);
@@ -97,7 +103,11 @@ namespace PelsaTor.Services
                 // the target.
                 for (int i = _currentIndex + 1; i <= targetIndex; i++)
                 {
-                    _actions[i].Apply();
+                    if (_actions[i].IsCanceled)
+                    {
+                        _actions[i].IsCanceled = false;
+                        _actions[i].Apply();
+                    }
                 }
             }
             else
@@ -106,11 +116,15 @@ namespace PelsaTor.Services
                 // newest first so later edits come off before earlier ones.
                 for (int i = _currentIndex; i > targetIndex; i--)
                 {
-                    _actions[i].Revert();
+                    if (!_actions[i].IsCanceled)
+                    {
+                        _actions[i].IsCanceled = true;
+                        _actions[i].Revert();
+                    }
                 }
             }
 
-            // Jumping does not touch IsCanceled and does not raise NeedSave, unlike Undo and Redo.
+            // Jumping updates IsCanceled like Undo and Redo, but does not raise NeedSave.
             _currentIndex = targetIndex;
             OnHistoryChanged();
         }
