@@ -241,15 +241,17 @@ namespace PelsaTor.Services
 
             string flagPath = Path.Combine(Application.StartupPath, "Resources", "flag.png");
 
-            // The editor draws the note at the offset position, but the stored reply copies the
-            // parent's bounds. So the hover hit test finds the parent or reply at the same spot,
-            // whichever comes first in the list.
+            // The editor draws the note at the offset position, and the stored reply's bounds are
+            // moved from the parent's by the same offset.
             _editor.AddNote(CurrentPage, position, replyText, author, flagPath);
+
+            var replyBounds = parentComment.Bounds;
+            replyBounds.Offset((int)offset, (int)offset);
 
             var replyAnnotation = new Annotation
             {
                 PageNumber = CurrentPage,
-                Bounds = parentComment.Bounds,
+                Bounds = replyBounds,
                 Color = Color.FromArgb(100, 150, 200),
                 Type = AnnotationType.Note,
                 Text = flagPath,
