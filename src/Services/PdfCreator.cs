@@ -34,6 +34,9 @@ namespace PelsaTor.Services
                 throw new ArgumentException("Путь сохранения не может быть пустым", nameof(outputPath));
             }
 
+            _pdfDocument?.Dispose();
+            _pdfDocument = new PdfDocument();
+
             // Создаем страницы
             for (int i = 0; i < pageCount; i++)
             {
