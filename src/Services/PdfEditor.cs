@@ -75,11 +75,11 @@ namespace PelsaTor.Services
             if (replacement.PageNumber < 0 || replacement.PageNumber >= _pdfDocument.PageCount)
                 throw new ArgumentOutOfRangeException(nameof(replacement.PageNumber));
 
-            // Prepend places this drawing in the content stream before the page's existing
+            // Append places this drawing in the content stream after the page's existing
             // content.
             using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(
                 _pdfDocument.Pages[replacement.PageNumber],
-                PdfSharp.Drawing.XGraphicsPdfPageOptions.Prepend))
+                PdfSharp.Drawing.XGraphicsPdfPageOptions.Append))
             {
                 var rect = ConvertToPoints(replacement.Position);
                 var background = new PdfSharp.Drawing.XSolidBrush(PdfSharp.Drawing.XColors.White);
@@ -163,9 +163,10 @@ namespace PelsaTor.Services
 
             // Pads the annotation 2 points beyond the badge on each side: from X−2 to X+16, an
             // 18-point square.
+            double pageHeight = (double)page.Height;
             annotation.Rectangle = new PdfSharp.Pdf.PdfRectangle(
-                new PdfSharp.Drawing.XPoint(position.X - 2, position.Y - 2),
-                new PdfSharp.Drawing.XPoint(position.X + 16, position.Y + 16)
+                new PdfSharp.Drawing.XPoint(position.X - 2, pageHeight - position.Y - 16),
+                new PdfSharp.Drawing.XPoint(position.X + 16, pageHeight - position.Y + 2)
             );
 
             page.Annotations.Add(annotation);
@@ -380,10 +381,11 @@ namespace PelsaTor.Services
                     float pageWidth = (float)(double)page.Width;
                     float pageHeight = (float)(double)page.Height;
                     // Example: text 100×20 points wide gives steps of 150 horizontally and 40
-                    // vertically. A step of zero, from empty text, would keep the loops from ever
-                    // ending.
+                    // vertically. A step of zero, from empty text, draws nothing.
                     float stepX = (float)(textSize.Width * 1.5);
                     float stepY = (float)(textSize.Height * 2.0);
+                    if (stepX <= 0 || stepY <= 0)
+                        return;
 
                     // The grid runs from minus one page size to two page sizes, so tiles rotated
                     // about their own origin still cover the whole page.
