@@ -47,15 +47,37 @@ namespace PelsaTor.Services
                     // numbering of the result.
                     foreach (var file in sourceFiles)
                     {
+                        var meta = DocumentMetadata.Load(file);
                         // Import mode is required by PdfSharp to copy pages into another document;
-                        // every PDF page is copied, including pages absent from ActivePages.
+                        // every page counted by the metadata is copied, including pages absent from
+                        // ActivePages, and metadata-only pages are added as blank pages.
                         using (var srcDoc = PdfReader.Open(file, PdfDocumentOpenMode.Import))
                         {
-                            for (int i = 0; i < srcDoc.PageCount; i++)
-                                mergedDoc.AddPage(srcDoc.Pages[i]);
+                            // A PDF without metadata reports TotalPages 0; all its pages still count.
+                            meta.TotalPages = Math.Max(meta.TotalPages, srcDoc.PageCount);
+                            for (int i = 0; i < meta.TotalPages; i++)
+                            {
+                                if (i < srcDoc.PageCount)
+                                {
+                                    mergedDoc.AddPage(srcDoc.Pages[i]);
+                                }
+                                else
+                                {
+                                    var newPage = mergedDoc.AddPage();
+                                    var blankSize = meta.GetPageSize(i);
+                                    if (blankSize != null)
+                                    {
+                                        newPage.Width = blankSize.Width;
+                                        newPage.Height = blankSize.Height;
+                                    }
+                                    else
+                                    {
+                                        newPage.Width = 595;
+                                        newPage.Height = 842;
+                                    }
+                                }
+                            }
                         }
-
-                        var meta = DocumentMetadata.Load(file);
                         // Sidecar data is walked by metadata page count, not by the PDF's page
                         // count, and the offset below also advances by TotalPages.
                         for (int pageIdx = 0; pageIdx < meta.TotalPages; pageIdx++)

@@ -45,21 +45,35 @@ namespace PelsaTor.Services
                     // Обрабатываем каждый входящий файл
                     foreach (string file in sourceFiles)
                     {
+                        // Загружаем метаданные исходного документа
+                        DocumentMetadata metadata = DocumentMetadata.Load(file);
+
                         // Открываем исходный PDF
                         using (PdfDocument inputDocument = PdfReader.Open(file, PdfDocumentOpenMode.Import))
                         {
+                            // A PDF without metadata reports TotalPages 0; all its pages still count,
+                            // and pages kept only in metadata are added blank, so the offset below
+                            // matches the merged PDF.
+                            metadata.TotalPages = Math.Max(metadata.TotalPages, inputDocument.PageCount);
                             // Копируем страницы в выходной документ
-                            for (int i = 0; i < inputDocument.PageCount; i++)
+                            for (int i = 0; i < metadata.TotalPages; i++)
                             {
                                 // Every physical page is copied, whether or not it is in
                                 // ActivePages. Only the annotation and page-size steps below skip
                                 // deleted pages.
-                                outputDocument.AddPage(inputDocument.Pages[i]);
+                                if (i < inputDocument.PageCount)
+                                {
+                                    outputDocument.AddPage(inputDocument.Pages[i]);
+                                }
+                                else
+                                {
+                                    PdfPage blankPage = outputDocument.AddPage();
+                                    PageSizeInfo blankSize = metadata.GetPageSize(i);
+                                    blankPage.Width = blankSize != null ? blankSize.Width : 595;
+                                    blankPage.Height = blankSize != null ? blankSize.Height : 842;
+                                }
                             }
                         }
-
-                        // Загружаем метаданные исходного документа
-                        DocumentMetadata metadata = DocumentMetadata.Load(file);
 
                         // Обрабатываем аннотации (пропускаем удалённые страницы)
                         for (int i = 0; i < metadata.TotalPages; i++)
