@@ -260,7 +260,7 @@ namespace PelsaTor.Controls
 
             for (int i = 0; i < totalLines; i++)
             {
-                int lineStart = _textEditor.GetFirstCharIndexFromLine(i);
+                int lineStart = _textEditor.Lines.Take(i).Sum(l => l.Length + 1);
                 if (lineStart < 0) continue;
                 // Empty lines are skipped without resetting the counter, so numbering runs through
                 // the whole text as one list.
