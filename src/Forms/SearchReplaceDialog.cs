@@ -288,6 +288,7 @@ namespace PelsaTor.Forms
             {
                 btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
             };
+            btnClose.Location = new Point(this.ClientSize.Width - 35, 5);
         }
 
         private void BtnFind_Click(object sender, EventArgs e)

@@ -321,6 +321,7 @@ namespace PelsaTor.Forms
                 paramPanel.Width = ClientSize.Width - 40;
                 quickPanel.Width = ClientSize.Width - 40;
             };
+            btnClose.Location = new Point(ClientSize.Width - 35, 5);
             AcceptButton = btnOk;
             CancelButton = btnCancel;
         }
