@@ -63,6 +63,7 @@ namespace PelsaTor.Controls
         /// True only while LoadFormulaForEditing rebuilds the lines.
         /// </summary>
         private bool _isLoadingFromStorage = false;
+        private bool _lastSaveFailed = false;
 
         private Button _btnEditFormulas;
         private Panel _formulasListPanel;
@@ -596,6 +597,12 @@ namespace PelsaTor.Controls
             btnSaveFormula.Click += (s, e) =>
             {
                 SaveToStorage();
+                if (_lastSaveFailed)
+                {
+                    CustomMessageBox.Show("Не удалось сохранить формулу", "Ошибка",
+                              MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 Color originalColor = btnSaveFormula.BackColor;
                 btnSaveFormula.BackColor = Color.FromArgb(0, 150, 100);
                 Timer timer = new Timer { Interval = 500 };
@@ -1108,10 +1115,10 @@ namespace PelsaTor.Controls
             // Находим индекс в стеке и удаляем лишние панели
             int index = _panelStack.ToList().IndexOf(target);
             // Stack.ToList lists from top to bottom, so index 0 is the most recently pushed panel.
-            // Panels are then popped until Count equals index + 1.
+            // The stack holds only earlier panels, so the target and everything above it are popped.
             if (index >= 0)
             {
-                while (_panelStack.Count > index + 1)
+                for (int i = 0; i <= index; i++)
                 {
                     _panelStack.Pop();
                 }
@@ -1137,7 +1144,9 @@ namespace PelsaTor.Controls
                 // Index 0 is the "ПРОСМОТР:" label added in InitializeComponent, and everything
                 // after it is the previous preview area. This relies on that label staying the
                 // first child of _previewPanel.
+                Control removed = _previewPanel.Controls[1];
                 _previewPanel.Controls.RemoveAt(1);
+                removed.Dispose();
             }
 
             // Создаем область предпросмотра
@@ -1353,6 +1362,7 @@ namespace PelsaTor.Controls
             _currentDocumentPath = documentPath;
             _formulaEditStorage = new FormulaEditStorage(documentPath);
             _formulaEditStorage.DataChanged += OnFormulaEditStorageChanged;
+            _currentEditingFormulaId = null;
 
             // Новый документ — закрываем панель формул, если она была открыта
             if (_isFormulasPanelVisible)
@@ -1478,6 +1488,7 @@ namespace PelsaTor.Controls
                 currentText == "введите основу" || currentText == "введите текст")
             {
                 currentText = "";
+                selectionStart = 0;
                 textBox.Text = "";
                 textBox.ForeColor = SystemColors.WindowText;
             }
@@ -2519,6 +2530,7 @@ namespace PelsaTor.Controls
         // Сохранение текущей формулы в хранилище
         public void SaveToStorage()
         {
+            _lastSaveFailed = false;
             // Не сохраняем, если мы в режиме загрузки или нет пути к документу
             if (_isLoadingFromStorage)
                 return;
@@ -2529,7 +2541,7 @@ namespace PelsaTor.Controls
                 if (!string.IsNullOrEmpty(_currentEditingFormulaId))
                 {
                     // Обновляем существующую формулу
-                    _formulaEditStorage.UpdateFormula(_currentEditingFormulaId, _formulaLines);
+                    _lastSaveFailed = !_formulaEditStorage.UpdateFormula(_currentEditingFormulaId, _formulaLines);
                 }
                 else
                 {
@@ -2691,6 +2703,7 @@ namespace PelsaTor.Controls
 
         private void DeleteFormula(string formulaId, DataGridViewRow row)
         {
+            if (_formulaEditStorage == null) return;
             var result = CustomMessageBox.Show($"Удалить формулу '{row.Cells["Name"].Value}'?\nЭто действие нельзя отменить.",
                                        "Подтверждение удаления",
                                        MessageBoxButtons.YesNo,
