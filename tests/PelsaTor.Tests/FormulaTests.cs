@@ -185,7 +185,7 @@ namespace PelsaTor.Tests
         }
 
         [Fact]
-        public void FormulaEditStorage_StartsEmptyOnACorruptFileAndOverwritesIt()
+        public void FormulaEditStorage_StartsEmptyOnACorruptFile_KeepsACopyOfIt_AndOverwritesIt()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pelsator-formula-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -201,6 +201,8 @@ namespace PelsaTor.Tests
                 string id = storage.AddFormula(new List<MainFormulaPanel> { line });
 
                 Assert.NotNull(new FormulaEditStorage(doc).GetFormula(id));
+                string copy = Assert.Single(Directory.GetFiles(dir, "doc.formula_edit.json.*.bak"));
+                Assert.Equal("{ not json", File.ReadAllText(copy));
             }
             finally
             {

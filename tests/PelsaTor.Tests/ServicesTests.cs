@@ -57,6 +57,8 @@ namespace PelsaTor.Tests
             Assert.True(ok, string.Join("; ", boxes));
             using (var doc = PdfDocument.Open(merged))
                 Assert.Equal(5, doc.NumberOfPages);
+            // PDFs never opened in the editor have no metadata; their pages still count.
+            Assert.Equal(5, DocumentMetadata.Load(merged).TotalPages);
 
             var outDir = Directory.CreateDirectory(PathOf("parts")).FullName;
             var jobs = new List<SplitJob>
@@ -110,7 +112,7 @@ namespace PelsaTor.Tests
         public void ConvertsCsvToPdfTable()
         {
             string csv = PathOf("table.csv");
-            File.WriteAllText(csv, "Имя;Возраст\nАнна;31\nБорис;42\n", Encoding.UTF8);
+            File.WriteAllText(csv, "Имя;Возраст;Рост\nАнна;31;1,65\nБорис;42;1,8\n", Encoding.UTF8);
             string pdf = PathOf("table.pdf");
             var converter = new CsvToPdfConverter();
             Assert.Contains(".csv", converter.SupportedExtensions);
@@ -121,6 +123,8 @@ namespace PelsaTor.Tests
                 Assert.Contains("Возраст", words);
                 Assert.Contains("Борис", words);
                 Assert.Contains("42", words);
+                // A decimal comma stays inside its cell when the file is separated by semicolons.
+                Assert.Contains("1,65", words);
             }
         }
 
@@ -134,6 +138,9 @@ namespace PelsaTor.Tests
             Assert.False(results[0].IsError);
             Assert.Equal("y = 11", results[1].Outcome);
             Assert.True(results[2].IsError);
+            var withYo = FormulaSolverService.SolveLines(
+                new List<string> { "объём = 5", "масса = объём * 2" }, new Dictionary<string, double>());
+            Assert.Equal("масса = 10", withYo[1].Outcome);
 
             Assert.Equal(7, FormulaSolverService.Evaluate("a*2+1", new Dictionary<string, double> { ["a"] = 3 }));
             Assert.Equal(1, FormulaSolverService.Evaluate("sin(pi/2)").Value, 6);

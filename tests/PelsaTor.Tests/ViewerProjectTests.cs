@@ -213,5 +213,36 @@ namespace PelsaTor.Tests
                 Assert.Equal(new[] { "новой" }, bold);
             }
         }
+
+        [Fact]
+        public void NoteOfTheSourcePdf_IsImportedOnce_ThroughSaveAndReopen()
+        {
+            string pdf = PathOf("note.pdf");
+            using (var doc = new PdfSharp.Pdf.PdfDocument())
+            {
+                var page = doc.AddPage();
+                var note = new PdfSharp.Pdf.PdfDictionary(doc);
+                note.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
+                note.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Text");
+                note.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(100), new PdfSharp.Pdf.PdfReal(700),
+                    new PdfSharp.Pdf.PdfReal(120), new PdfSharp.Pdf.PdfReal(720));
+                note.Elements["/Contents"] = new PdfSharp.Pdf.PdfString("Заметка из файла");
+                note.Elements["/NM"] = new PdfSharp.Pdf.PdfString("note-1");
+                doc.Internals.AddObject(note);
+                page.Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, note.Reference);
+                doc.Save(pdf);
+            }
+            string dika = PathOf("note.dika");
+            PdfViewer.ConvertPdfToDika(pdf, dika);
+
+            for (int open = 0; open < 2; open++)
+                using (var viewer = new PdfViewer())
+                {
+                    Assert.Empty(AnswerMessageBoxes(() => viewer.LoadFromDika(dika)));
+                    Assert.Single(viewer.GetDocument().Annotations, a => a.Id == "note-1");
+                    Assert.True(viewer.SaveCurrentToDika());
+                    viewer.CloseProject();
+                }
+        }
     }
 }
