@@ -128,6 +128,18 @@ namespace PelsaTor.Tests
                 var ids = reopened.GetDocument().Annotations.Where(a => a.PageNumber == 0).Select(a => a.Id).ToList();
                 Assert.Equal(new[] { image.Id, shape.Id }.OrderBy(i => i), ids.OrderBy(i => i));
                 Assert.Equal(image.ImageData, reopened.GetDocument().Annotations.Single(a => a.Id == image.Id).ImageData);
+
+                // Turning the shape off in the history panel rebuilds the page from the active
+                // entries; a pen stroke drawn since stays.
+                var stroke = Ann(AnnotationType.PenStroke);
+                var points = new List<PointF> { new PointF(10, 10), new PointF(40, 30) };
+                reopened.GetDocument().Annotations.Add(stroke);
+                reopened.CurrentPageHistory.AddAction(new AddPenStrokeAction(reopened, 0, points, Color.Black, 2f, stroke));
+                reopened.CurrentPageHistory.ToggleActionCanceled(
+                    reopened.CurrentPageHistory.Actions.ToList().FindIndex(a => a is AddShapeAction));
+                reopened.RebuildPageFromActiveActions();
+                Assert.DoesNotContain(reopened.GetDocument().Annotations, a => a.Id == shape.Id);
+                Assert.Contains(stroke, reopened.GetDocument().Annotations);
             }
         }
 
