@@ -316,7 +316,7 @@ namespace PelsaTor.Controls
         void ZoomToSelection(Rectangle screenRect)
         {
             // Selections smaller than 5 px on either side are treated as clicks and ignored.
-            if (screenRect.Width < 5 || screenRect.Height < 5)
+            if (screenRect.Width < MIN_SELECTION_SIZE || screenRect.Height < MIN_SELECTION_SIZE)
                 return;
 
             // Мировые координаты выделения

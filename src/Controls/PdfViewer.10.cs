@@ -60,7 +60,7 @@ namespace PelsaTor.Controls
             
             // Извлечение параметров шрифта из /DA
             string fontName = "Arial";
-            double fontSize = EMPTY_VIEW_FONT_SIZE_SMALL;
+            double fontSize = 12;
             Color color = Color.Black;
             
             string da = annotDict.Elements.GetString("/DA");
@@ -169,8 +169,8 @@ namespace PelsaTor.Controls
             if (annotDict.Elements.ContainsKey("/Diko_CharSpacing"))
                 cs = (float)annotDict.Elements.GetReal("/Diko_CharSpacing");
 
-            // The line spacing defaults to A4_FRAME_SCALE_MAX when /Diko_LineSpacing is absent.
-            float ls = A4_FRAME_SCALE_MAX;
+            // The line spacing defaults to 1.2 when /Diko_LineSpacing is absent.
+            float ls = 1.2f;
             if (annotDict.Elements.ContainsKey("/Diko_LineSpacing"))
                 ls = (float)annotDict.Elements.GetReal("/Diko_LineSpacing");
 
@@ -697,9 +697,9 @@ namespace PelsaTor.Controls
             {
                 int predictor = decodeParms.Elements.GetInteger("/Predictor");
                 int columns = decodeParms.Elements.GetInteger("/Columns");
-                // The predictor pass runs only when /Predictor equals EMPTY_VIEW_FONT_SIZE_SMALL
+                // The predictor pass runs only when /Predictor equals 12
                 // and /Columns is positive.
-                if (predictor == EMPTY_VIEW_FONT_SIZE_SMALL && columns > 0)
+                if (predictor == 12 && columns > 0)
                 {
                     rawData = ApplyPngPredictor(rawData, width, height, channels, columns);
                 }
@@ -912,7 +912,7 @@ namespace PelsaTor.Controls
                 int predictor = decodeParms.Elements.GetInteger("/Predictor");
                 int columns = decodeParms.Elements.GetInteger("/Columns");
                 // The mask is handled as one byte per pixel in the predictor pass.
-                if (predictor == EMPTY_VIEW_FONT_SIZE_SMALL && columns > 0)
+                if (predictor == 12 && columns > 0)
                 {
                     rawData = ApplyPngPredictor(rawData, width, height, 1, columns);
                 }

@@ -168,7 +168,7 @@ namespace PelsaTor.Controls
         {
             float oldZoom = _zoom;
             int originalPage = _currentPage;
-            Bitmap bmp = new Bitmap(255, 255);
+            Bitmap bmp = new Bitmap(THUMBNAIL_WIDTH, THUMBNAIL_HEIGHT);
             using (Graphics g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.FromArgb(50, 50, 50));
@@ -191,8 +191,8 @@ namespace PelsaTor.Controls
                 float scaledH = pageHeight * THUMBNAIL_ZOOM_FACTOR;
                 // The page is centred in the 255 px square. When a scaled side exceeds 255, the
                 // offset goes negative and that side is cropped.
-                float left = (255f - scaledW) / 2f;
-                float top = (255f - scaledH) / 2f;
+                float left = (THUMBNAIL_WIDTH - scaledW) / 2f;
+                float top = (THUMBNAIL_HEIGHT - scaledH) / 2f;
                 g.FillRectangle(Brushes.White, left, top, scaledW, scaledH);
                 if (_renderer != null && pageNumber < _renderer.PageCount)
                 {

@@ -476,8 +476,8 @@ new Point(x, y + h / 2), new Point(x + w, y + h / 2)
             {
                 // Eight 8×8 handles centred on the corners and side midpoints, e.g. a corner at
                 // (100,50) gets a handle spanning 96–104 by 46–54.
-                g.FillRectangle(Brushes.White, p.X - 4, p.Y - 4, 8, 8);
-                g.DrawRectangle(Pens.Blue, p.X - 4, p.Y - 4, 8, 8);
+                g.FillRectangle(Brushes.White, p.X - ANNOTATION_HANDLE_SIZE / 2, p.Y - ANNOTATION_HANDLE_SIZE / 2, ANNOTATION_HANDLE_SIZE, ANNOTATION_HANDLE_SIZE);
+                g.DrawRectangle(Pens.Blue, p.X - ANNOTATION_HANDLE_SIZE / 2, p.Y - ANNOTATION_HANDLE_SIZE / 2, ANNOTATION_HANDLE_SIZE, ANNOTATION_HANDLE_SIZE);
             }
         }
         private void DrawCurrentSelection(Graphics g)
@@ -623,7 +623,7 @@ new Point(x, y + h / 2), new Point(x + w, y + h / 2)
 
             // The icon scales with zoom (20 units), but the badge font and its 12/5 px offsets do
             // not.
-            float size = 20 * _zoom;
+            float size = NOTE_ICON_SIZE * _zoom;
             Image noteImg = GetNoteIconImage();
             if (noteImg != null)
             {

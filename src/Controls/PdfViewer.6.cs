@@ -125,7 +125,7 @@ namespace PelsaTor.Controls
                     Image icon = Resources.document;
                     g.DrawImage(icon, (width - icon.Width) / 2, height / 2 + (EMPTY_VIEW_OFFSET_MAIN), 24, 24);
 
-                    using (Font font = new Font("Segoe UI", 16, FontStyle.Regular))
+                    using (Font font = new Font("Segoe UI", EMPTY_VIEW_FONT_SIZE_LARGE, FontStyle.Regular))
                     using (SolidBrush brush = new SolidBrush(Color.FromArgb(128, 128, 128)))
                     {
                         string text = "Нет открытого документа";
@@ -763,7 +763,7 @@ namespace PelsaTor.Controls
             RichTextBox tb = (RichTextBox)sender;
             // The corner zone is checked first, so in the overlap with the 10 px edge strips a
             // diagonal resize wins.
-            if (e.X > tb.Width - NOTE_ICON_SIZE && e.Y > tb.Height - NOTE_ICON_SIZE)
+            if (e.X > tb.Width - 20 && e.Y > tb.Height - 20)
             {
                 _isResizing = true;
                 _resizeStartPoint = e.Location;
@@ -817,7 +817,7 @@ namespace PelsaTor.Controls
                 tb.Size = new Size(newW, newH);
                 tb.Invalidate();
             }
-            else if (e.X > tb.Width - NOTE_ICON_SIZE && e.Y > tb.Height - NOTE_ICON_SIZE)
+            else if (e.X > tb.Width - 20 && e.Y > tb.Height - 20)
             {
                 tb.Cursor = Cursors.SizeNWSE;
             }

@@ -256,16 +256,16 @@ namespace PelsaTor.Controls
             // screen pixels with this DPI, and _zoom plays no part in that conversion.
             float screenDPI = _appSettings.GetScreenDPI();
 
-            using (var cornerBrush = new SolidBrush(Color.FromArgb(NOTE_ICON_SIZE, Color.White)))
+            using (var rulerBandBrush = new SolidBrush(Color.FromArgb(20, Color.White)))
             {
-                g.FillRectangle(cornerBrush, 0, 0, width, NOTE_ICON_SIZE);
-                g.FillRectangle(cornerBrush, 0, 0, NOTE_ICON_SIZE, height);
+                g.FillRectangle(rulerBandBrush, 0, 0, width, 20);
+                g.FillRectangle(rulerBandBrush, 0, 0, 20, height);
             }
 
-            using (var cornerPen = new Pen(Color.Black, 4))
+            using (var rulerEdgePen = new Pen(Color.Black, RULER_MAIN_LINE_WIDTH))
             {
-                g.DrawLine(cornerPen, 0, 0, width, 0);
-                g.DrawLine(cornerPen, 0, 0, 0, height);
+                g.DrawLine(rulerEdgePen, 0, 0, width, 0);
+                g.DrawLine(rulerEdgePen, 0, 0, 0, height);
             }
 
             bool showCM = _appSettings.RulerShowCentimeters;
@@ -319,7 +319,7 @@ namespace PelsaTor.Controls
             if (screenStep < 15f) screenStep *= (float)Math.Ceiling(15f / screenStep);
 
             using (var rulerPen = new Pen(Color.Black, 1))
-            using (var rulerFont = new Font("Segoe UI", 9))
+            using (var rulerFont = new Font("Segoe UI", RULER_FONT_SIZE))
             using (var rulerBrush = new SolidBrush(Color.Black))
             {
 
@@ -342,7 +342,7 @@ namespace PelsaTor.Controls
                         isLabelTick = OnMultiple(absolutePixel / 72f * screenDPI, labelDividerPixels);
                     }
 
-                    int tickLength = isLabelTick ? RULER_TICK_LONG : 5;
+                    int tickLength = isLabelTick ? RULER_TICK_LONG : RULER_TICK_SHORT;
                     g.DrawLine(rulerPen, currentPos_int, 0, currentPos_int, tickLength);
 
                     // No label is drawn at the origin, where the two rulers meet.
@@ -392,7 +392,7 @@ namespace PelsaTor.Controls
                         isLabelTick = OnMultiple(absolutePixel / 72f * screenDPI, labelDividerPixels);
                     }
 
-                    int tickLength = isLabelTick ? RULER_TICK_LONG : 5;
+                    int tickLength = isLabelTick ? RULER_TICK_LONG : RULER_TICK_SHORT;
 
                     g.DrawLine(rulerPen, 0, currentPos_int, tickLength, currentPos_int);
 

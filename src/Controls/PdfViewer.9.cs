@@ -890,7 +890,7 @@ namespace PelsaTor.Controls
             var ann = new Annotation
             {
                 PageNumber = _currentPage,
-                Bounds = new RectangleF(pagePos.X - 7, pagePos.Y - 7, 20, 20),
+                Bounds = new RectangleF(pagePos.X - 7, pagePos.Y - 7, NOTE_ICON_SIZE, NOTE_ICON_SIZE),
                 Color = Color.Red,
                 Type = AnnotationType.Note,
                 Text = flagPath,

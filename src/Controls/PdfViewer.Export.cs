@@ -72,7 +72,7 @@ namespace PelsaTor.Controls
                         using (var ms = new MemoryStream())
                         {
                             icon.Save(ms, ImageFormat.Png);
-                            DrawImageOnPdf(gfx, ms.ToArray(), new RectangleF(b.X, b.Y, 20, 20));
+                            DrawImageOnPdf(gfx, ms.ToArray(), new RectangleF(b.X, b.Y, NOTE_ICON_SIZE, NOTE_ICON_SIZE));
                         }
                         break;
 
