@@ -78,12 +78,12 @@ namespace PelsaTor.Forms
             this.SetupCustomScrollbars();
             this.UpdateLayout();
             this.LoadPages();
-            this._pageManager.PagesChanged += (EventHandler)((s, e) => this.LoadPages());
-            this._pageManager.PageOrderChanged += (EventHandler)((s, e) =>
+            this._pageManager.PagesChanged += (s, e) => this.LoadPages();
+            this._pageManager.PageOrderChanged += (s, e) =>
             {
                 this._pdfViewer.NotifyThumbnailsChanged();
                 this._pdfViewer.RenderCurrentPage();
-            });
+            };
             this._pdfViewer.PageChanged += (EventHandler<int>)((s, page) =>
             {
                 // A focused box means the user is typing a page number. Viewer page changes do not
@@ -112,7 +112,7 @@ namespace PelsaTor.Forms
                 Size = new Size(280, 25),
                 TextAlign = ContentAlignment.MiddleCenter
             };
-            this.Controls.Add((Control)lblTitle);
+            this.Controls.Add(lblTitle);
 
             this._jumpPanel = new Panel()
             {
@@ -137,11 +137,11 @@ namespace PelsaTor.Forms
                 TextAlign = HorizontalAlignment.Center,
                 MaxLength = 5
             };
-            this._txtJumpToPage.KeyPress += (KeyPressEventHandler)((s, ev) =>
+            this._txtJumpToPage.KeyPress += (s, ev) =>
             {
                 if (!char.IsDigit(ev.KeyChar) && ev.KeyChar != '\b')
                     ev.Handled = true;
-            });
+            };
 
             this._btnJump = new CustomButton()
             {
@@ -152,7 +152,7 @@ namespace PelsaTor.Forms
                 BorderSize = 1,
                 BorderColor = Color.White
             };
-            this._btnJump.Click += (EventHandler)((s, e) =>
+            this._btnJump.Click += (s, e) =>
             {
                 if (this._pdfViewer == null)
                     return;
@@ -182,11 +182,11 @@ namespace PelsaTor.Forms
                     else
                         CustomMessageBox.Show($"Страница {result1} не существует в документе.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
-            });
-            this._jumpPanel.Controls.Add((Control)lblGoTo);
-            this._jumpPanel.Controls.Add((Control)this._txtJumpToPage);
-            this._jumpPanel.Controls.Add((Control)this._btnJump);
-            this.Controls.Add((Control)this._jumpPanel);
+            };
+            this._jumpPanel.Controls.Add(lblGoTo);
+            this._jumpPanel.Controls.Add(this._txtJumpToPage);
+            this._jumpPanel.Controls.Add(this._btnJump);
+            this.Controls.Add(this._jumpPanel);
 
             this._btnActiveTab = new CustomButton()
             {
@@ -197,7 +197,7 @@ namespace PelsaTor.Forms
                 BorderColor = Color.White,
                 Location = new Point(10, 125)
             };
-            this._btnActiveTab.Click += (EventHandler)((s, e) => this.SwitchMode(PageManagerPanel.Mode.Active));
+            this._btnActiveTab.Click += (s, e) => this.SwitchMode(PageManagerPanel.Mode.Active);
 
             this._btnTrashTab = new CustomButton()
             {
@@ -208,9 +208,9 @@ namespace PelsaTor.Forms
                 BorderColor = Color.White,
                 Location = new Point(155, 125)
             };
-            this._btnTrashTab.Click += (EventHandler)((s, e) => this.SwitchMode(PageManagerPanel.Mode.Trash));
-            this.Controls.Add((Control)this._btnActiveTab);
-            this.Controls.Add((Control)this._btnTrashTab);
+            this._btnTrashTab.Click += (s, e) => this.SwitchMode(PageManagerPanel.Mode.Trash);
+            this.Controls.Add(this._btnActiveTab);
+            this.Controls.Add(this._btnTrashTab);
 
             this._activeGroup = new GroupBox()
             {
@@ -231,8 +231,8 @@ namespace PelsaTor.Forms
             };
             this._activePagesPanel.Paint += new PaintEventHandler(this.ActivePagesPanel_Paint);
             this._activePagesPanel.MouseClick += new MouseEventHandler(this.ActivePagesPanel_MouseClick);
-            this._activeGroup.Controls.Add((Control)this._activePagesPanel);
-            this.Controls.Add((Control)this._activeGroup);
+            this._activeGroup.Controls.Add(this._activePagesPanel);
+            this.Controls.Add(this._activeGroup);
 
             this._trashGroup = new GroupBox()
             {
@@ -252,8 +252,8 @@ namespace PelsaTor.Forms
             };
             this._trashPanel.Paint += new PaintEventHandler(this.TrashPanel_Paint);
             this._trashPanel.MouseClick += new MouseEventHandler(this.TrashPanel_MouseClick);
-            this._trashGroup.Controls.Add((Control)this._trashPanel);
-            this.Controls.Add((Control)this._trashGroup);
+            this._trashGroup.Controls.Add(this._trashPanel);
+            this.Controls.Add(this._trashGroup);
 
             this._btnMoveSelected = new CustomButton()
             {
@@ -321,13 +321,13 @@ namespace PelsaTor.Forms
                 Visible = false
             };
             this._lblPermanentlyDeletedInfo.MaximumSize = new Size(260, 0);
-            this.Controls.Add((Control)this._lblPermanentlyDeletedInfo);
+            this.Controls.Add(this._lblPermanentlyDeletedInfo);
 
-            this.Controls.Add((Control)this._btnMoveSelected);
-            this.Controls.Add((Control)this._btnToTrash);
-            this.Controls.Add((Control)this._btnRestore);
-            this.Controls.Add((Control)this._btnPermanentlyDelete);
-            this.Controls.Add((Control)this._btnPreview);
+            this.Controls.Add(this._btnMoveSelected);
+            this.Controls.Add(this._btnToTrash);
+            this.Controls.Add(this._btnRestore);
+            this.Controls.Add(this._btnPermanentlyDelete);
+            this.Controls.Add(this._btnPreview);
             this.ResumeLayout(false);
         }
 
@@ -344,7 +344,7 @@ namespace PelsaTor.Forms
                 LargeChange = this._activePagesPanel.Height
             };
             this._activeScrollBar.ValueChanged += new EventHandler(this.ActiveScroll_ValueChanged);
-            this.Controls.Add((Control)this._activeScrollBar);
+            this.Controls.Add(this._activeScrollBar);
             this._activeScrollBar.BringToFront();
 
             this._trashScrollBar = new CustomVScrollBar()
@@ -358,7 +358,7 @@ namespace PelsaTor.Forms
                 LargeChange = this._trashPanel.Height
             };
             this._trashScrollBar.ValueChanged += new EventHandler(this.TrashScroll_ValueChanged);
-            this.Controls.Add((Control)this._trashScrollBar);
+            this.Controls.Add(this._trashScrollBar);
             this._trashScrollBar.BringToFront();
         }
 
@@ -591,7 +591,7 @@ namespace PelsaTor.Forms
                 else if (flag1)
                     white = Color.LightBlue;
                 using (SolidBrush solidBrush = new SolidBrush(white))
-                    graphics.FillRectangle((Brush)solidBrush, rect);
+                    graphics.FillRectangle(solidBrush, rect);
                 int x1 = 4;
                 int y1 = top + 4;
                 Rectangle rectangle1 = new Rectangle(x1, y1, 16, 16);
@@ -611,7 +611,7 @@ namespace PelsaTor.Forms
                         FormatFlags = StringFormatFlags.NoWrap
                     };
                     using (format)
-                        graphics.DrawString(s1, this.Font, (Brush)solidBrush, (RectangleF)layoutRectangle, format);
+                        graphics.DrawString(s1, this.Font, solidBrush, layoutRectangle, format);
                 }
             }
         }
@@ -663,7 +663,7 @@ namespace PelsaTor.Forms
                 Rectangle rect = new Rectangle(0, top, this._trashPanel.Width, 24);
                 bool flag = this._selectedTrashPages.Contains(deletedPage);
                 using (SolidBrush solidBrush = new SolidBrush(flag ? Color.LightBlue : Color.White))
-                    graphics.FillRectangle((Brush)solidBrush, rect);
+                    graphics.FillRectangle(solidBrush, rect);
                 int x = 4;
                 int y = top + 4;
                 Rectangle rectangle1 = new Rectangle(x, y, 16, 16);
@@ -680,7 +680,7 @@ namespace PelsaTor.Forms
                         FormatFlags = StringFormatFlags.NoWrap
                     };
                     using (format)
-                        graphics.DrawString(s, this.Font, (Brush)solidBrush, (RectangleF)layoutRectangle, format);
+                        graphics.DrawString(s, this.Font, solidBrush, layoutRectangle, format);
                 }
             }
         }
@@ -720,7 +720,7 @@ namespace PelsaTor.Forms
                 // The order is rebuilt without the moved pages first, so the target's index is
                 // taken in the shortened list. The block then lands directly after the target,
                 // whether it came from above or below.
-                List<int> list = this._activePages.Where<int>((Func<int, bool>)(p => !this._selectedMoveRealPages.Contains(p))).ToList<int>();
+                List<int> list = this._activePages.Where(p => !this._selectedMoveRealPages.Contains(p)).ToList();
                 int index = list.IndexOf(this._targetRealPage);
                 // The target is also looked up in the current active list, which can differ from
                 // the displayed selection after a reload.
@@ -733,10 +733,10 @@ namespace PelsaTor.Forms
                     // Moved pages keep their current relative order, not the order in which they
                     // were ticked. For example, with active order 3,1,5,2 and pages 2 then 1
                     // ticked, the block inserted is 1,2.
-                    List<int> collection = this._selectedMoveRealPages.OrderBy<int, int>((Func<int, int>)(p => this._activePages.IndexOf(p))).ToList<int>();
+                    List<int> collection = this._selectedMoveRealPages.OrderBy(p => this._activePages.IndexOf(p)).ToList();
                     // For example, active 0,1,2,3,4 with 1 and 2 moved after 4: the shortened list
                     // 0,3,4 gives index 2, and inserting at 3 yields 0,3,4,1,2.
-                    list.InsertRange(index + 1, (IEnumerable<int>)collection);
+                    list.InsertRange(index + 1, collection);
                     this._activePages = list;
                     Models.PdfDocumentModel document = this._pdfViewer.GetDocument();
                     if (document != null)
@@ -769,7 +769,7 @@ namespace PelsaTor.Forms
                 // Pages go to the trash starting from the one lowest in the active order. This
                 // keeps the positions of the remaining selected pages unchanged while earlier ones
                 // are still being removed.
-                foreach (int num in this._selectedMoveRealPages.OrderByDescending<int, int>((Func<int, int>)(p => this._activePages.IndexOf(p))).ToList<int>())
+                foreach (int num in this._selectedMoveRealPages.OrderByDescending(p => this._activePages.IndexOf(p)).ToList())
                     this._pageManager.MoveToTrash(num);
                 this._selectedMoveRealPages.Clear();
                 this._targetRealPage = -1;
@@ -790,7 +790,7 @@ namespace PelsaTor.Forms
             {
                 // Restore and permanent delete both run from the highest page number down, so each
                 // call sees the lower numbers unaffected by the ones already processed.
-                foreach (int num in this._selectedTrashPages.OrderByDescending<int, int>((Func<int, int>)(p => p)).ToList<int>())
+                foreach (int num in this._selectedTrashPages.OrderByDescending(p => p).ToList())
                     this._pageManager.RestoreFromTrash(num);
                 this._selectedTrashPages.Clear();
                 this.LoadPages();
@@ -806,7 +806,7 @@ namespace PelsaTor.Forms
                 return;
             // The first page ticked is previewed, since ticking appends to the list. Later ticks
             // do not change the preview.
-            int pageIndex = this._selectedMoveRealPages.First<int>();
+            int pageIndex = this._selectedMoveRealPages.First();
             string physicalPdfPath = this._pdfViewer.GetPhysicalPdfPath();
             if (string.IsNullOrEmpty(physicalPdfPath) || !File.Exists(physicalPdfPath))
             {
@@ -847,9 +847,9 @@ namespace PelsaTor.Forms
                     FlatAppearance = { BorderSize = 0 }
                 };
                 btnClose.Click += new EventHandler((s, ev) => form.Close());
-                panel1.Controls.Add((Control)label);
-                panel1.Controls.Add((Control)btnClose);
-                panel1.MouseDown += (MouseEventHandler)((s, ev) =>
+                panel1.Controls.Add(label);
+                panel1.Controls.Add(btnClose);
+                panel1.MouseDown += (s, ev) =>
                 {
                     if (ev.Button != MouseButtons.Left)
                         return;
@@ -860,7 +860,7 @@ namespace PelsaTor.Forms
                     // the mouse capture after MouseDown; the window would not take over the drag
                     // otherwise.
                     PageManagerPanel.SendMessage(form.Handle, 161, (IntPtr)2, IntPtr.Zero);
-                });
+                };
                 Panel panel2 = new Panel()
                 {
                     Dock = DockStyle.Bottom,
@@ -885,22 +885,22 @@ namespace PelsaTor.Forms
                     BackColor = Color.FromArgb(128, 128, 128),
                     ForeColor = Color.White
                 };
-                panel2.Controls.Add((Control)button1);
-                panel2.Controls.Add((Control)button2);
+                panel2.Controls.Add(button1);
+                panel2.Controls.Add(button2);
                 // The preview opens its own viewer on the PDF file on disk, independent of the
                 // main viewer's state.
                 PdfViewer viewer = new PdfViewer();
                 viewer.LoadDocument(physicalPdfPath, null);
                 viewer.GoToPage(pageIndex);
                 viewer.Dock = DockStyle.Fill;
-                button1.Click += (EventHandler)((s, ev) => viewer.SetZoom(viewer.GetZoom() + 0.1f));
+                button1.Click += (s, ev) => viewer.SetZoom(viewer.GetZoom() + 0.1f);
                 // Zoom out stops at 0.2. Zoom in has no upper limit here.
-                button2.Click += (EventHandler)((s, ev) => viewer.SetZoom(Math.Max(0.2f, viewer.GetZoom() - 0.1f)));
-                form.Controls.Add((Control)viewer);
-                form.Controls.Add((Control)panel2);
-                form.Controls.Add((Control)panel1);
+                button2.Click += (s, ev) => viewer.SetZoom(Math.Max(0.2f, viewer.GetZoom() - 0.1f));
+                form.Controls.Add(viewer);
+                form.Controls.Add(panel2);
+                form.Controls.Add(panel1);
                 // The close button is anchored by hand to the top-right corner on each resize.
-                form.Resize += (EventHandler)((s, ev) => btnClose.Location = new Point(form.Width - 35, 5));
+                form.Resize += (s, ev) => btnClose.Location = new Point(form.Width - 35, 5);
                 form.Show();
             }
         }
@@ -914,7 +914,7 @@ namespace PelsaTor.Forms
             }
             else
             {
-                foreach (int num in this._selectedTrashPages.OrderByDescending<int, int>((Func<int, int>)(p => p)).ToList<int>())
+                foreach (int num in this._selectedTrashPages.OrderByDescending(p => p).ToList())
                     this._pageManager.PermanentlyDeletePage(num);
                 this._selectedTrashPages.Clear();
                 this.LoadPages();
@@ -960,13 +960,13 @@ namespace PelsaTor.Forms
             List<int> permanentlyDeletedPages = this._pageManager.GetPermanentlyDeletedPages();
             if (permanentlyDeletedPages.Count > 0)
             {
-                this._lblPermanentlyDeletedInfo.Text = "Навсегда удалены страницы: " + string.Join(", ", permanentlyDeletedPages.Select<int, string>((Func<int, string>)(p => (p + 1).ToString())));
+                this._lblPermanentlyDeletedInfo.Text = "Навсегда удалены страницы: " + string.Join(", ", permanentlyDeletedPages.Select(p => (p + 1).ToString()));
                 this._lblPermanentlyDeletedInfo.Visible = true;
             }
             else
                 this._lblPermanentlyDeletedInfo.Visible = false;
-            this._activePages = pagesInOrder.ToList<int>();
-            this._deletedPages = this._pageManager.GetDeletedPages().ToList<int>();
+            this._activePages = pagesInOrder.ToList();
+            this._deletedPages = this._pageManager.GetDeletedPages().ToList();
             // Every reload drops selections and scrolls both lists to the top, since the old page
             // numbers may no longer be in the same list.
             this._selectedMoveRealPages.Clear();
@@ -986,12 +986,12 @@ namespace PelsaTor.Forms
                 return;
             if (this._pageManager != null)
             {
-                this._pageManager.PagesChanged -= (EventHandler)((s, e) => this.LoadPages());
-                this._pageManager.PageOrderChanged -= (EventHandler)((s, e) =>
+                this._pageManager.PagesChanged -= (s, e) => this.LoadPages();
+                this._pageManager.PageOrderChanged -= (s, e) =>
                 {
                     this._pdfViewer.NotifyThumbnailsChanged();
                     this._pdfViewer.RenderCurrentPage();
-                });
+                };
             }
             this._pdfViewer = viewer;
             Models.PdfDocumentModel document = viewer?.GetDocument();
@@ -999,12 +999,12 @@ namespace PelsaTor.Forms
             {
                 this._pageManager = new PageManager(document);
                 this._pageManager.ValidateAllPages();
-                this._pageManager.PagesChanged += (EventHandler)((s, e) => this.LoadPages());
-                this._pageManager.PageOrderChanged += (EventHandler)((s, e) =>
+                this._pageManager.PagesChanged += (s, e) => this.LoadPages();
+                this._pageManager.PageOrderChanged += (s, e) =>
                 {
                     this._pdfViewer.NotifyThumbnailsChanged();
                     this._pdfViewer.RenderCurrentPage();
-                });
+                };
                 this.LoadPages();
             }
             else
