@@ -156,31 +156,31 @@ namespace PelsaTor.Forms
             {
                 if (this._pdfViewer == null)
                     return;
-                int result1;
-                if (!int.TryParse(this._txtJumpToPage.Text, out result1) || result1 < 1)
+                int pageNumber;
+                if (!int.TryParse(this._txtJumpToPage.Text, out pageNumber) || pageNumber < 1)
                 {
                     CustomMessageBox.Show("Неверный номер страницы.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     return;
                 }
-                int num = result1 - 1;
-                if (this._pageManager.GetPagesInOrder().Contains(num))
+                int pageIndex = pageNumber - 1;
+                if (this._pageManager.GetPagesInOrder().Contains(pageIndex))
                 {
-                    this._pdfViewer.GoToPage(num);
+                    this._pdfViewer.GoToPage(pageIndex);
                 }
                 else
                 {
-                    if (this._pageManager.IsPageDeleted(num))
+                    if (this._pageManager.IsPageDeleted(pageIndex))
                     {
-                        if (CustomMessageBox.Show($"Страница {result1} находится в корзине. Восстановить её и перейти?", "Восстановление страницы", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                        if (CustomMessageBox.Show($"Страница {pageNumber} находится в корзине. Восстановить её и перейти?", "Восстановление страницы", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                             return;
-                        this._pageManager.RestoreFromTrash(num);
+                        this._pageManager.RestoreFromTrash(pageIndex);
                         this.LoadPages();
                         this._pdfViewer.NotifyThumbnailsChanged();
-                        this._pdfViewer.GoToPage(num);
+                        this._pdfViewer.GoToPage(pageIndex);
                         this._pdfViewer.RenderCurrentPage();
                     }
                     else
-                        CustomMessageBox.Show($"Страница {result1} не существует в документе.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        CustomMessageBox.Show($"Страница {pageNumber} не существует в документе.", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
             };
             this._jumpPanel.Controls.Add(lblGoTo);
@@ -364,13 +364,13 @@ namespace PelsaTor.Forms
 
         private void UpdateLayout()
         {
-            int num1 = 80;
-            this._jumpPanel.Location = new Point(10, num1);
+            int jumpTop = 80;
+            this._jumpPanel.Location = new Point(10, jumpTop);
             this._jumpPanel.Visible = true;
-            int num2 = num1 + 45;
-            this._btnActiveTab.Location = new Point(10, num2);
-            this._btnTrashTab.Location = new Point(155, num2);
-            int top = num2 + 40;
+            int tabsTop = jumpTop + 45;
+            this._btnActiveTab.Location = new Point(10, tabsTop);
+            this._btnTrashTab.Location = new Point(155, tabsTop);
+            int top = tabsTop + 40;
             if (this._currentMode == PageManagerPanel.Mode.Active)
             {
                 this._activeGroup.Location = new Point(10, top);
@@ -574,35 +574,35 @@ namespace PelsaTor.Forms
             // row is 50/24 = 2 and the last is 2 + 17 + 1 = 20, capped at the final page. The
             // extra row covers a partly shown row at the bottom. On an empty list the last row is
             // -1, so the loop does not run.
-            int num1 = Math.Max(0, this._activeScrollOffset / 24);
-            int num2 = Math.Min(this._activePages.Count - 1, num1 + this._activePagesPanel.Height / 24 + 1);
-            for (int index = num1; index <= num2; ++index)
+            int firstRow = Math.Max(0, this._activeScrollOffset / ITEM_HEIGHT);
+            int lastRow = Math.Min(this._activePages.Count - 1, firstRow + this._activePagesPanel.Height / ITEM_HEIGHT + 1);
+            for (int index = firstRow; index <= lastRow; ++index)
             {
                 int activePage = this._activePages[index];
                 // Row top in panel coordinates. It is negative for a row partly scrolled off the
                 // top.
-                int top = index * 24 - this._activeScrollOffset;
-                Rectangle rect = new Rectangle(0, top, this._activePagesPanel.Width, 24);
-                bool flag1 = this._selectedMoveRealPages.Contains(activePage);
-                bool flag2 = this._targetRealPage == activePage;
-                Color white = Color.White;
-                if (flag2)
-                    white = Color.LightGreen;
-                else if (flag1)
-                    white = Color.LightBlue;
-                using (SolidBrush solidBrush = new SolidBrush(white))
+                int top = index * ITEM_HEIGHT - this._activeScrollOffset;
+                Rectangle rect = new Rectangle(0, top, this._activePagesPanel.Width, ITEM_HEIGHT);
+                bool isMoveSelected = this._selectedMoveRealPages.Contains(activePage);
+                bool isTarget = this._targetRealPage == activePage;
+                Color rowColor = Color.White;
+                if (isTarget)
+                    rowColor = Color.LightGreen;
+                else if (isMoveSelected)
+                    rowColor = Color.LightBlue;
+                using (SolidBrush solidBrush = new SolidBrush(rowColor))
                     graphics.FillRectangle(solidBrush, rect);
-                int x1 = 4;
-                int y1 = top + 4;
-                Rectangle rectangle1 = new Rectangle(x1, y1, 16, 16);
-                ControlPaint.DrawCheckBox(graphics, rectangle1, flag1 ? ButtonState.Checked : ButtonState.Normal);
-                int x2 = this._activePagesPanel.Width - 16 - 4;
-                Rectangle rectangle2 = new Rectangle(x2, y1, 16, 16);
-                ControlPaint.DrawRadioButton(graphics, rectangle2, flag2 ? ButtonState.Checked : ButtonState.Normal);
-                string s1 = $"Страница {activePage + 1}";
+                int x1 = CHECKBOX_MARGIN;
+                int y1 = top + CHECKBOX_MARGIN;
+                Rectangle checkBoxRect = new Rectangle(x1, y1, CHECKBOX_SIZE, CHECKBOX_SIZE);
+                ControlPaint.DrawCheckBox(graphics, checkBoxRect, isMoveSelected ? ButtonState.Checked : ButtonState.Normal);
+                int x2 = this._activePagesPanel.Width - CHECKBOX_SIZE - CHECKBOX_MARGIN;
+                Rectangle radioRect = new Rectangle(x2, y1, CHECKBOX_SIZE, CHECKBOX_SIZE);
+                ControlPaint.DrawRadioButton(graphics, radioRect, isTarget ? ButtonState.Checked : ButtonState.Normal);
+                string label = $"Страница {activePage + 1}";
                 // The text area is narrowed on the right by 24 pixels so the name stops before the
                 // radio button.
-                Rectangle layoutRectangle = new Rectangle(x1 + 16 + 4, top + 2, this._activePagesPanel.Width - (x1 + 16 + 4) - 24, 20);
+                Rectangle layoutRectangle = new Rectangle(x1 + CHECKBOX_SIZE + CHECKBOX_MARGIN, top + 2, this._activePagesPanel.Width - (x1 + CHECKBOX_SIZE + CHECKBOX_MARGIN) - 24, 20);
                 using (SolidBrush solidBrush = new SolidBrush(SystemColors.ControlText))
                 {
                     StringFormat format = new StringFormat()
@@ -611,7 +611,7 @@ namespace PelsaTor.Forms
                         FormatFlags = StringFormatFlags.NoWrap
                     };
                     using (format)
-                        graphics.DrawString(s1, this.Font, solidBrush, layoutRectangle, format);
+                        graphics.DrawString(label, this.Font, solidBrush, layoutRectangle, format);
                 }
             }
         }
@@ -620,16 +620,16 @@ namespace PelsaTor.Forms
         {
             // Row index from the click height plus the scroll offset. For example, a click at y=30
             // with offset 48 gives (30+48)/24 = row 3. Clicks below the last row are ignored.
-            int index = (e.Y + this._activeScrollOffset) / 24;
+            int index = (e.Y + this._activeScrollOffset) / ITEM_HEIGHT;
             if (index < 0 || index >= this._activePages.Count)
                 return;
             int activePage = this._activePages[index];
             // Top of the 16-pixel checkbox and radio button within that row, inset 4 pixels from
             // the row top, matching where Paint draws them.
-            int num = index * 24 - this._activeScrollOffset + 4;
-            Rectangle rectangle1 = new Rectangle(4, num, 16, 16);
-            Rectangle rectangle2 = new Rectangle(this._activePagesPanel.Width - 16 - 4, num, 16, 16);
-            if (rectangle1.Contains(e.Location))
+            int boxTop = index * ITEM_HEIGHT - this._activeScrollOffset + CHECKBOX_MARGIN;
+            Rectangle checkBoxRect = new Rectangle(CHECKBOX_MARGIN, boxTop, CHECKBOX_SIZE, CHECKBOX_SIZE);
+            Rectangle radioRect = new Rectangle(this._activePagesPanel.Width - CHECKBOX_SIZE - CHECKBOX_MARGIN, boxTop, CHECKBOX_SIZE, CHECKBOX_SIZE);
+            if (checkBoxRect.Contains(e.Location))
             {
                 if (this._selectedMoveRealPages.Contains(activePage))
                     this._selectedMoveRealPages.Remove(activePage);
@@ -640,7 +640,7 @@ namespace PelsaTor.Forms
             }
             else
             {
-                if (!rectangle2.Contains(e.Location))
+                if (!radioRect.Contains(e.Location))
                     return;
                 // A second click on the target radio button clears it. Only one target page can
                 // exist at a time.
@@ -654,24 +654,24 @@ namespace PelsaTor.Forms
         {
             Graphics graphics = e.Graphics;
             graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
-            int num1 = Math.Max(0, this._trashScrollOffset / 24);
-            int num2 = Math.Min(this._deletedPages.Count - 1, num1 + this._trashPanel.Height / 24 + 1);
-            for (int index = num1; index <= num2; ++index)
+            int firstRow = Math.Max(0, this._trashScrollOffset / ITEM_HEIGHT);
+            int lastRow = Math.Min(this._deletedPages.Count - 1, firstRow + this._trashPanel.Height / ITEM_HEIGHT + 1);
+            for (int index = firstRow; index <= lastRow; ++index)
             {
                 int deletedPage = this._deletedPages[index];
-                int top = index * 24 - this._trashScrollOffset;
-                Rectangle rect = new Rectangle(0, top, this._trashPanel.Width, 24);
-                bool flag = this._selectedTrashPages.Contains(deletedPage);
-                using (SolidBrush solidBrush = new SolidBrush(flag ? Color.LightBlue : Color.White))
+                int top = index * ITEM_HEIGHT - this._trashScrollOffset;
+                Rectangle rect = new Rectangle(0, top, this._trashPanel.Width, ITEM_HEIGHT);
+                bool isSelected = this._selectedTrashPages.Contains(deletedPage);
+                using (SolidBrush solidBrush = new SolidBrush(isSelected ? Color.LightBlue : Color.White))
                     graphics.FillRectangle(solidBrush, rect);
-                int x = 4;
-                int y = top + 4;
-                Rectangle rectangle1 = new Rectangle(x, y, 16, 16);
-                ControlPaint.DrawCheckBox(graphics, rectangle1, flag ? ButtonState.Checked : ButtonState.Normal);
-                string s = $"Страница {deletedPage + 1}";
+                int x = CHECKBOX_MARGIN;
+                int y = top + CHECKBOX_MARGIN;
+                Rectangle checkBoxRect = new Rectangle(x, y, CHECKBOX_SIZE, CHECKBOX_SIZE);
+                ControlPaint.DrawCheckBox(graphics, checkBoxRect, isSelected ? ButtonState.Checked : ButtonState.Normal);
+                string label = $"Страница {deletedPage + 1}";
                 // The trash list has no radio button, so only a 4-pixel margin is kept on the
                 // right.
-                Rectangle layoutRectangle = new Rectangle(x + 16 + 4, top + 2, this._trashPanel.Width - (x + 16 + 4) - 4, 20);
+                Rectangle layoutRectangle = new Rectangle(x + CHECKBOX_SIZE + CHECKBOX_MARGIN, top + 2, this._trashPanel.Width - (x + CHECKBOX_SIZE + CHECKBOX_MARGIN) - CHECKBOX_MARGIN, 20);
                 using (SolidBrush solidBrush = new SolidBrush(SystemColors.ControlText))
                 {
                     StringFormat format = new StringFormat()
@@ -680,20 +680,20 @@ namespace PelsaTor.Forms
                         FormatFlags = StringFormatFlags.NoWrap
                     };
                     using (format)
-                        graphics.DrawString(s, this.Font, solidBrush, layoutRectangle, format);
+                        graphics.DrawString(label, this.Font, solidBrush, layoutRectangle, format);
                 }
             }
         }
 
         private void TrashPanel_MouseClick(object sender, MouseEventArgs e)
         {
-            int index = (e.Y + this._trashScrollOffset) / 24;
+            int index = (e.Y + this._trashScrollOffset) / ITEM_HEIGHT;
             if (index < 0 || index >= this._deletedPages.Count)
                 return;
             int deletedPage = this._deletedPages[index];
-            int num = index * 24 - this._trashScrollOffset + 4;
-            Rectangle rectangle = new Rectangle(4, num, 16, 16);
-            if (!rectangle.Contains(e.Location))
+            int boxTop = index * ITEM_HEIGHT - this._trashScrollOffset + CHECKBOX_MARGIN;
+            Rectangle checkBoxRect = new Rectangle(CHECKBOX_MARGIN, boxTop, CHECKBOX_SIZE, CHECKBOX_SIZE);
+            if (!checkBoxRect.Contains(e.Location))
                 return;
             if (this._selectedTrashPages.Contains(deletedPage))
                 this._selectedTrashPages.Remove(deletedPage);
@@ -718,11 +718,11 @@ namespace PelsaTor.Forms
             else
             {
                 // The order is rebuilt without the moved pages first, so the target's index is
-                // taken in the shortened list. The block then lands directly after the target,
+                // taken in the shortened newOrder. The block then lands directly after the target,
                 // whether it came from above or below.
-                List<int> list = this._activePages.Where(p => !this._selectedMoveRealPages.Contains(p)).ToList();
-                int index = list.IndexOf(this._targetRealPage);
-                // The target is also looked up in the current active list, which can differ from
+                List<int> newOrder = this._activePages.Where(p => !this._selectedMoveRealPages.Contains(p)).ToList();
+                int index = newOrder.IndexOf(this._targetRealPage);
+                // The target is also looked up in the current active newOrder, which can differ from
                 // the displayed selection after a reload.
                 if (index == -1)
                 {
@@ -733,18 +733,18 @@ namespace PelsaTor.Forms
                     // Moved pages keep their current relative order, not the order in which they
                     // were ticked. For example, with active order 3,1,5,2 and pages 2 then 1
                     // ticked, the block inserted is 1,2.
-                    List<int> collection = this._selectedMoveRealPages.OrderBy(p => this._activePages.IndexOf(p)).ToList();
-                    // For example, active 0,1,2,3,4 with 1 and 2 moved after 4: the shortened list
+                    List<int> movedPages = this._selectedMoveRealPages.OrderBy(p => this._activePages.IndexOf(p)).ToList();
+                    // For example, active 0,1,2,3,4 with 1 and 2 moved after 4: the shortened newOrder
                     // 0,3,4 gives index 2, and inserting at 3 yields 0,3,4,1,2.
-                    list.InsertRange(index + 1, collection);
-                    this._activePages = list;
+                    newOrder.InsertRange(index + 1, movedPages);
+                    this._activePages = newOrder;
                     Models.PdfDocumentModel document = this._pdfViewer.GetDocument();
                     if (document != null)
                     {
                         // The new order is written to the metadata and saved before the page
                         // manager is notified. Listeners that reload pages then read the saved
                         // order.
-                        document.Metadata.PageOrder = list;
+                        document.Metadata.PageOrder = newOrder;
                         document.Metadata.Save(document.FilePath);
                         this._pageManager.NotifyPagesUpdated();
                     }
@@ -769,8 +769,8 @@ namespace PelsaTor.Forms
                 // Pages go to the trash starting from the one lowest in the active order. This
                 // keeps the positions of the remaining selected pages unchanged while earlier ones
                 // are still being removed.
-                foreach (int num in this._selectedMoveRealPages.OrderByDescending(p => this._activePages.IndexOf(p)).ToList())
-                    this._pageManager.MoveToTrash(num);
+                foreach (int page in this._selectedMoveRealPages.OrderByDescending(p => this._activePages.IndexOf(p)).ToList())
+                    this._pageManager.MoveToTrash(page);
                 this._selectedMoveRealPages.Clear();
                 this._targetRealPage = -1;
                 this.LoadPages();
@@ -790,8 +790,8 @@ namespace PelsaTor.Forms
             {
                 // Restore and permanent delete both run from the highest page number down, so each
                 // call sees the lower numbers unaffected by the ones already processed.
-                foreach (int num in this._selectedTrashPages.OrderByDescending(p => p).ToList())
-                    this._pageManager.RestoreFromTrash(num);
+                foreach (int page in this._selectedTrashPages.OrderByDescending(p => p).ToList())
+                    this._pageManager.RestoreFromTrash(page);
                 this._selectedTrashPages.Clear();
                 this.LoadPages();
                 this._pdfViewer.NotifyThumbnailsChanged();
@@ -914,8 +914,8 @@ namespace PelsaTor.Forms
             }
             else
             {
-                foreach (int num in this._selectedTrashPages.OrderByDescending(p => p).ToList())
-                    this._pageManager.PermanentlyDeletePage(num);
+                foreach (int page in this._selectedTrashPages.OrderByDescending(p => p).ToList())
+                    this._pageManager.PermanentlyDeletePage(page);
                 this._selectedTrashPages.Clear();
                 this.LoadPages();
                 this._pdfViewer.NotifyThumbnailsChanged();
@@ -927,22 +927,22 @@ namespace PelsaTor.Forms
         {
             if (this._currentMode == PageManagerPanel.Mode.Active)
             {
-                bool flag1 = this._selectedMoveRealPages.Count > 0;
-                bool flag2 = this._targetRealPage != -1;
+                bool hasSelection = this._selectedMoveRealPages.Count > 0;
+                bool hasTarget = this._targetRealPage != -1;
                 // Move needs both a selection and a target. Trash needs only a selection.
-                this._btnMoveSelected.Enabled = flag1 && flag2;
-                this._btnToTrash.Enabled = flag1;
-                this._btnPreview.Visible = flag1;
+                this._btnMoveSelected.Enabled = hasSelection && hasTarget;
+                this._btnToTrash.Enabled = hasSelection;
+                this._btnPreview.Visible = hasSelection;
             }
             else
             {
-                bool flag = this._selectedTrashPages.Count > 0;
+                bool hasTrashSelection = this._selectedTrashPages.Count > 0;
                 this._btnMoveSelected.Visible = false;
                 this._btnToTrash.Visible = false;
                 this._btnRestore.Visible = true;
                 this._btnPermanentlyDelete.Visible = true;
-                this._btnRestore.Enabled = flag;
-                this._btnPermanentlyDelete.Enabled = flag;
+                this._btnRestore.Enabled = hasTrashSelection;
+                this._btnPermanentlyDelete.Enabled = hasTrashSelection;
                 this._btnPreview.Visible = false;
             }
         }
