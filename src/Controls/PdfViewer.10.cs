@@ -297,11 +297,11 @@ namespace PelsaTor.Controls
             double right = GetRectNumber(rectArray.Elements[2]);
             double top = GetRectNumber(rectArray.Elements[3]);
 
-            float de_x = (float)left;
-            float de_y = (float)(pageHeight - top);
-            float de_width = (float)(right - left);
-            float de_height = (float)(top - bottom);
-            RectangleF bounds = new RectangleF(de_x, de_y, de_width, de_height);
+            float x = (float)left;
+            float y = (float)(pageHeight - top);
+            float width = (float)(right - left);
+            float height = (float)(top - bottom);
+            RectangleF bounds = new RectangleF(x, y, width, height);
 
             // ID
             string nm = annotDict.Elements.GetString("/NM");
@@ -451,16 +451,16 @@ namespace PelsaTor.Controls
             // The stored Rect is larger than the box by half the border width on every side, and
             // that margin is removed here. For example, Rect [100 700 300 750] with width 4 on an
             // 842-high page gives x 102, y 94, w 196, h 46.
-            double ghP = padding / 2.0;
+            double halfBorder = padding / 2.0;
 
             // The inset is removed even when /Diko_UseBorder is false. A missing /Diko_BorderWidth
             // reads as 0, which gives no inset.
-            float de_x = (float)(rXmin + ghP);
-            float de_y = (float)(pageHeight - rYmax + ghP);
-            float de_width = (float)(rXmax - rXmin - 2 * ghP);
-            float de_height = (float)(rYmax - rYmin - 2 * ghP);
+            float x = (float)(rXmin + halfBorder);
+            float y = (float)(pageHeight - rYmax + halfBorder);
+            float width = (float)(rXmax - rXmin - 2 * halfBorder);
+            float height = (float)(rYmax - rYmin - 2 * halfBorder);
             
-            RectangleF bounds = new RectangleF(de_x, de_y, de_width, de_height);
+            RectangleF bounds = new RectangleF(x, y, width, height);
 
             var nm = annotDict.Elements.GetString("/NM");
             string annotationId = !string.IsNullOrEmpty(nm) ? nm : Guid.NewGuid().ToString();

@@ -15,7 +15,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;       // ← для XSolidBrush
 using System.Runtime.InteropServices; // ← для глобального хука
-using UglyToad.PdfPig;              // ← для buildedPDFfactory (метод LoadExtendedPdfDocument)
+using UglyToad.PdfPig;              // ← PdfPig
 using System.Drawing.Imaging;
 using PelsaTor.Forms;
 using PelsaTor.Models;

@@ -413,7 +413,7 @@ namespace PelsaTor.Controls
             }
             if (_document != null)
             {
-                // Рисуем внешний периметр для защищённых аннотаций (требование №2)
+                // Рисуем внешний периметр для защищённых аннотаций
                 foreach (var ann in _document.Annotations
                     .Where(a => a.PageNumber == _currentPage && a.IsProtectedFromEditing))
                 {

@@ -54,9 +54,9 @@ namespace PelsaTor.Controls
             var activePages = GetActivePagesInOrder();
             // IndexOf returns -1 for a page not in the active list, which gives 0 here; that page
             // gets no number.
-            int reallyCalledPageNumber = activePages.IndexOf(_currentPage) + 1;
-            if (reallyCalledPageNumber <= 0) return;
-            string text = string.Format(settings.Format, reallyCalledPageNumber);
+            int displayedPageNumber = activePages.IndexOf(_currentPage) + 1;
+            if (displayedPageNumber <= 0) return;
+            string text = string.Format(settings.Format, displayedPageNumber);
             // The font size is scaled by both zoom and DisplayScale, while the margin and page
             // size below are scaled by zoom only.
             float renderSize = settings.FontSize * _zoom * DisplayScale;

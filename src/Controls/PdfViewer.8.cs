@@ -351,13 +351,13 @@ namespace PelsaTor.Controls
                         string labelText;
                         if (!showCM)
                         {
-                            int displaPixels = (int)Math.Round(absolutePixel / 72f * screenDPI);
-                            labelText = displaPixels + " px";
+                            int displayPixels = (int)Math.Round(absolutePixel / 72f * screenDPI);
+                            labelText = displayPixels + " px";
                         }
                         else
                         {
-                            int displaCM = (int)Math.Round(absolutePixel / POINTS_PER_CM);
-                            labelText = displaCM + " см";
+                            int displayCM = (int)Math.Round(absolutePixel / POINTS_PER_CM);
+                            labelText = displayCM + " см";
                         }
 
                         string labelToDraw = labelText;

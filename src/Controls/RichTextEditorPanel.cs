@@ -2031,16 +2031,15 @@ namespace PelsaTor.Controls
                     // 7 + 2 + 8 = 17.
                     if (charSpacing == 0)
                     {
-                        var szz = g.MeasureString(line, font);
-                        lineWidth = szz.Width;
+                        var size = g.MeasureString(line, font);
+                        lineWidth = size.Width;
                     }
                     else
                     {
                         foreach (char ch in line)
                         {
-                            float previusWidth = lineWidth;
-                            SizeF szz = g.MeasureString(ch.ToString(), font);
-                            lineWidth = previusWidth + szz.Width + charSpacing;
+                            SizeF size = g.MeasureString(ch.ToString(), font);
+                            lineWidth = lineWidth + size.Width + charSpacing;
                         }
                         if (line.Length > 0) lineWidth -= charSpacing;
                     }
@@ -2064,9 +2063,9 @@ namespace PelsaTor.Controls
                         foreach (char ch in line)
                         {
                             string s = ch.ToString();
-                            SizeF szz = g.MeasureString(s, font);
+                            SizeF size = g.MeasureString(s, font);
                             g.DrawString(s, font, textBrush, cx, y);
-                            cx += szz.Width + charSpacing;
+                            cx += size.Width + charSpacing;
                         }
                     }
                     y += lineHeightPx;

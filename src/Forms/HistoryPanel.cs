@@ -225,13 +225,13 @@ namespace PelsaTor.Forms
             _customVScroll.Visible = maxScroll > 0;
 
             // ✅ Позиционируем скроллбар справа от панели
-            int _customVScrollX = _itemsPanel.Right + VERTICAL_SCROLL_OFFSET;
+            int scrollBarX = _itemsPanel.Right + VERTICAL_SCROLL_OFFSET;
             // The bar is placed in this control's coordinates, but _itemsPanel.Top is relative to
             // the group box. The fixed top offset is added to make up the difference.
-            int _customVScrollY = _itemsPanel.Top + VERTICAL_SCROLL_OFFSET_TOP;
-            int _customVScrollHeight = _itemsPanel.Height + VERTICAL_SCROLL_OFFSET_BOTTOM;
-            _customVScroll.Location = new Point(_customVScrollX, _customVScrollY);
-            _customVScroll.Height = _customVScrollHeight;
+            int scrollBarY = _itemsPanel.Top + VERTICAL_SCROLL_OFFSET_TOP;
+            int scrollBarHeight = _itemsPanel.Height + VERTICAL_SCROLL_OFFSET_BOTTOM;
+            _customVScroll.Location = new Point(scrollBarX, scrollBarY);
+            _customVScroll.Height = scrollBarHeight;
 
             // ✅ Восстанавливаем скролл после загрузки новой истории
             if (_scrollOffset > maxScroll) _scrollOffset = maxScroll;

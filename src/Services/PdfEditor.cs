@@ -111,7 +111,7 @@ namespace PelsaTor.Services
         /// Here opacity goes straight into the alpha channel on a 0–255 scale, so the default of
         /// 100 gives about 39% coverage. AddHighlight instead reads it as a percentage.
         /// </summary>
-        public void AddHighlight3(int pageNumber, RectangleF area, Color color, int opacity = 100)
+        public void AddHighlightUnderContent(int pageNumber, RectangleF area, Color color, int opacity = 100)
         {
             if (_disposed) throw new ObjectDisposedException(nameof(PdfEditor));
             // An index past the last page returns silently instead of throwing.
@@ -122,8 +122,8 @@ namespace PelsaTor.Services
             {
                 var rect = new PdfSharp.Drawing.XRect(area.X, area.Y, area.Width, area.Height);
                 var highlightColor = PdfSharp.Drawing.XColor.FromArgb(opacity, color.R, color.G, color.B);
-                var hightlightBrush = new PdfSharp.Drawing.XSolidBrush(highlightColor);
-                gfx.DrawRectangle(hightlightBrush, rect);
+                var highlightBrush = new PdfSharp.Drawing.XSolidBrush(highlightColor);
+                gfx.DrawRectangle(highlightBrush, rect);
             }
         }
 
