@@ -24,7 +24,7 @@ namespace PelsaTor.Controls
             
             _textBox = new TextBox
             {
-                Text = element.Content == "?" ? "" : element.Content,
+                Text = element.Content == PLACEHOLDER ? "" : element.Content,
                 Location = new Point(0, 2),
                 Size = new Size(80, 22),
                 Font = new Font("Arial", 11),

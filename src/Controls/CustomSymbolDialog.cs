@@ -387,7 +387,7 @@ namespace PelsaTor.Controls
 
                 // Сбрасываем битмап загруженного изображения
                 _loadBitmap?.Dispose();
-                _loadBitmap = new Bitmap(_loadWidth, _loadHeight * 8);
+                _loadBitmap = new Bitmap(_loadWidth, _loadHeight * SCALE_FACTOR);
                 using (Graphics lg = Graphics.FromImage(_loadBitmap))
                 {
                     lg.Clear(Color.White);

@@ -232,7 +232,7 @@ namespace PelsaTor.Controls
 
         private IconButton CreateIconButton(Image image, Point location, Size size, Color backColor)
         {
-            var btn = new IconButton
+            return new IconButton
             {
                 Location = location,
                 Size = size,
@@ -240,7 +240,6 @@ namespace PelsaTor.Controls
                 FlatAppearance = { BorderSize = 1, BorderColor = Color.White },
                 NormalImage = image
             };
-            return btn;
         }
 
         /// <summary>
@@ -335,9 +334,8 @@ namespace PelsaTor.Controls
         {
             if (_customVScroll.Visible)
             {
-                // Upward steps use a literal 40, which equals ITEM_HEIGHT today; both directions
-                // move one row per wheel notch regardless of Delta size.
-                int step = e.Delta > 0 ? -40 : ITEM_HEIGHT; // прокрутка вверх/вниз
+                // Both directions move one row per wheel notch regardless of Delta size.
+                int step = e.Delta > 0 ? -ITEM_HEIGHT : ITEM_HEIGHT; // прокрутка вверх/вниз
                 int newOffset = _scrollOffset + step;
                 // Clamped to the bar's range by hand, since the offset is set directly rather than
                 // through the bar.

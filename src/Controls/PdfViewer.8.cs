@@ -360,15 +360,14 @@ namespace PelsaTor.Controls
                             labelText = displayCM + " см";
                         }
 
-                        string labelToDraw = labelText;
-                        var labelSize = g.MeasureString(labelToDraw, rulerFont);
+                        var labelSize = g.MeasureString(labelText, rulerFont);
                         float labelX = currentPos_int - labelSize.Width / 2;
 
                         // A label that would stick out past either end of the ruler is dropped
                         // rather than clipped.
                         if (labelX >= 0 && labelX + labelSize.Width <= width)
                         {
-                            g.DrawString(labelToDraw, rulerFont, rulerBrush, labelX, tickLength + 2);
+                            g.DrawString(labelText, rulerFont, rulerBrush, labelX, tickLength + 2);
                         }
                     }
                 }
@@ -410,13 +409,12 @@ namespace PelsaTor.Controls
                             labelText = displayCM + " см";
                         }
 
-                        string labelToDraw = labelText;
-                        var labelSize = g.MeasureString(labelToDraw, rulerFont);
+                        var labelSize = g.MeasureString(labelText, rulerFont);
                         float labelY = currentPos_int - labelSize.Height / 2;
 
                         if (labelY >= 0 && labelY + labelSize.Height <= height)
                         {
-                            g.DrawString(labelToDraw, rulerFont, rulerBrush, tickLength + 2, labelY);
+                            g.DrawString(labelText, rulerFont, rulerBrush, tickLength + 2, labelY);
                         }
                     }
                 }

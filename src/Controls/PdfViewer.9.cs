@@ -249,8 +249,8 @@ namespace PelsaTor.Controls
                     {
                         // Min is applied first and Max last, so a frame larger than the page is
                         // pinned to 0 rather than to a negative offset.
-                        newX = Math.Max(0, Math.Min((float)pageInfo.Width - _a4FrameInPdf.Width, newX));
-                        newY = Math.Max(0, Math.Min((float)pageInfo.Height - _a4FrameInPdf.Height, newY));
+                        newX = Math.Max(0, Math.Min(pageInfo.Width - _a4FrameInPdf.Width, newX));
+                        newY = Math.Max(0, Math.Min(pageInfo.Height - _a4FrameInPdf.Height, newY));
                     }
 
                     _a4FrameInPdf = new RectangleF(newX, newY, _a4FrameInPdf.Width, _a4FrameInPdf.Height);

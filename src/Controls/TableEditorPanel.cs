@@ -385,7 +385,7 @@ namespace PelsaTor.Controls
             };
             numFontSize.ValueChanged += (s, e) =>
             {
-                _currentTableData.FontSize = (float)(decimal)numFontSize.Value;
+                _currentTableData.FontSize = (float)numFontSize.Value;
                 UpdateDataGridView();
             };
             gbTable.Controls.Add(numFontSize);
@@ -1970,8 +1970,7 @@ namespace PelsaTor.Controls
         {
             get
             {
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelsaTor", "Templates");
-                return folder;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelsaTor", "Templates");
             }
         }
 

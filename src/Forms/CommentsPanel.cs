@@ -597,7 +597,7 @@ namespace PelsaTor.Forms
             {
                 // One notch moves 50 px either way, whatever the size of Delta. Wheel up moves
                 // back toward the top.
-                int scrollStep = e.Delta > 0 ? -50 : REPLY_ITEM_HEIGHT;
+                int scrollStep = e.Delta > 0 ? -REPLY_ITEM_HEIGHT : REPLY_ITEM_HEIGHT;
                 int newValue = _repliesScrollBar.Value + scrollStep;
                 newValue = Math.Max(0, Math.Min(newValue, _repliesScrollBar.Maximum));
                 _repliesScrollBar.Value = newValue;

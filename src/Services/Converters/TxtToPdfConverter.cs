@@ -87,7 +87,7 @@ namespace PelsaTor.Services.Converters
             {
                 // Every UTF-16 unit from U+2000 up counts, surrogate halves included, so any
                 // character outside the BMP takes the image path.
-                if ((int)text[i] >= 0x2000) return true;
+                if (text[i] >= 0x2000) return true;
             }
             return false;
         }
