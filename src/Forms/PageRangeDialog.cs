@@ -108,7 +108,7 @@ namespace PelsaTor.Forms
             _titleBar = new Panel
             {
                 Dock = DockStyle.Top,
-                Height = CONTENT_BOTTOM_MARGIN,
+                Height = 35,
                 BackColor = Color.FromArgb(70, 70, 70)
             };
 
@@ -315,7 +315,7 @@ namespace PelsaTor.Forms
                 ThumbColor = Color.FromArgb(160, 160, 160),
                 ThumbHoverColor = Color.FromArgb(120, 120, 120),
                 BorderColor = Color.FromArgb(180, 180, 180),
-                SmallChange = LEFT_INDENT,
+                SmallChange = 20,
                 LargeChange = _scrollablePanel.Height
             };
             _vScrollBar.ValueChanged += (s, e) =>
@@ -326,7 +326,7 @@ namespace PelsaTor.Forms
 
             this.Resize += (s, e) =>
             {
-                btnClose.Location = new Point(ClientSize.Width - CONTENT_BOTTOM_MARGIN, 5);
+                btnClose.Location = new Point(ClientSize.Width - 35, 5);
                 _contentPanel.Width = _scrollablePanel.ClientSize.Width - LEFT_INDENT;
                 _clbPages.Width = _contentPanel.Width - LEFT_INDENT - 10;
 
@@ -341,7 +341,7 @@ namespace PelsaTor.Forms
 
             Shown += (s, e) =>
             {
-                btnClose.Location = new Point(ClientSize.Width - CONTENT_BOTTOM_MARGIN, 5);
+                btnClose.Location = new Point(ClientSize.Width - 35, 5);
                 _contentPanel.Width = _scrollablePanel.ClientSize.Width - LEFT_INDENT;
                 _clbPages.Width = _contentPanel.Width - LEFT_INDENT - 10;
                 UpdateContentSize();
@@ -384,7 +384,7 @@ namespace PelsaTor.Forms
             int maxScroll = Math.Max(0, contentHeight - availableHeight + 10);
             _vScrollBar.Maximum = maxScroll;
             _vScrollBar.LargeChange = availableHeight;
-            _vScrollBar.SmallChange = LEFT_INDENT;
+            _vScrollBar.SmallChange = 20;
             _vScrollBar.Visible = maxScroll > 0;
             // Clamps the value after a resize shrinks the range, so the content is never left past
             // its end.
