@@ -10,6 +10,8 @@ namespace PelsaTor.Controls
     public class ImageSettingsPanel : Panel
     {
         private readonly MainForm _mainForm;
+        // The open viewer's screen DPI, or 96 while no document is open.
+        private float ScreenDpi => _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
         private PictureBox _previewBox;
         private Button _btnSelectImage;
         private RadioButton _rbOriginalSize, _rbCustomSize;
@@ -323,7 +325,7 @@ namespace PelsaTor.Controls
             {
                 using (CustomConverterDialog dlg = new CustomConverterDialog(() =>
                 {
-                    return _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+                    return ScreenDpi;
                 }))
                 {
                     dlg.ShowDialog(this);
@@ -573,7 +575,7 @@ namespace PelsaTor.Controls
         private void SetSizeFromImage()
         {
             if (_currentImage == null) return;
-            float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+            float dpi = ScreenDpi;
 
             if (_rbPixels.Checked)
             {
@@ -595,7 +597,7 @@ namespace PelsaTor.Controls
         private void RefreshSizeFromImage()
         {
             if (_currentImage == null) return;
-            float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+            float dpi = ScreenDpi;
 
             if (_rbPixels.Checked)
             {
@@ -632,7 +634,7 @@ namespace PelsaTor.Controls
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+                    float dpi = ScreenDpi;
                     float pxWidth = (float)_numWidth.Value / 25.4f * dpi;
                     // The height is truncated to whole pixels before converting back, so the
                     // millimetre result steps in pixel-sized increments rather than following the
@@ -661,7 +663,7 @@ namespace PelsaTor.Controls
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+                    float dpi = ScreenDpi;
                     float pxHeight = (float)_numHeight.Value / 25.4f * dpi;
                     int pxWidth = (int)(pxHeight * aspect);
                     float newWidthMm = pxWidth / dpi * 25.4f;
@@ -1030,7 +1032,7 @@ namespace PelsaTor.Controls
                 }
                 else
                 {
-                    float dpi = _mainForm.CurrentPdfViewer?.GetSettings()?.GetScreenDPI() ?? 96f;
+                    float dpi = ScreenDpi;
                     if (fromWidth)
                     {
                         // Millimetres go through pixels and back with the same dpi, so the dpi
