@@ -21,8 +21,8 @@ namespace PelsaTor.Services
         private bool _disposed;
 
         /// <summary>
-        /// If opening fails for any reason, including a wrong password, the exception is swallowed
-        /// and the document stays null. PageCount then reports 0, and Save returns without writing.
+        /// If opening fails for any reason, including a wrong password, the exception is passed on
+        /// to the caller, so no editor without a document is ever handed out.
         /// </summary>
         public PdfEditor(string filePath, string password = null)
         {
@@ -41,11 +41,12 @@ namespace PelsaTor.Services
             catch
             {
                 _pdfDocument = null;
+                throw;
             }
         }
 
         /// <summary>
-        /// Returns 0 both for an empty document and for one that failed to open.
+        /// Returns 0 for an empty document.
         /// </summary>
         public int PageCount => _pdfDocument?.PageCount ?? 0;
 

@@ -414,6 +414,9 @@ namespace PelsaTor.Services
                                 newFormulaStorage.AddWithId(formula.Id, formula.PageNumber, formula.FormulaDataJson, formula.Bounds);
                             }
                             newFormulaStorage.Save();
+                            // The formulas are the source's own objects, shared by every job, so
+                            // their source page numbers are restored for the next job's filter.
+                            foreach (var formula in newFormulas) formula.PageNumber = pagesToCopy[formula.PageNumber];
 
                             // Сохраняем химические формулы
                             var newChemFormulaStorage = new ChemFormulaStorage(outputFilePath);
@@ -423,6 +426,7 @@ namespace PelsaTor.Services
                                 newChemFormulaStorage.AddWithId(chemFormula.Id, chemFormula.PageNumber, chemFormula.FormulaDataJson, chemFormula.Bounds);
                             }
                             newChemFormulaStorage.Save();
+                            foreach (var chemFormula in newChemFormulas) chemFormula.PageNumber = pagesToCopy[chemFormula.PageNumber];
                         }
                     }
                 }

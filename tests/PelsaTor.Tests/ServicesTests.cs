@@ -43,6 +43,8 @@ namespace PelsaTor.Tests
             }
             Assert.True(PdfRenderer.RequiresPassword(PathOf("missing.pdf")));
             Assert.False(PdfRenderer.RequiresPassword(pdf));
+            // The editor the viewer opens beside the renderer reports a file it cannot open.
+            Assert.ThrowsAny<Exception>(() => new PdfEditor(PathOf("missing.pdf")));
         }
 
         [Fact]
@@ -60,11 +62,13 @@ namespace PelsaTor.Tests
             // PDFs never opened in the editor have no metadata; their pages still count.
             Assert.Equal(5, DocumentMetadata.Load(merged).TotalPages);
 
+            new FormulaStorage(merged).Add(4, "{}", new RectangleF(1, 2, 3, 4));
             var outDir = Directory.CreateDirectory(PathOf("parts")).FullName;
             var jobs = new List<SplitJob>
             {
                 new SplitJob { OutputFileName = "first.pdf", PageNumbers = new List<int> { 1, 2 } },
-                new SplitJob { OutputFileName = "rest.pdf", PageNumbers = new List<int> { 5, 3, 4, 3 } }
+                new SplitJob { OutputFileName = "rest.pdf", PageNumbers = new List<int> { 5, 3, 4, 3 } },
+                new SplitJob { OutputFileName = "last.pdf", PageNumbers = new List<int> { 5 } }
             };
             boxes = AnswerMessageBoxes(() => ok = PdfMergeSplitService.SplitPdfDocument(merged, jobs, outDir));
             Assert.True(ok, string.Join("; ", boxes));
@@ -77,6 +81,9 @@ namespace PelsaTor.Tests
                 Assert.Contains("- 1 -", rest.GetPage(1).Text);
                 Assert.Contains("- 3 -", rest.GetPage(3).Text);
             }
+            // The formula on page 5 goes with page 5 into every part that takes it.
+            Assert.Equal(2, new FormulaStorage(Path.Combine(outDir, "rest.pdf")).GetAllFormulas().Single().PageNumber);
+            Assert.Equal(0, new FormulaStorage(Path.Combine(outDir, "last.pdf")).GetAllFormulas().Single().PageNumber);
         }
 
         [Fact]
