@@ -67,9 +67,12 @@ namespace PelsaTor.Controls
             {
                 Location = new Point(10, 20),
                 Size = new Size(260, 160),
-                BackColor = Color.White
+                BackColor = Color.White,
+                FormattingEnabled = true
             };
             listAnnotations.SelectedIndexChanged += ListAnnotations_SelectedIndexChanged;
+            // Each entry is named by its annotation type, as the type label names the selected one.
+            listAnnotations.Format += (s, e) => e.Value = GetAnnotationTypeName(((ISelectable)e.ListItem).TypeHint);
             gbList.Controls.Add(listAnnotations);
             this.Controls.Add(gbList); y += 190;
 

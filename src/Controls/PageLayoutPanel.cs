@@ -590,9 +590,12 @@ namespace PelsaTor.Controls
         
         #region Методы применения настроек
         
-        private void ApplyMarginsSettings()
+        /// <summary>
+        /// False when there is no document or the margins fail validation; nothing is stored then.
+        /// </summary>
+        private bool ApplyMarginsSettings()
         {
-            if (_pdfViewer?.GetDocument() == null) return;
+            if (_pdfViewer?.GetDocument() == null) return false;
             
             int pageNumber = _pdfViewer.CurrentPage;
             var document = _pdfViewer.GetDocument();
@@ -630,7 +633,7 @@ namespace PelsaTor.Controls
             {
                 Forms.CustomMessageBox.Show(errorMessage, "Ошибка валидации", 
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                return;
+                return false;
             }
             
             document.Metadata.SetPageLayout(pageNumber, newSettings);
@@ -648,6 +651,7 @@ namespace PelsaTor.Controls
             _pdfViewer.SetModified(true);
             _pdfViewer.RefreshPage();
             _btnMarginsApply.Enabled = false;
+            return true;
         }
         
         private void ApplyDivisionSettings()
@@ -800,7 +804,8 @@ namespace PelsaTor.Controls
             int currentPage = _pdfViewer.CurrentPage;
             var document = _pdfViewer.GetDocument();
             
-            ApplyMarginsSettings();
+            // Margins that fail validation stop here, so no page gets the old ones.
+            if (!ApplyMarginsSettings()) return;
             ApplyDivisionSettings();
             
             // Margins and division are applied first so _currentSettings holds both before it is

@@ -522,15 +522,17 @@ namespace PelsaTor.Forms
             {
                 string ext = Path.GetExtension(filePath).ToLower();
                 string dikaPath = filePath;
-                // A PDF is always converted here without asking, which replaces any existing
-                // project of the same base name in the projects folder. No password is passed to
-                // the conversion.
+                // A PDF is always converted here without asking. An existing project of the same
+                // base name in the projects folder is kept, and the new one gets a GUID name, as a
+                // new project does. No password is passed to the conversion.
                 if (ext == ".pdf")
                 {
                     string projectsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor");
                     Directory.CreateDirectory(projectsFolder);
                     string baseName = Path.GetFileNameWithoutExtension(filePath);
                     dikaPath = Path.Combine(projectsFolder, baseName + ".dika");
+                    if (File.Exists(dikaPath))
+                        dikaPath = Path.Combine(projectsFolder, $"{Guid.NewGuid():N}.dika");
                     PdfViewer.ConvertPdfToDika(filePath, dikaPath);
                 }
                 await LoadProjectAsync(dikaPath);
@@ -2496,7 +2498,9 @@ namespace PelsaTor.Forms
                 {
                     try
                     {
-                        await SplitAndSaveAsync(tempPdf, dlg.Jobs);
+                        // Parts named without a folder go next to the project, not next to the
+                        // temporary export.
+                        await SplitAndSaveAsync(tempPdf, dlg.Jobs, Path.GetDirectoryName(_pdfViewer.GetProjectFilePath()));
                         CustomMessageBox.Show("Разбиение завершено.", "Готово", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     catch (Exception ex)
@@ -2879,8 +2883,7 @@ namespace PelsaTor.Forms
                 // Проверка на успешную загрузку
                 if (_pdfViewer.GetDocument() == null)
                 {
-                    _pdfViewer.Dispose();
-                    _pdfViewer = null;
+                    ReplaceWithEmptyViewer();
                     UpdateSidePanelContent();
                     return;
                 }
@@ -2962,15 +2965,48 @@ namespace PelsaTor.Forms
             {
                 CustomMessageBox.Show($"Ошибка загрузки проекта: {ex.Message}", "Ошибка",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
-                _pdfViewer = new PdfViewer { Dock = DockStyle.Fill };
-                this.Controls.Add(_pdfViewer);
-                _pdfViewer.BringToFront();
-                _pdfViewer.ClearViewer();
+                ReplaceWithEmptyViewer();
             }
             finally
             {
                 this.ResumeLayout();
             }
+        }
+
+        /// <summary>
+        /// After a failed load the half-built viewer is disposed and an empty one takes its place,
+        /// wired as the start-up viewer is and handed to every side panel as closing a document
+        /// does, so no toolbar action or panel is left with a missing or disposed viewer.
+        /// </summary>
+        private void ReplaceWithEmptyViewer()
+        {
+            if (_pdfViewer != null)
+            {
+                this.Controls.Remove(_pdfViewer);
+                _pdfViewer.Dispose();
+            }
+            _pdfViewer = new PdfViewer { Dock = DockStyle.Fill };
+            this.Controls.Add(_pdfViewer);
+            _pdfViewer.BringToFront();
+            _pdfViewer.ClearViewer();
+            _pdfViewer.DocumentLoaded += PdfViewer_DocumentLoaded;
+            AttachPdfViewerEvents(_pdfViewer);
+
+            _startPanel?.SetPdfViewer(null);
+            _pageLayoutPanel?.SetViewer(_pdfViewer);
+            _richTextEditorPanel?.SetViewer(_pdfViewer);
+            _pageManagerPanel?.SetViewer(_pdfViewer);
+            _commentsPanel?.SetViewer(_pdfViewer);
+            _ocrPanel?.SetViewer(_pdfViewer);
+            _ocrZonePanel?.SetViewer(_pdfViewer);
+            _thumbnailsPanel?.SetViewer(_pdfViewer);
+            _tableEditorPanel?.SetViewer(_pdfViewer);
+            _penSettingsPanel.Viewer = _pdfViewer;
+            _shapeSettingsPanel.Viewer = _pdfViewer;
+            _lineSettingsPanel.Viewer = _pdfViewer;
+            _highlightSettingsPanel.Viewer = _pdfViewer;
+            _imageSettingsPanel.Viewer = _pdfViewer;
+            this.Text = "PelsaTor - Редактор PDF";
         }
 
         private void ShowLoadingIndicator(string message = "Пожалуйста, подождите...")
@@ -3006,8 +3042,7 @@ namespace PelsaTor.Forms
         }
 
         /// <summary>
-        /// With no output folder given, parts are written next to the input PDF, which here is the
-        /// system temp folder.
+        /// With no output folder given, parts are written next to the input PDF.
         /// </summary>
         private void SplitAndSaveInternal(string inputPdfPath, List<SplitJob> jobs, string defaultOutputFolder)
         {

@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using PdfSharp.Drawing;
 using PelsaTor.Controls;
 using PelsaTor.Forms;
+using PelsaTor.Models;
 using Xunit;
 
 namespace PelsaTor.Tests
@@ -211,6 +214,120 @@ namespace PelsaTor.Tests
                 Assert.Empty(AnswerMessageBoxes(() => reopened.LoadFromDika(project)));
                 Assert.Equal(80, reopened.GetDocument().Metadata.GetPageLayout(0).LeftMargin);
                 reopened.CloseProject();
+            }
+        }
+
+        [Fact]
+        public void AProjectThatFailsToLoad_LeavesAnEmptyViewerTheToolbarCanUse()
+        {
+            string broken = PathOf("сломанный.dika");
+            File.WriteAllText(broken, "не архив");
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
+            WriteRecentUpdateCheck(PathOf("config"));
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
+                    Assert.NotEmpty(AnswerMessageBoxes(() =>
+                    {
+                        explorer.OpenFile(broken);
+                        WaitFor(() => false, 3);
+                    }));
+
+                    var viewer = Flatten(form).OfType<PdfViewer>().Single();
+                    Assert.Equal(0, viewer.TotalPages);
+                    var toolbar = Flatten(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripItem>()).ToList();
+                    var shown = AnswerMessageBoxes(() => toolbar.Single(b => b.ToolTipText == "Страницы документа").PerformClick());
+                    Assert.Contains(shown, m => m.Contains("Сначала откройте или создайте PDF файл"));
+                    form.Close();
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            }
+        }
+
+        [Fact]
+        public void AnnotationsOfferedForPositioning_AreListedByTheirType()
+        {
+            string project = PathOf("позиция.dika");
+            PdfViewer.ConvertPdfToDika(WritePdf("p.pdf", 1), project);
+            OpenFromExplorer(project, (form, explorer, viewer) =>
+            {
+                var text = new Annotation { Type = AnnotationType.Text, Bounds = new RectangleF(10, 10, 50, 20) };
+                var line = new Annotation { Type = AnnotationType.Line, Bounds = new RectangleF(10, 10, 90, 40) };
+                form.ShowAnnotationPositionPanel(new List<ISelectable>
+                {
+                    new AnnotationSelectable(text, viewer), new AnnotationSelectable(line, viewer)
+                });
+                var list = Flatten(form).OfType<AnnotationPositionPanel>().Single().Controls.Cast<Control>().SelectMany(Flatten).OfType<ListBox>().Single();
+                Assert.Equal(new[] { "Текст", "Линия" }, list.Items.Cast<object>().Select(list.GetItemText));
+            });
+        }
+
+        [Fact]
+        public void OpenedMergeResult_KeepsAnExistingProjectOfTheSameName()
+        {
+            string name = "объединённый-" + Guid.NewGuid().ToString("N");
+            string existing = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PelsaTor", name + ".dika");
+            Directory.CreateDirectory(Path.GetDirectoryName(existing));
+            PdfViewer.ConvertPdfToDika(WritePdf("old.pdf", 1), existing);
+            byte[] before = File.ReadAllBytes(existing);
+            string merged = WritePdf(name + ".pdf", 3);
+            string opened = null;
+            try
+            {
+                OpenFromExplorer(existing, (form, explorer, viewer) =>
+                {
+                    // What the merge panel raises when the user asks to open the result.
+                    var mergePanel = Flatten(form).OfType<MergeFilesPanel>().Single();
+                    var completed = (MulticastDelegate)typeof(MergeFilesPanel).GetField("MergeCompleted",
+                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(mergePanel);
+                    Assert.Empty(AnswerMessageBoxes(() =>
+                    {
+                        completed.DynamicInvoke(mergePanel, merged);
+                        WaitFor(() => Flatten(form).OfType<PdfViewer>().Any(v => v.TotalPages == 3));
+                    }));
+                    opened = Flatten(form).OfType<PdfViewer>().Single(v => v.TotalPages == 3).GetProjectFilePath();
+                });
+                Assert.NotEqual(existing, opened);
+                Assert.Equal(before, File.ReadAllBytes(existing));
+            }
+            finally
+            {
+                File.Delete(existing);
+                if (opened != null) File.Delete(opened);
+            }
+        }
+
+        [Fact]
+        public void LayoutForAllPages_WithMarginsThatFailValidation_IsNotCopiedNorReportedDone()
+        {
+            using (var viewer = new PdfViewer())
+            using (var form = new Form())
+            {
+                Assert.Empty(AnswerMessageBoxes(() => viewer.LoadDocument(WritePdf("все.pdf", 2))));
+                var panel = new PageLayoutPanel(viewer) { Dock = DockStyle.Fill };
+                form.Controls.Add(panel);
+                form.Show();
+                AnswerMessageBoxes(() => Flatten(panel).OfType<CheckBox>().Single(c => c.Text == "Включить разметку для этой страницы").Checked = true);
+                var margins = Flatten(panel).OfType<GroupBox>().Single(g => g.Text == "Ограничения страницы (отступы в px)")
+                    .Controls.OfType<NumericUpDown>().ToList();
+                margins[0].Value = 400;
+                margins[1].Value = 400;
+
+                var shown = AnswerMessageBoxes(() =>
+                    Flatten(panel).OfType<Button>().Single(b => b.Text == "Применить разметку ко всем страницам").PerformClick(), "Да");
+
+                Assert.Contains(shown, m => m.Contains("превышает ширину страницы"));
+                Assert.DoesNotContain(shown, m => m.Contains("Настройки применены"));
+                var second = viewer.GetDocument().Metadata.GetPageLayout(1);
+                Assert.False(second != null && second.IsEnabled);
             }
         }
     }

@@ -31,9 +31,10 @@ namespace PelsaTor.Tests
 
         /// <summary>
         /// Runs an action that may open modal CustomMessageBox windows, closing each one as it
-        /// appears and returning the texts they showed.
+        /// appears, or clicking its button named answer where it has one, and returning the texts
+        /// they showed.
         /// </summary>
-        protected static List<string> AnswerMessageBoxes(Action action)
+        protected static List<string> AnswerMessageBoxes(Action action, string answer = null)
         {
             var shown = new List<string>();
             using (var timer = new Timer { Interval = 100 })
@@ -43,7 +44,9 @@ namespace PelsaTor.Tests
                     foreach (var box in Application.OpenForms.OfType<CustomMessageBox>().ToList())
                     {
                         shown.Add(string.Join(" ", box.Controls.Cast<Control>().SelectMany(Flatten).Select(c => c.Text)));
-                        box.Close();
+                        var button = Flatten(box).OfType<Button>().FirstOrDefault(b => b.Text == answer);
+                        if (button != null) button.PerformClick();
+                        else box.Close();
                     }
                 };
                 timer.Start();
