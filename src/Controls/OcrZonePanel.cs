@@ -87,19 +87,21 @@ namespace PelsaTor.Controls
                 StartEditMode();
             };
 
-            _viewer.AnnotationPositionChanged += (s, e) =>
-            {
-                // Only follow a move in the viewer when the moved item is the annotation this
-                // panel is editing.
-                if (_currentAnnotation != null && _viewer.SelectedItem != null
-                    && _viewer.SelectedItem.Id == _currentAnnotation.Id)
-                {
-                    _currentAnnotation.Bounds = _viewer.SelectedItem.Bounds;
-                    UpdatePreviewPictureBoxSize();
-                    _previewPictureBox.Invalidate();
-                }
-            };
+            _viewer.AnnotationPositionChanged += Viewer_AnnotationPositionChanged;
             _viewer?.SetTextExportMode(true);
+        }
+
+        private void Viewer_AnnotationPositionChanged(object sender, EventArgs e)
+        {
+            // Only follow a move in the viewer when the moved item is the annotation this
+            // panel is editing.
+            if (_currentAnnotation != null && _viewer.SelectedItem != null
+                && _viewer.SelectedItem.Id == _currentAnnotation.Id)
+            {
+                _currentAnnotation.Bounds = _viewer.SelectedItem.Bounds;
+                UpdatePreviewPictureBoxSize();
+                _previewPictureBox.Invalidate();
+            }
         }
 
         private void InitializeComponent()
@@ -1008,7 +1010,18 @@ namespace PelsaTor.Controls
             // Zone selection is switched off before recognition starts, so no new zone can be
             // drawn while it runs.
             _ocrManager.SetOcrZoneMode(false);
-            string recognizedText = await RecognizeZoneTextAsync(_currentZone);
+            // Scan, select and reset stay off while recognition runs, so the zone cannot be
+            // scanned twice, replaced or discarded before its result arrives.
+            _btnScanZones.Enabled = _btnAddZone.Enabled = _btnClearSelection.Enabled = false;
+            string recognizedText;
+            try
+            {
+                recognizedText = await RecognizeZoneTextAsync(_currentZone);
+            }
+            finally
+            {
+                _btnClearSelection.Enabled = true;
+            }
             // Whitespace-only or empty results, including a missing region bitmap, count as
             // failure and clear the zone.
             if (string.IsNullOrWhiteSpace(recognizedText))
@@ -1234,15 +1247,18 @@ namespace PelsaTor.Controls
             // Re-attaching the same viewer is a no-op, so the current edit survives.
             if (_viewer == viewer) return;
 
+            // Switching viewers discards the zone and any unsaved annotation, in the old viewer
+            // that holds them.
+            ResetAll();
             // Отписываемся от событий старого OCR-менеджера
             if (_ocrManager != null)
                 _ocrManager.OcrZoneSelected -= OnOcrZoneSelected;
+            _viewer.AnnotationPositionChanged -= Viewer_AnnotationPositionChanged;
 
             _viewer = viewer;
+            _viewer.AnnotationPositionChanged += Viewer_AnnotationPositionChanged;
             _ocrManager = new OcrZoneManager(_viewer);
             _ocrManager.OcrZoneSelected += OnOcrZoneSelected;
-            // Switching viewers discards the zone and any unsaved annotation.
-            ResetAll();
         }
 
         private bool HasTextAnnotationsOnCurrentPage()

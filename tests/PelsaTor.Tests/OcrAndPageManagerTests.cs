@@ -161,6 +161,40 @@ namespace PelsaTor.Tests
             }
         }
 
+        [Fact]
+        public void ZoneScan_LocksScanAndResetWhileRecognising_AndAnotherViewerDropsTheUnsavedText()
+        {
+            using (var viewer = OpenViewer("Привет мир"))
+            using (var other = new PdfViewer())
+            using (var form = new Form())
+            {
+                var panel = new OcrZonePanel(viewer);
+                form.Controls.Add(panel);
+                form.Show();
+                var buttons = Flatten(panel).OfType<Button>().ToList();
+                Button scan = buttons.Single(b => b.Text == "Сканировать"), reset = buttons.Single(b => b.Text == "Сбросить");
+                buttons.Single(b => b.Text == "Выделить").PerformClick();
+                float zoom = viewer.GetZoom();
+                var box = viewer.GetPictureBox();
+                Mouse(box, "OnMouseDown", (int)(40 * zoom), (int)(100 * zoom));
+                Mouse(box, "OnMouseMove", (int)(340 * zoom), (int)(165 * zoom));
+                Mouse(box, "OnMouseUp", (int)(340 * zoom), (int)(165 * zoom));
+
+                var document = viewer.GetDocument();
+                Assert.Empty(AnswerMessageBoxes(() =>
+                {
+                    scan.PerformClick();
+                    Assert.False(scan.Enabled || reset.Enabled, "scan and reset stay usable during recognition");
+                    Assert.True(WaitFor(() => document.Annotations.Any(a => a.Type == AnnotationType.Text)));
+                }));
+                Assert.True(reset.Enabled);
+
+                // Opening another document hands the panel a new viewer; the unsaved text goes.
+                panel.SetViewer(other);
+                Assert.DoesNotContain(document.Annotations, a => a.Type == AnnotationType.Text);
+            }
+        }
+
         // ---------- PageManager ----------
 
         private PdfDocumentModel NewDocument(params int[] order)
