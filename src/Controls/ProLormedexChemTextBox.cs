@@ -1435,6 +1435,12 @@ namespace PelsaTor.Controls {
             _isLoadingFromStorage = true;
 
             try {
+                // Edit panels of the replaced lines are closed, so none is left editing them.
+                _lastActiveTextBox = null;
+                _panelStack.Clear();
+                _editAreaPanel.Controls.Clear();
+                _editAreaPanel.Controls.Add(_linesContainer);
+                UpdateNavigation();
                 // Очищаем текущий редактор
                 _linesContainer.Controls.Clear();
                 _formulaLines.Clear();

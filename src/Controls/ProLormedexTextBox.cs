@@ -1666,6 +1666,7 @@ namespace PelsaTor.Controls
                 _formulaLines.Remove(newLine);
                 _linesContainer.Controls.Remove(lineWrapper);
                 if (_selectedLine == newLine) _selectedLine = null;
+                if (_editingLine == newLine) _editingLine = null;
                 UpdateNumbers();
                 RelayoutLines();
                 UpdatePreview();
@@ -1862,6 +1863,9 @@ namespace PelsaTor.Controls
 
             try
             {
+                // Edit panels of the replaced lines are closed, so none is left editing them.
+                CloseAllEditorsAndReturnToLines();
+                _editingLine = null;
                 // Очищаем текущие строки
                 _linesContainer.Controls.Clear();
                 // Both must be empty so restored lines are numbered and placed from the top.

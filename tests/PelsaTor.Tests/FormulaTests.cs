@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using PelsaTor.Controls;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace PelsaTor.Tests
 {
-    public class FormulaTests
+    public class FormulaTests : TempFolderTest
     {
         private static ChemCompositeElement Formula(params IChemFormulaElement[] lineElements)
         {
@@ -181,6 +182,38 @@ namespace PelsaTor.Tests
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+
+        private static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        [Fact]
+        public void FormulaEditor_PutsAnElementInALiveLineAfterItsEditedLineIsDeleted_AndLoadingAFormulaClosesTheEditPanel()
+        {
+            using (var form = new Form())
+            {
+                var editor = new ProLormedexTextBox(PathOf("doc.pdf")) { Dock = DockStyle.Fill };
+                form.Controls.Add(editor);
+                form.Show();
+                var lines = Field<List<MainFormulaPanel>>(editor, "_formulaLines");
+                var fraction = Field<Button>(editor, "_btnFraction");
+
+                // A fraction in a second line opens its edit panel; «Строки» goes back, and the
+                // line is deleted with its «X».
+                Field<Button>(editor, "_btnNewLine").PerformClick();
+                fraction.PerformClick();
+                var second = lines[1];
+                Flatten(editor).OfType<Button>().Single(b => b.Text == "Строки").PerformClick();
+                Raise(Flatten(second.Parent).OfType<Button>().Single(b => b.Text == "X"), "OnClick", EventArgs.Empty);
+
+                fraction.PerformClick();
+                Assert.Single(lines[0].GetRootElement().Children.OfType<FractionElement>());
+
+                // The fraction's edit panel is open while a stored formula is loaded.
+                string id = editor.SaveCurrentFormulaToStorage(0, "f");
+                Assert.True(editor.LoadFormulaForEditing(id));
+                Assert.Same(Field<Panel>(editor, "_linesContainer"), Field<Panel>(editor, "_editAreaPanel").Controls.Cast<Control>().Single());
             }
         }
 
