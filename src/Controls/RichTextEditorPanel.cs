@@ -1822,9 +1822,9 @@ namespace PelsaTor.Controls
             }
 
             _txtEditText.Focus();
-            // Called outside the suppression scope, so the loaded values are written back once and
-            // the page is rendered.
-            ApplyStyleToPageNoTextBox();
+            // Only rendered: writing the controls back here would replace a font the list lacks
+            // or a size outside its range, and mark the document modified, on merely opening.
+            _pdfViewer?.RenderCurrentPage();
         }
         /// <summary>
         /// A size of zero or below falls back to 12 pt, and an empty name falls back to Arial, so

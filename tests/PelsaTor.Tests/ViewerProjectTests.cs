@@ -196,6 +196,18 @@ namespace PelsaTor.Tests
                 form.Controls.Add(panel);
                 form.Show();
 
+                // Opening a text sized beyond the panel's size list writes nothing back.
+                var large = new Annotation
+                {
+                    Type = AnnotationType.Text, PageNumber = 0, Text = "Крупно", FontName = "Arial", FontSize = 90,
+                    Color = Color.Black, Bounds = new RectangleF(60, 200, 300, 100)
+                };
+                viewer.GetDocument().Annotations.Add(large);
+                var largeEdit = new EditTextEventArgs(large);
+                panel.EnterEditMode(largeEdit.Annotation, largeEdit.Settings, largeEdit.FullText);
+                Assert.Equal(90f, large.FontSize);
+                Assert.False(viewer.IsModified);
+
                 var edit = new EditTextEventArgs(zoneText);
                 panel.EnterEditMode(edit.Annotation, edit.Settings, edit.FullText);
                 Application.DoEvents();
