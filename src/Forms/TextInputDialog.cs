@@ -143,6 +143,9 @@ namespace PelsaTor.Forms
                 Padding = new Padding(10)
             };
             this.Controls.Add(contentPanel);
+            // Brought to the front so it is docked last and fills only the space between the
+            // title bar and the button bar.
+            contentPanel.BringToFront();
 
             var lblPrompt = new Label
             {
@@ -198,7 +201,8 @@ namespace PelsaTor.Forms
             {
                 Minimum = 10,
                 Maximum = 300,
-                Value = (decimal)currentHeightPx,
+                // A row height outside the spinner's range is shown at the nearest limit.
+                Value = (decimal)Math.Max(10f, Math.Min(300f, currentHeightPx)),
                 Increment = 1,
                 DecimalPlaces = 0,
                 Width = 70,

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using PelsaTor.Forms;
@@ -37,6 +38,30 @@ namespace PelsaTor.Tests
                 answer = InputDialog.Show("Заголовок", "Вопрос");
             }
             Assert.Equal("ответ", answer);
+        }
+
+        [Fact]
+        public void CellTextDialog_OpensForARowTallerThanItsSpinner_WithThePromptBelowTheTitleBar()
+        {
+            bool promptClear = false;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<TextInputDialog>().FirstOrDefault();
+                    if (dialog == null) return;
+                    timer.Stop();
+                    var titleBar = dialog.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Top);
+                    var prompt = Flatten(dialog).OfType<Label>().Single(l => l.Text == "Текст ячейки:");
+                    promptClear = dialog.PointToClient(prompt.PointToScreen(Point.Empty)).Y >= titleBar.Bottom;
+                    Flatten(dialog).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                };
+                timer.Start();
+                // 400 pt at 96 dpi is 533 px, more than the height spinner's 300.
+                var result = TextInputDialog.Show("Ячейка", "Текст ячейки:", "текст", 100, 400, 12);
+                Assert.Equal(225f, result.Value.heightPoints, 1);
+            }
+            Assert.True(promptClear, "the title bar covers the prompt");
         }
     }
 }
