@@ -78,10 +78,10 @@ namespace PelsaTor.Tests
         }
 
         /// <summary>
-        /// Starts the main form with the update server kept out, opens a file from its explorer
-        /// without any message and hands on the form, the explorer and the loaded viewer.
+        /// Starts the main form with the update server kept out and hands on the form and its
+        /// explorer.
         /// </summary>
-        private void OpenFromExplorer(string path, Action<MainForm, FileExplorerPanel, PdfViewer> check)
+        private void WithMainForm(Action<MainForm, FileExplorerPanel> use)
         {
             string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
@@ -92,16 +92,7 @@ namespace PelsaTor.Tests
                 {
                     form.Show();
                     Application.DoEvents();
-                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
-                    Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
-
-                    Assert.Empty(AnswerMessageBoxes(() =>
-                    {
-                        explorer.OpenFile(path);
-                        WaitFor(() => viewer() != null);
-                    }));
-                    Assert.NotNull(viewer());
-                    check(form, explorer, viewer());
+                    use(form, Flatten(form).OfType<FileExplorerPanel>().Single());
                     form.Close();
                 }
             }
@@ -110,6 +101,24 @@ namespace PelsaTor.Tests
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             }
         }
+
+        /// <summary>
+        /// Opens a file from the started form's explorer without any message and hands on the
+        /// form, the explorer and the loaded viewer.
+        /// </summary>
+        private void OpenFromExplorer(string path, Action<MainForm, FileExplorerPanel, PdfViewer> check) =>
+            WithMainForm((form, explorer) =>
+            {
+                Func<PdfViewer> viewer = () => Flatten(form).OfType<PdfViewer>().FirstOrDefault(v => v.TotalPages > 0);
+
+                Assert.Empty(AnswerMessageBoxes(() =>
+                {
+                    explorer.OpenFile(path);
+                    WaitFor(() => viewer() != null);
+                }));
+                Assert.NotNull(viewer());
+                check(form, explorer, viewer());
+            });
 
         [Fact]
         public void TxtChosenInExplorer_OpensItsConvertedPdfInTheViewer()
@@ -222,34 +231,20 @@ namespace PelsaTor.Tests
         {
             string broken = PathOf("сломанный.dika");
             File.WriteAllText(broken, "не архив");
-            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PathOf("config"));
-            WriteRecentUpdateCheck(PathOf("config"));
-            try
+            WithMainForm((form, explorer) =>
             {
-                using (var form = new MainForm())
+                Assert.NotEmpty(AnswerMessageBoxes(() =>
                 {
-                    form.Show();
-                    Application.DoEvents();
-                    var explorer = Flatten(form).OfType<FileExplorerPanel>().Single();
-                    Assert.NotEmpty(AnswerMessageBoxes(() =>
-                    {
-                        explorer.OpenFile(broken);
-                        WaitFor(() => false, 3);
-                    }));
+                    explorer.OpenFile(broken);
+                    WaitFor(() => false, 3);
+                }));
 
-                    var viewer = Flatten(form).OfType<PdfViewer>().Single();
-                    Assert.Equal(0, viewer.TotalPages);
-                    var toolbar = Flatten(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripItem>()).ToList();
-                    var shown = AnswerMessageBoxes(() => toolbar.Single(b => b.ToolTipText == "Страницы документа").PerformClick());
-                    Assert.Contains(shown, m => m.Contains("Сначала откройте или создайте PDF файл"));
-                    form.Close();
-                }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
-            }
+                var viewer = Flatten(form).OfType<PdfViewer>().Single();
+                Assert.Equal(0, viewer.TotalPages);
+                var toolbar = Flatten(form).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripItem>()).ToList();
+                var shown = AnswerMessageBoxes(() => toolbar.Single(b => b.ToolTipText == "Страницы документа").PerformClick());
+                Assert.Contains(shown, m => m.Contains("Сначала откройте или создайте PDF файл"));
+            });
         }
 
         [Fact]
